@@ -1,0 +1,6 @@
+namespace MelnoRia.AddIn.Common
+{
+    public static partial class InProcessOffice
+    {
+    }
+}

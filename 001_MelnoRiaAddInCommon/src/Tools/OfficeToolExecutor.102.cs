@@ -1,0 +1,8 @@
+using Microsoft.Win32;
+
+namespace MelnoRia.AddIn.Common.Tools
+{
+    public static partial class OfficeToolExecutor
+    {
+    }
+}

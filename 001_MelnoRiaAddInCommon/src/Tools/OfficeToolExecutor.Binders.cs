@@ -1,0 +1,5 @@
+namespace MelnoRia.AddIn.Common.Tools;
+
+public static partial class OfficeToolExecutor
+{
+}
