@@ -18,7 +18,7 @@ namespace MelnoRia.AddIn.Common
             // into null.
             try
             {
-                var item = _outlookReadItem(appObj, surface);
+                dynamic item = _outlookReadItem(appObj, surface);
                 if (item == null) return null;
 
                 string type = OutlookItemTypeName(item);

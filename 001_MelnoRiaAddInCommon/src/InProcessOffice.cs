@@ -74,7 +74,7 @@ namespace MelnoRia.AddIn.Common
         }
 
         /// <summary>Lightweight host-connected check for UI polling.</summary>
-        public static (bool Outlook, bool Word, bool PowerPoint, bool Excel, string Label) Status(
+        public static (bool OutlookAvailable, bool WordAvailable, bool PowerPointAvailable, bool ExcelAvailable, string HostInfo) Status(
             OfficeHostSurface surface = null)
         {
             var host = OfficeHostContext.Host;

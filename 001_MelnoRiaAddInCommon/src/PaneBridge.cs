@@ -722,12 +722,12 @@ namespace MelnoRia.AddIn.Common
                     options.PrivacyMode,
                     options.Priority,
                     options.MaxRounds,
-                    conversationId: newChat ? null : _sessionChatSessionId,
+                    chatSessionId: newChat ? null : _sessionChatSessionId,
                     itemKey: itemKey,
                     newChat: newChat,
                     host: OfficeHostContext.Host,
                     fileIds: options.FileIds.Count > 0 ? options.FileIds : null,
-                    language: _userLanguage,
+                    userLanguage: _userLanguage,
                     ct: ct);
 
                 using (response)
@@ -1259,7 +1259,7 @@ namespace MelnoRia.AddIn.Common
             }
 
             using var args = JsonDocument.Parse(item.ArgsJson);
-            var result = OfficeToolExecutor.Execute(item.ToolName, args.RootElement, _hostSurface, applyPreview: true);
+            var result = OfficeToolExecutor.Execute(item.ToolName, args.RootElement, _hostSurface, ignorePreview: true);
             int remaining;
             lock (_previewLock)
             {

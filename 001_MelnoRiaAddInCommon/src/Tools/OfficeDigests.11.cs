@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelnoRia.AddIn.Common.ViewModels;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
     internal static partial class OfficeDigests
     {
-        const int MaxHeaderCells = 12;
-        const int MaxFillCols = 16;
-
         static List<string> _excelRowKinds(dynamic usedRange, int row, int cols)
         {
             var kinds = new List<string>();

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.XPath;
 using System.IO.Compression;
-using MelnoRia.AddIn.Common.UIMode;
 using MelnoRia.AddIn.Common.Tools;
 
 namespace MelnoRia.AddIn.Common.Tools

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class OfficeDigests
+    internal static partial class OfficeDigests
     {
         private static string _powerpointSlideLine(int index, object slide)
         {

@@ -4,9 +4,6 @@ namespace MelnoRia.AddIn.Common.Tools
 {
     internal static partial class OfficeDigests
     {
-        private const int MaxHeaderCells = 12;
-        private const int MaxFillCols = 16;
-
         public static string BuildExcel(dynamic wb, string activeSheet)
         {
             var lines = new List<string>();

@@ -5,8 +5,6 @@ namespace MelnoRia.AddIn.Common.Tools
 {
     internal static partial class OfficeDigests
     {
-        private const int MaxSlides = 60;
-
         public static string BuildPowerPoint(dynamic pres, int activeSlideIndex)
         {
             int slideCount = (int)pres.Slides.Count;

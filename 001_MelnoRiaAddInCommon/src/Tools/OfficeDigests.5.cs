@@ -5,8 +5,6 @@ namespace MelnoRia.AddIn.Common.Tools
 {
     internal static partial class OfficeDigests
     {
-        private const int ScanParagraphs = 1200;
-
         private static List<WordStructure.WordParagraph> _readWordParagraphs(dynamic doc, int paragraphCount, WordRevisionMap map, out int hiddenParas)
         {
             var paras = new List<WordStructure.WordParagraph>();

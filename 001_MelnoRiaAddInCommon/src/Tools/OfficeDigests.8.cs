@@ -11,8 +11,6 @@ namespace MelnoRia.AddIn.Common.Tools
     /// </summary>
     internal static partial class OfficeDigests
     {
-        private const int MaxTables = 20;
-
         // ─── Word ──────────────────────────────────────────────────────────
 
         private static List<string> _wordTables(dynamic doc, WordRevisionMap map)

@@ -7,8 +7,6 @@ namespace MelnoRia.AddIn.Common.Tools
 {
     internal static partial class OfficeDigests
     {
-        private const int MaxHeaderCells = 12;
-
         static string _wordTableHeaders(dynamic table, int cols)
         {
             var parts = new List<string>();

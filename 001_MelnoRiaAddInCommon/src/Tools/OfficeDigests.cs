@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using MelnoRia.Core.Utilities;
 using X = System.Xml.Linq.XElement;
 using N = System.Xml.Linq.XNamespace;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelnoRia.Core.Runtime;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

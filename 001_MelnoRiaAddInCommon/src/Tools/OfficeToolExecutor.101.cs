@@ -6,8 +6,6 @@ namespace MelnoRia.AddIn.Common.Tools
     /// <summary>Executes office_* tool calls against the host's Word/Excel COM object.</summary>
     public static partial class OfficeToolExecutor
     {
-        private const int RenderMaxSlides = 12;
-
         /// <summary>
         /// Font properties are applied first, so a character style that also asks for alignment or
         /// spacing has its font changed before the throw. Paragraph properties are set only when

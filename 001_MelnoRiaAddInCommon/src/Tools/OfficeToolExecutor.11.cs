@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using MelnoRia.AddIn.Common.Excel;
-using MelnoRia.AddIn.Common.Model;
-using MelnoRia.AddIn.Common.PowerPoint;
-using MelnoRia.AddIn.Common.Providers;
 using MelnoRia.AddIn.Common.Tools;
-using MelnoRia.AddIn.Common.Word;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

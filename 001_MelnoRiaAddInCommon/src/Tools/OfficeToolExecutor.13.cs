@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
-using MelnoRia.Core.AddIn;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.XPath;
 using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Office.Interop.Excel;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

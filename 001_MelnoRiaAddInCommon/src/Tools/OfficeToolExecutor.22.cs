@@ -3,11 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MelnoRia.Core.Agent;
 
 using System.Windows.Forms;
-using MelnoRia.Addin.Core;
-using MelnoRia.Core.Ai;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    public static class OfficeToolExecutor
+    public static partial class OfficeToolExecutor
     {
         /// <summary>
         /// Exports one slide as a PNG image or as a one-slide deck, each into a new folder.

@@ -1,7 +1,5 @@
 using System;
 using System.Text.Json;
-using MelnoRia.AddIn.Common.Diagnostics;
-using MelnoRia.AddIn.Common.Office;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    public static class OfficeToolExecutor
+    public static partial class OfficeToolExecutor
     {
         private static OfficeToolExecutionResult _powerpointDeckInsert(OfficeToolCall call, dynamic app, string tempPath)
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Windows.Forms;
 using MelnoRia.AddIn.Common;
-using MelnoRia.AddIn.Common.Services;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

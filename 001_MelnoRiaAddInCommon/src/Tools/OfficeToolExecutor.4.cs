@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using MelnoRia.Core.Integration;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelnoRia.AI.Workflows.Tools;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
@@ -23,7 +22,7 @@ namespace MelnoRia.AddIn.Common.Tools
             {
                 int rows = call.RequireInt("rows");
                 int cols = call.RequireInt("cols");
-                var (canvasLeft, canvasTop, placeName) = _powerpointResolveCanvasPlace(slide, call);
+                var (canvasLeft, canvasTop, placeName) = _powerpointResolveCanvasPlace((object)slide, call);
                 float width = 600;
                 float height = -1; // auto
                 double dw, dh;

@@ -1,4 +1,3 @@
-using MelnoRia.Core.Services;
 using System.Collections.Concurrent;
 using System.Windows.Forms;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Globalization;
 using Microsoft.CSharp.RuntimeBinder;
-using MelnoRia.AddIn.Common.Core.Api;
-using MelnoRia.AddIn.Common.Models.Messages;
 using MelnoRia.Core;
 
 namespace MelnoRia.AddIn.Common.Tools

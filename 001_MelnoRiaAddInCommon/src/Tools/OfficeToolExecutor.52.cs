@@ -2,7 +2,6 @@ using System;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using MelnoRia.Core.Diagnostics;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using MelnoRia.AddIn.Common.Host;
-using MelnoRia.AddIn.Common.I18n;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using MelnoRia.Core.Models;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelnoRia.AddIn.Common.Rpc;
-using MelnoRia.AddIn.Common.Tools.Specs;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

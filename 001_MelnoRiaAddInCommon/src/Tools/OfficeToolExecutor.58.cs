@@ -8,7 +8,7 @@ using System.Text.Json;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    public static class OfficeToolExecutor
+    public static partial class OfficeToolExecutor
     {
         /// <summary>
         /// Turns prompt text into a native cell value where the text has a clear

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
-using MelnoRia.Core.Configuration;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

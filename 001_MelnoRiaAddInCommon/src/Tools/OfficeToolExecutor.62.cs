@@ -2,7 +2,7 @@ using System;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    public static class OfficeToolExecutor
+    public static partial class OfficeToolExecutor
     {
         private static object _excelRequirePivot(object wb, string name)
         {

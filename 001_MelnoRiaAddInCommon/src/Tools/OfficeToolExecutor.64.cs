@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Text;
 using Microsoft.Win32;
-using MelnoRia.AddIn.Common.Services;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using MelnoRia.Core.Model;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -1,4 +1,3 @@
-using MelnoRia.Core.Security;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

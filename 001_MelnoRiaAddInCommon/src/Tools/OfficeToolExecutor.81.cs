@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using MelnoRia.Core;
-using MelnoRia.Core.Models;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

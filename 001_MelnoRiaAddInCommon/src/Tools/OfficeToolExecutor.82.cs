@@ -1,10 +1,9 @@
 using System;
 using Microsoft.Win32;
-using MelnoRia.Core.Services.AI;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    public static class OfficeToolExecutor
+    public static partial class OfficeToolExecutor
     {
         private static string _outlookFolderLabel(dynamic folder)
         {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
-using MelnoRia.Core.Option;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelnoRia.AddIn.Common.Office;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

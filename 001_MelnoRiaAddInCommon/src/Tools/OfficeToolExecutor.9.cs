@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using MelnoRia.Core.Diff;
-using MelnoRia.Core.Files;
-using MelnoRia.Core.Utils;
 
 namespace MelnoRia.AddIn.Common.Tools {
     public static partial class OfficeToolExecutor {

@@ -75,14 +75,14 @@ namespace MelnoRia.AddIn.Common.Tools
         /// The object inventory line for a sheet — or "no tables, pivots or charts on
         /// this sheet" when there are none.
         /// </summary>
-        public static string SheetInventoryLine(IEnumerable<(string Kind, int Count, string? Dim)> kinds)
+        public static string SheetInventoryLine(params (string Kind, int Count, string? Dim)[] kinds)
             => ObjectInventory.Line(kinds, NoSheetObjectsNote);
 
         /// <summary>
         /// The object inventory line for the scanned slides — or "no tables, charts or
         /// pictures in the scanned slides" when there are none.
         /// </summary>
-        public static string SlideInventoryLine(IEnumerable<(string Kind, int Count, string? Dim)> kinds)
+        public static string SlideInventoryLine(params (string Kind, int Count, string? Dim)[] kinds)
             => ObjectInventory.Line(kinds, NoSlideObjectsNote);
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using MelnoRia.Core.AddIns;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

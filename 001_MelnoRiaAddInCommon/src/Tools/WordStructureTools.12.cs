@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using MelnoRia.Core.Chat;
-using MelnoRia.Core.Chat.Mcp;
 
 namespace MelnoRia.AddIn.Common.Tools {
-    internal static class WordStructureTools {
+    internal static partial class WordStructureTools {
 
         private static void _rejectNestedTableInsert(dynamic doc, dynamic range) {
             if (!WordTargets.IsInsideTable(range)) {

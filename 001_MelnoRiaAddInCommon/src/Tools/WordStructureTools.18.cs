@@ -1,9 +1,8 @@
 using System.Collections.Generic;
-using MelnoRia.Core.Contracts;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class WordStructureTools
+    internal static partial class WordStructureTools
     {
         static string _listState(dynamic range)
         {

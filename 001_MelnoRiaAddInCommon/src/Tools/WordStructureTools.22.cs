@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using MelnoRia.AddIn.Office.Records;
-using MelnoRia.AddIn.Office.RuntimeSupport;
 
 namespace MelnoRia.AddIn.Common.Tools;
 

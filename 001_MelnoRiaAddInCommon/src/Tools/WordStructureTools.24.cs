@@ -3,7 +3,7 @@ using System.IO;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class WordStructureTools
+    internal static partial class WordStructureTools
     {
         /// <summary>
         /// Word's save-format value for filtered web page output; the export writes the picture as

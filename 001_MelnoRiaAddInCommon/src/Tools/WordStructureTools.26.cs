@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelnoRia.Core.Model.Requests;
-using MelnoRia.Core.Model.Responses;
-using MelnoRia.Core.Tools;
-using MelnoRia.Core.Word.Elements;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class WordStructureTools
+    internal static partial class WordStructureTools
     {
         private static OfficeToolExecutionResult _insertEach(OfficeToolCall call, List<object> ranges, string headline, string what, bool preview, Action<object> insert)
         {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MelnoRia.Core;
-using MelnoRia.Core.Interfaces;
-using MelnoRia.Core.Models;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

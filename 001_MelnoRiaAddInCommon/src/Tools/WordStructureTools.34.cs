@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class WordStructureTools
+    internal static partial class WordStructureTools
     {
         /// <summary>
         /// Counts paragraphs whose localized style name is "Heading N" or "Überschrift N" for N

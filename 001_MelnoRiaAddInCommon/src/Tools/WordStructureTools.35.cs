@@ -1,15 +1,8 @@
 using System;
-using ConversationMessage=MelnoRia.Core.Conversation.ConversationMessage;
-using ToolCall=MelnoRia.Core.Conversation.ToolCall;
 using System.Drawing.Imaging;
 using System.IO.Compression;
 using Microsoft.Web.WebView2.Core;
 using MelnoRia.Core;
-using MelnoRia.Core.Conversation;
-using MelnoRia.Core.Domains;
-using MelnoRia.Core.LlmClients;
-using MelnoRia.Core.Tools;
-using MelnoRia.Core.Utils;
 
 namespace MelnoRia.AddIn.Common.Tools;
 

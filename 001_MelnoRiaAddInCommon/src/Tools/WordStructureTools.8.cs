@@ -1,5 +1,4 @@
 using System;
-using MelnoRia.Core.Abstractions;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
-    internal static class WordTargets
+    internal static partial class WordTargets
     {
         public static bool IsInsideTable(dynamic range)
         {

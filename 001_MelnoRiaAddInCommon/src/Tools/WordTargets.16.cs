@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 
-using MelnoRia.Core.Tools;
 
 namespace MelnoRia.AddIn.Common.Tools
 {

@@ -1,4 +1,3 @@
-using MelnoRia.AddIn.Common.Shared;
 using System;
 
 namespace MelnoRia.AddIn.Common.Tools

@@ -1,0 +1,6 @@
+namespace MelnoRia.AddIn.Common.Outlook
+{
+    internal static class HtmlMail
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace MelnoRia.AddIn.Common
+{
+    public class TaskPaneControl : UserControl
+    {
+    }
+}
