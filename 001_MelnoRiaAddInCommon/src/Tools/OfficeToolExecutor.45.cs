@@ -22,8 +22,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 throw new OfficeToolArgumentException("values= may have at most 26 columns for powerpoint_chart.");
             }
 
-            // 64 sits just below 'A' (65), so 1 gives "A" and 26 gives "Z" (90).
-            return ((char)(64 + columnIndex1Based)).ToString();
+            return SheetStructure._colLetters(columnIndex1Based);
         }
 
         private static OfficeToolExecutionResult _executeExcel(OfficeToolCall call)

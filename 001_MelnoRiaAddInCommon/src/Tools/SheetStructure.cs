@@ -217,7 +217,7 @@ namespace MelnoRia.AddIn.Common.Tools
         /// Bijective base-26 for 1-based columns: 1→A, 26→Z, 27→AA, 28→AB. Zero or negative input
         /// gives an empty string.
         /// </summary>
-        static string _colLetters(int col)
+        internal static string _colLetters(int col)
         {
             string letters = "";
             while (col > 0)
