@@ -17,7 +17,10 @@ namespace MelnoRia.AddIn.Common.Tools
 		{
 			// Starts and target errors are all taken before any item runs, so they reflect the
 			// unedited document.
-			var resolved = items.Select((c, i) => new { Call = c, I = i, Start = _firstRangeStart(c, doc, selection), Err = WordObjectModelExecutor.ApplyValidatedTarget(doc, selection, c) })
+			// The probe gives an item whose target does not resolve a start past every real one
+			// instead of throwing, so its error is reported for that item alone.
+			var probe = new RangeStartProbe { doc = doc, selection = selection };
+			var resolved = items.Select((c, i) => new { Call = c, I = i, Start = probe.Probe(c, i).Start, Err = WordObjectModelExecutor.ApplyValidatedTarget(doc, selection, c) })
 				.ToList();
 			// With any content edit present, items run from the highest start down, so no edit
 			// shifts positions still pending; equal starts run in reverse list order.

@@ -145,7 +145,7 @@ namespace MelnoRia.AddIn.Common.Tools
         {
             // With no changes, the pair is a fixed phrase instead of two empty strings.
             if (changes.Count == 0)
-                return ("already", "in the requested formatting");
+                return (WriteEcho.Already, "in the requested formatting");
             // Each side joins "key=value" with spaces, e.g. "bold=False fontSize=11" and
             // "bold=True fontSize=12".
             return (

@@ -98,7 +98,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 a.intended.Add((key, before ?? "", wanted));
         }
 
-        private sealed class RangeStartProbe
+        internal sealed class RangeStartProbe
         {
             public dynamic doc;
             public dynamic selection;

@@ -19,6 +19,13 @@ namespace MelnoRia.AddIn.Common.Tools
             }
         }
 
+        /// <summary>The first table holding the range, or null when the range is outside any table.</summary>
+        public static object TableIfInside(dynamic range)
+        {
+            if (!IsInsideTable(range) || Convert.ToInt32(range.Tables.Count) < 1) return null;
+            return range.Tables.Item(1);
+        }
+
         public static string ReadText(dynamic range)
         {
             // Null text becomes empty. All trailing CR, LF and bell characters are removed, so

@@ -96,6 +96,15 @@ namespace MelnoRia.AddIn.Common.Tools
             return placed;
         }
 
+        // An insertion point at the range's start (before) or end (after); the duplicate keeps
+        // the resolved range itself unchanged. 1 = wdCollapseStart, 0 = wdCollapseEnd.
+        private static object _collapse(dynamic range, bool before)
+        {
+            dynamic point = range.Duplicate;
+            point.Collapse(before ? 1 : 0);
+            return point;
+        }
+
         public static string PlaceLabel(OfficeToolCall call, string quote)
         {
             string position = call.GetString("position");
