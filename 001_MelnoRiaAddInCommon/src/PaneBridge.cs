@@ -1094,26 +1094,6 @@ namespace MelnoRia.AddIn.Common
             }
         }
 
-        private static string _readToolArg(string argsJson, string key)
-        {
-            using var doc = JsonDocument.Parse(argsJson);
-            var root = doc.RootElement;
-            if (root.TryGetProperty(key, out var flat) && flat.ValueKind == JsonValueKind.String)
-            {
-                return flat.GetString();
-            }
-
-            if (root.TryGetProperty("properties", out var nested) &&
-                nested.ValueKind == JsonValueKind.Object &&
-                nested.TryGetProperty(key, out var nestedVal) &&
-                nestedVal.ValueKind == JsonValueKind.String)
-            {
-                return nestedVal.GetString();
-            }
-
-            return null;
-        }
-
         private static string _injectFlatArg(string argsJson, string key, string value)
         {
             using var doc = JsonDocument.Parse(argsJson);
@@ -1165,18 +1145,7 @@ namespace MelnoRia.AddIn.Common
                 throw new InvalidOperationException($"Downloaded file {fileId} is empty.");
             }
 
-            var baseName = !string.IsNullOrWhiteSpace(fileName) ? fileName : mime;
-            if (string.IsNullOrWhiteSpace(baseName))
-            {
-                baseName = fileId;
-            }
-
-            foreach (var bad in Path.GetInvalidFileNameChars())
-            {
-                baseName = baseName.Replace(bad, '_');
-            }
-
-            baseName = Path.GetFileName(baseName);
+            var baseName = OfficeFileExport.DestinationName(!string.IsNullOrWhiteSpace(fileName) ? fileName : mime, fileId);
             if (string.IsNullOrWhiteSpace(baseName))
             {
                 throw new InvalidOperationException("file.open has no usable fileName.");

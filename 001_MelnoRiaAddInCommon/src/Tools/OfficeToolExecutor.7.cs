@@ -68,14 +68,11 @@ namespace MelnoRia.AddIn.Common.Tools
             }
 
             int elapsed = (int)(DateTime.UtcNow - t0).TotalMilliseconds;
-            var r = OfficeToolExecutionResult.Ok("");
-            r.ArtifactPaths.Add(path);
-            r.Data =
+            return OfficeFileExport.OkWithArtifact(path,
                 $"exported=1 format=pdf pages={rng.First}..{rng.Last} pageCount={pageCount} " +
                 $"bytes={new FileInfo(path).Length} elapsedMs={elapsed}\n" +
                 "The pane uploads the PDF and appends fileId= below. Pass that fileId to " +
-                "critiqueDocument — the PDF is not in this result.";
-            return r;
+                "critiqueDocument — the PDF is not in this result.");
         }
 
         private static void _wordApplyProtect(dynamic doc, string protect)

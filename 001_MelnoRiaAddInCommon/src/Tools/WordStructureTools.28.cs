@@ -46,8 +46,7 @@ namespace MelnoRia.AddIn.Common.Tools
             }
 
             string text2 = call.GetString("text");
-            bool image = call.HasProperty("fileId") || call.HasProperty("path")
-                         || call.HasProperty("_tempPath") || call.HasProperty("_contentBase64");
+            bool image = OfficeFileExport.HasInbound(call);
             // Exactly one kind is allowed: text or an image source, never both and never neither.
             if ((string.IsNullOrWhiteSpace(text2)) && !image)
                 throw new OfficeToolArgumentException("action=apply needs text= or fileId=.");
