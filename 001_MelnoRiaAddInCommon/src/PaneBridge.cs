@@ -2116,7 +2116,7 @@ namespace MelnoRia.AddIn.Common
             return null;
         }
 
-        private static string EnvFilePath()
+        internal static string EnvFilePath()
         {
             var dir = Path.Combine(
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
@@ -2126,7 +2126,7 @@ namespace MelnoRia.AddIn.Common
             return Path.Combine(dir, "env.txt");
         }
 
-        private static string LoadSavedEnv()
+        internal static string LoadSavedEnv()
         {
             try
             {
