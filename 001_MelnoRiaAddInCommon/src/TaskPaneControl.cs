@@ -174,7 +174,7 @@ namespace MelnoRia.AddIn.Common
             }
             catch (Exception ex)
             {
-                SupportLog.Warn("pane", "Excel focus watch unavailable: " + ex.Message);
+                SupportLog.Warn("pane", "Excel focus watch unavailable: " + ex.GetType().Name + ": " + ex.Message);
             }
         }
 
