@@ -1,0 +1,107 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using Xunit;
+
+namespace MelnoRia.Tests;
+
+/// <summary>
+/// A stand-in program (stubs/OfficeHost, stubs/Platform) started as the README starts it: under mono from its build
+/// folder, with the per-user folder (Mono: $XDG_DATA_HOME) given by the test. Each line it prints on standard output
+/// is kept; Next takes them in order and waits for the one a test asks for.
+/// </summary>
+public sealed class StandIn : IDisposable
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+    private readonly Process _process;
+    private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+    private readonly List<string> _seen = new List<string>();
+
+    public StandIn(string program, string arguments, string dataHome)
+    {
+        var exe = Path.Combine(RepoRoot(), "stubs", program, "bin", "Debug", "net48", program + ".exe");
+        var info = new ProcessStartInfo("mono", $"\"{exe}\" {arguments}")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+        _process = Process.Start(info)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_seen) _seen.Add("stderr: " + e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    /// <summary>An Office stand-in for the host, its pane's per-user folder in dataHome.</summary>
+    public static StandIn Office(string host, string dataHome) => new StandIn("OfficeHost", host, dataHome);
+
+    public static string RepoRoot()
+    {
+        var dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "MelnoRia.sln")))
+            dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar))!;
+        return dir;
+    }
+
+    public static string NewDataHome() =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melnoria-data-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Send(string line)
+    {
+        _process.StandardInput.WriteLine(line);
+        _process.StandardInput.Flush();
+    }
+
+    /// <summary>The next JSON line whose "type" is the given one (and that matches), skipping the lines before it.</summary>
+    public JsonElement Next(string type, Func<JsonElement, bool>? match = null) =>
+        NextLine(line => line.StartsWith("{") && _is(JsonDocument.Parse(line).RootElement, type, match));
+
+    public JsonElement NextLine(Func<string, bool> match)
+    {
+        var until = DateTime.UtcNow + Wait;
+        while (_lines.TryTake(out var line, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
+        {
+            lock (_seen) _seen.Add(line);
+            if (match(line))
+                return JsonDocument.Parse(line.StartsWith("{") ? line : "null").RootElement.Clone();
+        }
+
+        lock (_seen)
+            throw new TimeoutException("no such line; seen:\n" + string.Join("\n", _seen));
+    }
+
+    /// <summary>Waits for the program to end by itself (after :quit) and gives its exit code.</summary>
+    public int WaitForExit()
+    {
+        Assert.True(_process.WaitForExit((int)Wait.TotalMilliseconds), "still running");
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    public string Log
+    {
+        get { lock (_seen) return string.Join("\n", _seen); }
+    }
+
+    private static bool _is(JsonElement message, string type, Func<JsonElement, bool>? match) =>
+        message.ValueKind == JsonValueKind.Object && message.TryGetProperty("type", out var t) && t.GetString() == type
+        && (match == null || match(message));
+
+    public void Dispose()
+    {
+        try
+        {
+            if (!_process.HasExited)
+                _process.Kill();
+        }
+        catch (InvalidOperationException)
+        {
+        }
+
+        _process.Dispose();
+    }
+}
