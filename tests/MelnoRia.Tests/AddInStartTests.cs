@@ -24,7 +24,9 @@ public sealed class AddInStartTests
         var status = office.Next("office.status");
         Assert.Equal(hostInfo, status.GetProperty("hostInfo").GetString());
         Assert.True(status.GetProperty(host + "Available").GetBoolean());
-        Assert.Contains("panes=1", office.Log);
+        office.Send(":quit");
+        office.ExitsCleanly();
+        Assert.Contains("pane created MelnoRia.TaskPaneControl panes=1", office.Log);
         Assert.Contains("BindHostSurface", File.ReadAllText(Directory.GetFiles(Path.Combine(_dataHome, "RalvaLix", "MelnoRia", "logs")).Single()));
     }
 
@@ -38,7 +40,7 @@ public sealed class AddInStartTests
             office.Send(":pressed");
             Assert.False(office.NextLine(l => l.StartsWith("{\"pressed\"")).GetProperty("pressed").GetBoolean());
             office.Send(":quit");
-            Assert.Equal(0, office.WaitForExit());
+            office.ExitsCleanly();
         }
 
         using (var office = StandIn.Office("excel", _dataHome))
@@ -58,7 +60,7 @@ public sealed class AddInStartTests
         using var office = StandIn.Office("powerpoint", _dataHome);
         office.Next("host.info");
         office.Send(":quit");
-        Assert.Equal(0, office.WaitForExit());
+        office.ExitsCleanly();
         Assert.Contains("panes left=0", office.Log);
     }
 }

@@ -74,12 +74,12 @@ public sealed class StandIn : IDisposable
             throw new TimeoutException("no such line; seen:\n" + string.Join("\n", _seen));
     }
 
-    /// <summary>Waits for the program to end by itself (after :quit) and gives its exit code.</summary>
-    public int WaitForExit()
+    /// <summary>Waits for the program to end by itself (after :quit) with exit code 0.</summary>
+    public void ExitsCleanly()
     {
         Assert.True(_process.WaitForExit((int)Wait.TotalMilliseconds), "still running");
         _process.WaitForExit();
-        return _process.ExitCode;
+        Assert.True(_process.ExitCode == 0, $"exit code {_process.ExitCode}\n{Log}");
     }
 
     public string Log
@@ -104,4 +104,34 @@ public sealed class StandIn : IDisposable
 
         _process.Dispose();
     }
+}
+
+/// <summary>
+/// The platform stand-in on the ports the dev preset names, one for every test that talks to it: the tests that use
+/// it share the "Platform" collection, so they never run side by side, and each puts back what it changes.
+/// </summary>
+public sealed class PlatformFixture : IDisposable
+{
+    public PlatformFixture()
+    {
+        Server = new StandIn("Platform", "", StandIn.NewDataHome());
+        Server.NextLine(l => l.StartsWith("Platform stand-in:"));
+    }
+
+    public StandIn Server { get; }
+
+    /// <summary>One of the platform's test-only calls (POST /test/...), e.g. Test("paid", "{\"paid\":true}").</summary>
+    public void Test(string call, string json)
+    {
+        using var http = new System.Net.Http.HttpClient();
+        var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
+        http.PostAsync("http://localhost:8000/test/" + call, content).Result.EnsureSuccessStatusCode();
+    }
+
+    public void Dispose() => Server.Dispose();
+}
+
+[CollectionDefinition("Platform")]
+public sealed class PlatformCollection : ICollectionFixture<PlatformFixture>
+{
 }
