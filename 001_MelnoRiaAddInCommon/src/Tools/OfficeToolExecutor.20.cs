@@ -34,7 +34,7 @@ namespace MelnoRia.AddIn.Common.Tools
                     bool hidden = false;
                     // Reading Hidden can throw on some slides, so the error is swallowed and the
                     // slide is listed as hidden=false instead of failing the whole list.
-                    try { hidden = (bool)sl.SlideShowTransition.Hidden; } catch { }
+                    try { hidden = (int)sl.SlideShowTransition.Hidden == -1; } catch { }
                     lines.Add(string.Format("s{0} title={1} hidden={2}", i, _shorten(title, 80), hidden));
                 }
                 return OfficeToolExecutionResult.Ok("slides=" + count + "\n" + string.Join("\n", lines.ToArray()));
