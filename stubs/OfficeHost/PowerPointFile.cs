@@ -11,9 +11,9 @@ namespace OfficeHost
     /// The stand-in's presentation file. Writing and reading .pptx is PowerPoint's work; here a presentation is saved
     /// as plain XML: the design's name and theme, the page size, and each slide with its layout, hidden state, notes
     /// and shapes. A shape is written by its settable properties and the parts it holds (text frame, fill, line …),
-    /// plus table cells, chart data, picture bytes and group items. A file the stand-in saved is what it opens,
-    /// inserts slides from and takes a template from; copied slides and new slides' placeholders go through the
-    /// same form.
+    /// plus table cells, chart data, picture bytes and group items (not what a connector is glued to). A file the
+    /// stand-in saved is what it opens, inserts slides from and takes a template from; copied slides and new slides'
+    /// placeholders go through the same form.
     /// </summary>
     internal static class PowerPointFile
     {
@@ -88,6 +88,7 @@ namespace OfficeHost
             {
                 PlaceholderData = saved.Element("PlaceholderFormat") == null ? null : new PowerPointPlaceholderFormat(),
                 ChartData = saved.Element("Chart") == null ? null : new PowerPointChart(),
+                ConnectorData = saved.Element("ConnectorFormat") == null ? null : new PowerPointConnectorFormat(),
                 PictureData = saved.Element("picture") == null ? null : Convert.FromBase64String((string)saved.Element("picture")),
             };
             var rows = saved.Element("table")?.Elements("row").ToList();

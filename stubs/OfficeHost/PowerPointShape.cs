@@ -6,7 +6,7 @@ using System.Linq;
 namespace OfficeHost
 {
     /// <summary>The shapes of a slide, layout, master or notes page, back to front. New shapes are named after
-    /// their kind and a number that counts up on this collection, as PowerPoint names them.</summary>
+    /// their kind and a number that counts up on this collection ("TextBox 3").</summary>
     public sealed class PowerPointShapes : OfficeCollection<PowerPointShape>
     {
         private int _lastId;
@@ -41,7 +41,7 @@ namespace OfficeHost
         public PowerPointShape AddConnector(int type, float beginX, float beginY, float endX, float endY)
         {
             var connector = _between(PowerPointShape.AutoShape, "Connector", beginX, beginY, endX, endY);
-            connector.ConnectorFormat = new PowerPointConnectorFormat { Type = type };
+            connector.ConnectorData = new PowerPointConnectorFormat { Type = type };
             return Put(connector);
         }
 
@@ -156,6 +156,7 @@ namespace OfficeHost
         internal PowerPointTable TableData;
         internal PowerPointChart ChartData;
         internal OfficeCollection<PowerPointShape> GroupData;
+        internal PowerPointConnectorFormat ConnectorData;
         internal byte[] PictureData;
 
         internal bool HasPlaceholder => PlaceholderData != null;
@@ -195,7 +196,7 @@ namespace OfficeHost
 
         public OfficeCollection<PowerPointShape> GroupItems => GroupData ?? throw _lacks("group items");
 
-        public PowerPointConnectorFormat ConnectorFormat { get; internal set; }
+        public PowerPointConnectorFormat ConnectorFormat => ConnectorData ?? throw _lacks("a connector format");
 
         public PowerPointFillFormat Fill { get; } = new PowerPointFillFormat();
 

@@ -11,8 +11,8 @@ namespace MelnoRia.Tests;
 /// <summary>
 /// The add-in connected to the Office stand-in's PowerPoint in this process as Office connects it (OnConnection with
 /// the application), per-user files in a temp folder. Tool calls go through OfficeToolExecutor.Execute as the pane
-/// makes them. The executor reads the host from process-wide state, so every in-process Office test shares one
-/// collection and none run side by side.
+/// makes them. The executor reads the host from process-wide state and the per-user folder is the process's
+/// XDG_DATA_HOME, so in-process Office tests share one collection that runs alone, after the others.
 /// </summary>
 public sealed class PowerPointHost : IDisposable
 {
@@ -67,7 +67,7 @@ public sealed class PowerPointHost : IDisposable
     }
 }
 
-[CollectionDefinition("Office in process")]
+[CollectionDefinition("Office in process", DisableParallelization = true)]
 public sealed class OfficeInProcessCollection
 {
 }
