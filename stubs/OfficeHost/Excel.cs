@@ -1,18 +1,26 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace OfficeHost
 {
-    /// <summary>Excel with one open workbook of one sheet in one window.</summary>
+    /// <summary>
+    /// Excel with one open workbook of one sheet in one window. The workbook is plain data: cells keep what is entered
+    /// (a formula keeps its text, nothing is calculated), and its objects keep what is set.
+    /// </summary>
     public sealed class ExcelApplication
     {
         public ExcelApplication()
         {
             var workbook = Workbooks.Add(new ExcelWorkbook(this, "Book1", "Sheet1"));
             var sheet = workbook.Worksheets[1];
-            sheet.Cells["A1"] = "Region";
-            sheet.Cells["B1"] = "Sales";
-            sheet.Cells["A2"] = "North";
-            sheet.Cells["B2"] = 120.0;
+            sheet.Range["A1"].Value2 = "Region";
+            sheet.Range["B1"].Value2 = "Sales";
+            sheet.Range["A2"].Value2 = "North";
+            sheet.Range["B2"].Value2 = 120.0;
             Windows.Add(new ExcelWindow(workbook));
         }
 
@@ -31,6 +39,30 @@ namespace OfficeHost
         public ExcelWorksheet ActiveSheet => ActiveWorkbook.ActiveSheet;
 
         public ExcelRange Selection => ActiveWindow.Selection;
+
+        /// <summary>xlCalculationAutomatic (-4105), manual (-4135) or semiautomatic (2): kept as set.</summary>
+        public int Calculation { get; set; } = -4105;
+
+        /// <summary>Formulas keep their text here, so there is nothing to recalculate.</summary>
+        public void Calculate()
+        {
+        }
+
+        /// <summary>Application.International(index): only xlListSeparator (5), from the machine's culture.</summary>
+        public ExcelIndexed<object> International => new ExcelIndexed<object>((index, _) => Convert.ToInt32(index) == 5
+            ? CultureInfo.CurrentCulture.TextInfo.ListSeparator
+            : throw new NotSupportedException("OfficeHost keeps only International(5), the list separator."));
+
+        /// <summary>The cells two ranges share, or null when they share none (other sheets included).</summary>
+        public ExcelRange Intersect(object Arg1, object Arg2)
+        {
+            ExcelRange arg1 = (ExcelRange)Arg1, arg2 = (ExcelRange)Arg2;
+            if (arg1.Worksheet != arg2.Worksheet)
+                return null;
+            int r1 = Math.Max(arg1.R1, arg2.R1), c1 = Math.Max(arg1.C1, arg2.C1);
+            int r2 = Math.Min(arg1.R2, arg2.R2), c2 = Math.Min(arg1.C2, arg2.C2);
+            return r1 <= r2 && c1 <= c2 ? new ExcelRange(arg1.Worksheet, r1, c1, r2, c2) : null;
+        }
     }
 
     public sealed class ExcelWindow
@@ -38,7 +70,7 @@ namespace OfficeHost
         public ExcelWindow(ExcelWorkbook workbook)
         {
             Parent = workbook;
-            Selection = new ExcelRange(workbook.ActiveSheet, "A", 1);
+            Selection = workbook.ActiveSheet.Range["A1"];
         }
 
         public int Hwnd { get; } = Hwnds.Next();
@@ -47,17 +79,28 @@ namespace OfficeHost
 
         public ExcelWorkbook Parent { get; }
 
-        public ExcelRange Selection { get; }
+        /// <summary>The active cell; Range.Activate moves it.</summary>
+        public ExcelRange Selection { get; internal set; }
+
+        public bool FreezePanes { get; set; }
+
+        public bool DisplayGridlines { get; set; } = true;
     }
 
     public sealed class ExcelWorkbook
     {
+        private string _password;
+
+        internal int TableCount;
+
         public ExcelWorkbook(ExcelApplication application, string name, params string[] sheetNames)
         {
             Application = application;
             Name = name;
+            Worksheets = new ExcelSheets(this);
             foreach (var sheetName in sheetNames)
-                Worksheets.Add(new ExcelWorksheet(this, sheetName));
+                Worksheets.Place(new ExcelWorksheet(this, sheetName), null, null);
+            ActiveSheet = Worksheets[1];
         }
 
         public ExcelApplication Application { get; }
@@ -66,51 +109,274 @@ namespace OfficeHost
 
         public string FullName => Name;
 
-        public OfficeCollection<ExcelWorksheet> Worksheets { get; } = new OfficeCollection<ExcelWorksheet>();
+        public ExcelSheets Worksheets { get; }
 
-        public OfficeCollection<ExcelWorksheet> Sheets => Worksheets;
+        public ExcelSheets Sheets => Worksheets;
 
-        public ExcelWorksheet ActiveSheet => Worksheets[1];
+        public ExcelWorksheet ActiveSheet { get; internal set; }
+
+        public ExcelNames Names { get; } = new ExcelNames();
+
+        public ExcelStyles Styles { get; } = new ExcelStyles();
+
+        public bool ProtectStructure { get; private set; }
+
+        public void Protect(object Password = null, object Structure = null, object Windows = null)
+        {
+            _password = Password as string;
+            ProtectStructure = true;
+        }
+
+        public void Unprotect(object Password = null)
+        {
+            ExcelWorksheet.CheckPassword(_password, Password);
+            _password = null;
+            ProtectStructure = false;
+        }
+
+        public ExcelPivotCaches PivotCaches() => new ExcelPivotCaches();
     }
 
-    /// <summary>A sheet keeps its cell values by A1 address.</summary>
+    /// <summary>The workbook's sheets in tab order; found by position or by name (any case).</summary>
+    public sealed class ExcelSheets : OfficeCollection<ExcelWorksheet>
+    {
+        private readonly ExcelWorkbook _workbook;
+
+        internal ExcelSheets(ExcelWorkbook workbook) => _workbook = workbook;
+
+        [IndexerName("Index")]
+        public ExcelWorksheet this[string name] => Item(name);
+
+        public ExcelWorksheet Item(string name) =>
+            _items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B));
+
+        /// <summary>A new sheet "SheetN" before or after a given sheet (default: before the active one); it becomes active.</summary>
+        public ExcelWorksheet Add(object Before = null, object After = null, object Count = null, object Type = null)
+        {
+            int n = _items.Count + 1;
+            while (_items.Any(s => string.Equals(s.Name, "Sheet" + n, StringComparison.OrdinalIgnoreCase)))
+                n++;
+            var sheet = new ExcelWorksheet(_workbook, "Sheet" + n);
+            Place(sheet, Before ?? (After == null ? _workbook.ActiveSheet : null), After);
+            _workbook.ActiveSheet = sheet;
+            return sheet;
+        }
+
+        internal void Place(ExcelWorksheet sheet, object before, object after)
+        {
+            _items.Remove(sheet);
+            int at = before != null ? _items.IndexOf((ExcelWorksheet)before) : after != null ? _items.IndexOf((ExcelWorksheet)after) + 1 : _items.Count;
+            _items.Insert(at, sheet);
+        }
+
+        internal void Remove(ExcelWorksheet sheet) => _items.Remove(sheet);
+    }
+
+    /// <summary>
+    /// A sheet keeps its cells by (row, column), its column widths and row heights where set, and its objects: tables,
+    /// an auto filter, pivot tables, chart objects, shapes and page setup.
+    /// </summary>
     public sealed class ExcelWorksheet
     {
-        internal readonly Dictionary<string, object> Cells = new Dictionary<string, object>();
+        /// <summary>Excel's standard column of 8.43 characters is 48 points wide; its standard row is 15 points high.</summary>
+        internal const double StandardWidth = 8.43, StandardHeight = 15, PointsPerCharacter = 48 / StandardWidth;
+
+        internal readonly Dictionary<(int Row, int Column), ExcelCell> CellMap = new Dictionary<(int, int), ExcelCell>();
+        internal readonly Dictionary<int, double> Widths = new Dictionary<int, double>();
+        internal readonly Dictionary<int, double> Heights = new Dictionary<int, double>();
+        private string _name;
+        private string _password;
 
         public ExcelWorksheet(ExcelWorkbook parent, string name)
         {
             Parent = parent;
-            Name = name;
+            _name = name;
         }
 
         public ExcelWorkbook Parent { get; }
 
-        public string Name { get; set; }
+        public ExcelApplication Application => Parent.Application;
+
+        /// <summary>Sheet names are unique in a workbook, whatever their case.</summary>
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (string.IsNullOrWhiteSpace(value) || Parent.Worksheets.Cast<ExcelWorksheet>().Any(s => s != this && string.Equals(s.Name, value, StringComparison.OrdinalIgnoreCase)))
+                    throw new COMException("That name is already taken or empty. Try a different one.", unchecked((int)0x800A03EC));
+                _name = value;
+            }
+        }
+
+        /// <summary>xlSheetVisible (-1), xlSheetHidden (0) or xlSheetVeryHidden (2).</summary>
+        public int Visible { get; set; } = -1;
+
+        public bool ProtectContents { get; private set; }
+
+        /// <summary>Range["A1:C3"], Range["B:B"], Range["2:4"].</summary>
+        public ExcelIndexed<ExcelRange> Range => new ExcelIndexed<ExcelRange>((address, _) => ExcelRange.Parse(this, Convert.ToString(address)));
+
+        /// <summary>Every cell of the sheet; Cells[row, column] is one of them.</summary>
+        public ExcelRange Cells => new ExcelRange(this, 1, 1, ExcelRange.MaxRow, ExcelRange.MaxColumn);
+
+        /// <summary>The block from the first to the last cell that holds anything (a value, a formula or a format); A1 when none.</summary>
+        public ExcelRange UsedRange => CellMap.Count == 0
+            ? new ExcelRange(this, 1, 1, 1, 1)
+            : new ExcelRange(this, CellMap.Keys.Min(k => k.Row), CellMap.Keys.Min(k => k.Column), CellMap.Keys.Max(k => k.Row), CellMap.Keys.Max(k => k.Column));
+
+        public ExcelListObjects ListObjects { get; } = new ExcelListObjects();
+
+        /// <summary>The sheet's auto filter (its range and each field's criteria), null when there is none.</summary>
+        public ExcelAutoFilter AutoFilter { get; internal set; }
+
+        public bool AutoFilterMode
+        {
+            get => AutoFilter != null;
+            set
+            {
+                if (!value)
+                    AutoFilter = null;
+            }
+        }
+
+        public ExcelShapes Shapes { get; } = new ExcelShapes();
+
+        public ExcelPageSetup PageSetup { get; } = new ExcelPageSetup();
+
+        /// <summary>The comments of the sheet's cells, row by row.</summary>
+        public OfficeCollection<ExcelComment> Comments
+        {
+            get
+            {
+                var comments = new OfficeCollection<ExcelComment>();
+                foreach (var cell in CellMap.Values.Where(c => c.Comment != null).OrderBy(c => c.Row).ThenBy(c => c.Column))
+                    comments.Add(cell.Comment);
+                return comments;
+            }
+        }
+
+        internal ExcelPivotTables PivotTableList { get; } = new ExcelPivotTables();
+
+        internal ExcelChartObjects ChartObjectList { get; } = new ExcelChartObjects();
+
+        /// <summary>PivotTables() is the collection, PivotTables(i) or PivotTables("name") one of them.</summary>
+        public object PivotTables(object Index = null) => Index == null ? PivotTableList : (object)PivotTableList.Find(Index);
+
+        /// <summary>ChartObjects() is the collection, ChartObjects(i) or ChartObjects("name") one of them.</summary>
+        public object ChartObjects(object Index = null) => Index == null ? ChartObjectList : (object)ChartObjectList.Find(Index);
+
+        public void Activate() => Parent.ActiveSheet = this;
+
+        public void Protect(object Password = null, object DrawingObjects = null, object Contents = null)
+        {
+            _password = Password as string;
+            ProtectContents = true;
+        }
+
+        public void Unprotect(object Password = null)
+        {
+            CheckPassword(_password, Password);
+            _password = null;
+            ProtectContents = false;
+        }
+
+        internal static void CheckPassword(string set, object given)
+        {
+            if (set != null && set != given as string)
+                throw new COMException("The password you supplied is not correct.", unchecked((int)0x800A03EC));
+        }
+
+        public void Move(object Before = null, object After = null) => Parent.Worksheets.Place(this, Before, After);
+
+        /// <summary>
+        /// A copy "Name (2)" of the cells, widths and heights, placed before or after a sheet of this workbook; it becomes
+        /// active. Tables, filters, pivots, charts and shapes stay on the original. A copy into a new workbook (no
+        /// position) is not held here.
+        /// </summary>
+        public void Copy(object Before = null, object After = null)
+        {
+            if (Before == null && After == null)
+                throw new NotSupportedException("OfficeHost keeps one workbook; Copy needs Before or After.");
+            int n = 2;
+            while (Parent.Worksheets.Cast<ExcelWorksheet>().Any(s => string.Equals(s.Name, _name + " (" + n + ")", StringComparison.OrdinalIgnoreCase)))
+                n++;
+            var copy = new ExcelWorksheet(Parent, _name + " (" + n + ")");
+            foreach (var cell in CellMap.Values)
+                copy.CellMap[(cell.Row, cell.Column)] = cell.CopyTo(copy);
+            foreach (var width in Widths)
+                copy.Widths[width.Key] = width.Value;
+            foreach (var height in Heights)
+                copy.Heights[height.Key] = height.Value;
+            Parent.Worksheets.Place(copy, Before, After);
+            Parent.ActiveSheet = copy;
+        }
+
+        internal double ColumnWidth(int column) => Widths.TryGetValue(column, out var width) ? width : StandardWidth;
+
+        internal double RowHeight(int row) => Heights.TryGetValue(row, out var height) ? height : StandardHeight;
+
+        /// <summary>
+        /// Range.Insert/Delete of as many lines as the range has: a range over whole columns moves the columns right of
+        /// it; any other range moves the cells below it in its columns (whole rows: every column). References in formula
+        /// text are not adjusted, since formulas are not read here.
+        /// </summary>
+        internal void ShiftCells(ExcelRange range, bool insert)
+        {
+            bool columns = range.R1 == 1 && range.R2 == ExcelRange.MaxRow;
+            int first = columns ? range.C1 : range.R1, last = columns ? range.C2 : range.R2, n = last - first + 1;
+            var moved = new List<ExcelCell>();
+            foreach (var cell in CellMap.Values.ToList())
+            {
+                int line = columns ? cell.Column : cell.Row, across = columns ? cell.Row : cell.Column;
+                if (across < (columns ? range.R1 : range.C1) || across > (columns ? range.R2 : range.C2) || line < first)
+                    continue;
+                CellMap.Remove((cell.Row, cell.Column));
+                if (!insert && line <= last)
+                    continue;
+                if (columns)
+                    cell.Column += insert ? n : -n;
+                else
+                    cell.Row += insert ? n : -n;
+                moved.Add(cell);
+            }
+
+            foreach (var cell in moved.Where(c => c.Row <= ExcelRange.MaxRow && c.Column <= ExcelRange.MaxColumn))
+                CellMap[(cell.Row, cell.Column)] = cell;
+            if (columns || (range.C1 == 1 && range.C2 == ExcelRange.MaxColumn))
+                _shiftSizes(columns ? Widths : Heights, first, last, insert);
+        }
+
+        private static void _shiftSizes(Dictionary<int, double> sizes, int first, int last, bool insert)
+        {
+            int n = last - first + 1;
+            var kept = sizes.Where(s => s.Key < first || insert || s.Key > last).ToList();
+            sizes.Clear();
+            foreach (var size in kept)
+                sizes[size.Key < first ? size.Key : size.Key + (insert ? n : -n)] = size.Value;
+        }
     }
 
-    /// <summary>A single cell.</summary>
-    public sealed class ExcelRange
+    /// <summary>An Excel parameterized property (Range["A1"], Address[false, false], Resize[2, 3]) read with one or two indexes.</summary>
+    public sealed class ExcelIndexed<T>
     {
-        private readonly string _column;
-        private readonly int _row;
+        private readonly Func<object, object, T> _read;
+        private readonly Func<string> _text;
 
-        public ExcelRange(ExcelWorksheet worksheet, string column, int row)
+        public ExcelIndexed(Func<object, object, T> read, Func<string> text = null)
         {
-            Worksheet = worksheet;
-            _column = column;
-            _row = row;
+            _read = read;
+            _text = text;
         }
 
-        public ExcelWorksheet Worksheet { get; }
+        [IndexerName("Item")]
+        public T this[object first] => _read(first, null);
 
-        /// <summary>Absolute A1 form, as Excel gives it: $A$1.</summary>
-        public string Address => "$" + _column + "$" + _row;
+        [IndexerName("Item")]
+        public T this[object first, object second] => _read(first, second);
 
-        public object Value2
-        {
-            get => Worksheet.Cells.TryGetValue(_column + _row, out var value) ? value : null;
-            set => Worksheet.Cells[_column + _row] = value;
-        }
+        /// <summary>Read without an index, as Convert.ToString(range.Address) does.</summary>
+        public override string ToString() => _text != null ? _text() : base.ToString();
     }
 }

@@ -7,7 +7,7 @@ namespace OfficeHost
     /// <summary>An Office collection: 1-based Item(i) and indexer, Count, enumerable.</summary>
     public class OfficeCollection<T> : IEnumerable
     {
-        private readonly List<T> _items = new List<T>();
+        protected readonly List<T> _items = new List<T>();
 
         public int Count => _items.Count;
 

@@ -17,8 +17,7 @@ internal static class OfficeDestructiveness
     public static bool TryRequireConfirm(OfficeToolCall call, out string reason)
     {
         reason = null;
-        // The action is lowercased at parse time; the comparison ignores case all the same, as
-        // the tools spell deleteRows in camel case.
+        // The action is lowercased at parse time; the comparison ignores case all the same.
         if (!call.Action.StartsWith("delete", StringComparison.OrdinalIgnoreCase)) return false;
         reason = call.ToolName + " action=" + call.Action + " removes content from the document";
         return true;

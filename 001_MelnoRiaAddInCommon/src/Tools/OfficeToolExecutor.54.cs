@@ -13,8 +13,8 @@ namespace MelnoRia.AddIn.Common.Tools
         /// columns; export. Changing actions honour preview.</summary>
         private static OfficeToolExecutionResult _excelRange(OfficeToolCall call, dynamic app, dynamic wb)
         {
-            call.RequireAction("get", "update", "insertRows", "deleteRows",
-                "insertColumns", "deleteColumns", "export");
+            call.RequireAction("get", "update", "insertrows", "deleterows",
+                "insertcolumns", "deletecolumns", "export");
             call.ValidateProperties("address", "values", "formulas", "count", "position", "fileId", "format");
             string position = PlacementContract.NormalizePosition(call.GetString("position"));
 
@@ -48,8 +48,8 @@ namespace MelnoRia.AddIn.Common.Tools
                     "\nformulas=" + _shorten(_excelValuesToText(formulas), 4000));
             }
 
-            if (call.Action == "insertRows" || call.Action == "deleteRows" ||
-                call.Action == "insertColumns" || call.Action == "deleteColumns")
+            if (call.Action == "insertrows" || call.Action == "deleterows" ||
+                call.Action == "insertcolumns" || call.Action == "deletecolumns")
             {
                 int count = 1;
                 double countValue;
@@ -67,9 +67,9 @@ namespace MelnoRia.AddIn.Common.Tools
                 {
                     switch (call.Action)
                     {
-                        case "insertRows": targetRange.EntireRow.Insert(); break;
-                        case "deleteRows": targetRange.EntireRow.Delete(); break;
-                        case "insertColumns": targetRange.EntireColumn.Insert(); break;
+                        case "insertrows": targetRange.EntireRow.Insert(); break;
+                        case "deleterows": targetRange.EntireRow.Delete(); break;
+                        case "insertcolumns": targetRange.EntireColumn.Insert(); break;
                         default: targetRange.EntireColumn.Delete(); break;
                     }
                 }
