@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using MelnoRia.AddIn.Common;
 using MelnoRia.AddIn.Common.Tools;
@@ -106,6 +107,9 @@ public sealed class ExcelToolTests : IDisposable
             _excel.Ok("excel_worksheet", "{\"action\":\"list\"}"));
         Assert.Equal("East", _excel.App.ActiveWorkbook.Worksheets["Backup"].Range["A4"].Value2);
         Assert.Equal("$A$2", _excel.App.Selection.Address.ToString());
+        var export = _excel.Run("excel_worksheet", "{\"action\":\"export\",\"name\":\"Backup\",\"format\":\"csv\"}");
+        Assert.Equal("exported=1 format=csv sheet=Backup name=Backup.csv", export.Data);
+        Assert.Equal("Region,Sales\r\nNorth,120\r\nSouth,80\r\nEast,95\r\nWest,60\r\n", File.ReadAllText(export.ArtifactPaths.Single()));
         Assert.Contains("No sheet named 'Plan'", _excel.Fails("excel_worksheet", "{\"action\":\"rename\",\"name\":\"Plan\",\"newName\":\"X\"}"));
     }
 
@@ -124,6 +128,8 @@ public sealed class ExcelToolTests : IDisposable
         Assert.Null(_excel.Sheet.Range["A2"].Value2);
         _excel.Ok("excel_range", "{\"action\":\"deleteRows\",\"address\":\"Sheet1!A2:A3\"}", confirmed: true);
         Assert.Equal("address=Sheet1!A2:B2\nvalues=North\t120\nformulas=North\t120", _excel.Ok("excel_range", "{\"action\":\"get\",\"address\":\"A2:B2\"}"));
+        var export = _excel.Run("excel_range", "{\"action\":\"export\",\"address\":\"A1:B2\",\"format\":\"csv\"}");
+        Assert.Equal("Region,Sales\r\nNorth,120\r\n", File.ReadAllText(export.ArtifactPaths.Single()));
         Assert.Contains("exactly one of values= or formulas=", _excel.Fails("excel_range", "{\"action\":\"update\",\"address\":\"A1\"}"));
     }
 
