@@ -148,14 +148,14 @@ namespace OfficeHost
         public ExcelWorksheet this[string name] => Item(name);
 
         public ExcelWorksheet Item(string name) =>
-            _items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
+            Items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B));
 
         /// <summary>A new sheet "SheetN" before or after a given sheet (default: before the active one); it becomes active.</summary>
         public ExcelWorksheet Add(object Before = null, object After = null, object Count = null, object Type = null)
         {
-            int n = _items.Count + 1;
-            while (_items.Any(s => string.Equals(s.Name, "Sheet" + n, StringComparison.OrdinalIgnoreCase)))
+            int n = Items.Count + 1;
+            while (Items.Any(s => string.Equals(s.Name, "Sheet" + n, StringComparison.OrdinalIgnoreCase)))
                 n++;
             var sheet = new ExcelWorksheet(_workbook, "Sheet" + n);
             Place(sheet, Before ?? (After == null ? _workbook.ActiveSheet : null), After);
@@ -165,12 +165,12 @@ namespace OfficeHost
 
         internal void Place(ExcelWorksheet sheet, object before, object after)
         {
-            _items.Remove(sheet);
-            int at = before != null ? _items.IndexOf((ExcelWorksheet)before) : after != null ? _items.IndexOf((ExcelWorksheet)after) + 1 : _items.Count;
-            _items.Insert(at, sheet);
+            Items.Remove(sheet);
+            int at = before != null ? Items.IndexOf((ExcelWorksheet)before) : after != null ? Items.IndexOf((ExcelWorksheet)after) + 1 : Items.Count;
+            Items.Insert(at, sheet);
         }
 
-        internal void Remove(ExcelWorksheet sheet) => _items.Remove(sheet);
+        internal void Remove(ExcelWorksheet sheet) => Items.Remove(sheet);
     }
 
     /// <summary>

@@ -18,10 +18,10 @@ namespace OfficeHost
         }
 
         public ExcelListObject Item(string name) =>
-            _items.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase))
+            Items.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B));
 
-        internal void Remove(ExcelListObject table) => _items.Remove(table);
+        internal void Remove(ExcelListObject table) => Items.Remove(table);
     }
 
     /// <summary>A table: its name, its range (header row first when it has one) and its style name.</summary>

@@ -9,21 +9,21 @@ namespace OfficeHost
     public sealed class ExcelNames : OfficeCollection<ExcelName>
     {
         public ExcelName Item(string name) =>
-            _items.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase))
+            Items.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B));
 
         /// <summary>Names.Add(Name:, RefersTo:): a name that exists already is given the new reference.</summary>
         public ExcelName Add(object Name = null, object RefersTo = null)
         {
             string name = Convert.ToString(Name);
-            var existing = _items.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
+            var existing = Items.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
             if (existing == null)
                 existing = base.Add(new ExcelName(this) { Name = name });
             existing.RefersTo = Convert.ToString(RefersTo);
             return existing;
         }
 
-        internal void Remove(ExcelName name) => _items.Remove(name);
+        internal void Remove(ExcelName name) => Items.Remove(name);
     }
 
     /// <summary>A defined name and the formula text it refers to, kept as given.</summary>
@@ -51,13 +51,13 @@ namespace OfficeHost
 
         [IndexerName("Index")]
         public ExcelStyle this[string name] =>
-            _items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
+            Items.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B));
 
         /// <summary>A new style with Normal's settings; a name in use is refused.</summary>
         public ExcelStyle Add(string Name, object BasedOn = null)
         {
-            if (_items.Any(s => string.Equals(s.Name, Name, StringComparison.OrdinalIgnoreCase)))
+            if (Items.Any(s => string.Equals(s.Name, Name, StringComparison.OrdinalIgnoreCase)))
                 throw new COMException("A style named '" + Name + "' already exists.", unchecked((int)0x800A03EC));
             return base.Add(new ExcelStyle(Name, false));
         }

@@ -33,7 +33,7 @@ namespace OfficeHost
     public sealed class ExcelPivotTables : OfficeCollection<ExcelPivotTable>
     {
         internal ExcelPivotTable Find(object index) => index is string name
-            ? _items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B))
+            ? Items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new COMException("Invalid index.", unchecked((int)0x8002000B))
             : Item(Convert.ToInt32(index));
     }
 

@@ -30,13 +30,13 @@ namespace OfficeHost
         /// <summary>Shape.ZOrder: msoBringToFront 0, msoSendToBack 1, msoBringForward 2, msoSendBackward 3.</summary>
         internal void Reorder(ExcelShape shape, int command)
         {
-            int at = _items.IndexOf(shape);
-            _items.Remove(shape);
-            int to = command == 0 ? _items.Count : command == 1 ? 0 : command == 2 ? at + 1 : at - 1;
-            _items.Insert(Math.Max(0, Math.Min(_items.Count, to)), shape);
+            int at = Items.IndexOf(shape);
+            Items.Remove(shape);
+            int to = command == 0 ? Items.Count : command == 1 ? 0 : command == 2 ? at + 1 : at - 1;
+            Items.Insert(Math.Max(0, Math.Min(Items.Count, to)), shape);
         }
 
-        internal void Remove(ExcelShape shape) => _items.Remove(shape);
+        internal void Remove(ExcelShape shape) => Items.Remove(shape);
     }
 
     /// <summary>A shape: kind, name, place and size (points), text, fill and line colour.</summary>

@@ -7,7 +7,7 @@ namespace MelnoRia.Tests;
 /// (ExcelAddresses), text that stays text (ExcelValueContract), row refits (ExcelFormatContract), property bags
 /// (OfficePropertyBag) and which calls wait for the pane's confirmation (OfficeDestructiveness).
 /// </summary>
-[Collection("OfficeHostContext")]
+[Collection("Office in process")]
 public sealed class ExcelToolRuleTests : IDisposable
 {
     private readonly ExcelSession _excel = new ExcelSession();

@@ -66,14 +66,8 @@ public sealed class ExcelSession : IDisposable
     }
 }
 
-/// <summary>The in-process Office (OfficeHostContext) is one per process: these tests never run side by side.</summary>
-[CollectionDefinition("OfficeHostContext")]
-public sealed class OfficeHostContextCollection
-{
-}
-
 /// <summary>One job per excel_ resource: reads come from the workbook, writes change it, previews change nothing.</summary>
-[Collection("OfficeHostContext")]
+[Collection("Office in process")]
 public sealed class ExcelToolTests : IDisposable
 {
     private readonly ExcelSession _excel = new ExcelSession();
