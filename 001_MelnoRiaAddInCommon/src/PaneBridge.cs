@@ -130,12 +130,12 @@ namespace MelnoRia.AddIn.Common
                         });
                         break;
                     case "auth.selectInstance":
+                        var mandateId = root.TryGetProperty("mandateId", out var mEl) ? mEl.GetString() : null;
+                        var instanceId = root.TryGetProperty("instanceId", out var iEl) ? iEl.GetString() : null;
                         _ = Task.Run(async () =>
                         {
                             try
                             {
-                                var mandateId = root.TryGetProperty("mandateId", out var mEl) ? mEl.GetString() : null;
-                                var instanceId = root.TryGetProperty("instanceId", out var iEl) ? iEl.GetString() : null;
                                 await BootstrapAsync(mandateId, instanceId);
                             }
                             catch (Exception ex)
