@@ -108,7 +108,7 @@ public static partial class OfficeToolExecutor
 
         dynamic item = _requireMailItem(surface);
         string body = Convert.ToString(item.HTMLBody) ?? "";
-        item.HTMLBody = body + sigHtml;
+        item.HTMLBody = MelnoRia.AddIn.Common.Outlook.HtmlMail.AppendDraftToHtmlBody(sigHtml, body);
         return OfficeToolExecutionResult.Ok("signatureApplied name=" + name);
     }
 }
