@@ -2,6 +2,9 @@ using System.IO;
 using System.Text.Json;
 using MelnoRia.AddIn.Common;
 using MelnoRia.AddIn.Common.Tools;
+using MelnoRia.Core.Api;
+using MelnoRia.Core.Auth;
+using MelnoRia.Core.Config;
 using OfficeHost;
 using Xunit;
 
@@ -231,4 +234,52 @@ public sealed class OutlookToolTests : OutlookToolHost
 
     private static string[] Subjects(string list) =>
         list.Split('\n').Skip(1).Select(l => System.Text.RegularExpressions.Regex.Match(l, "subject=(.*) start=").Groups[1].Value).ToArray();
+}
+
+/// <summary>An outlook_ tool that the platform's chat asks for runs in the Office stand-in's pane on its Outlook, and
+/// the result goes back to the chat.</summary>
+[Collection("Platform")]
+public sealed class OutlookChatToolTests : IDisposable
+{
+    private readonly PlatformFixture _platform;
+
+    public OutlookChatToolTests(PlatformFixture platform)
+    {
+        _platform = platform;
+        _platform.Test("paid", "{\"paid\":true}");
+    }
+
+    [Fact]
+    public void A_chat_tool_call_searches_the_inbox_from_the_pane()
+    {
+        var dataHome = StandIn.NewDataHome();
+        SignIn(Path.Combine(dataHome, "RalvaLix", "MelnoRia"));
+        using var office = StandIn.Office("outlook", dataHome);
+        office.Next("host.info");
+        office.Send("{\"type\":\"ui.ready\"}");
+        office.Next("bootstrap");
+        office.Send("{\"type\":\"chat.send\",\"prompt\":\"outlook_mail {\\\"action\\\":\\\"search\\\",\\\"fromContains\\\":\\\"anna\\\"}\"}");
+
+        Assert.True(office.Next("tool.done").GetProperty("success").GetBoolean());
+        var result = office.Next("chat.event", e => e.GetProperty("payload").GetString()!.Contains("\"toolResult\""));
+        Assert.Contains("shown=1 (max 20, newest first)\n#1 received=", JsonDocument.Parse(result.GetProperty("payload").GetString()!).RootElement.GetProperty("data").GetString());
+        office.Send(":quit");
+        office.ExitsCleanly();
+    }
+
+    /// <summary>The pane's sign-in (PaneBridge.LoginAsync) with the test as the browser, then the tenant saved as the
+    /// pane saves the user's pick, so the pane restores the session on ui.ready.</summary>
+    private static void SignIn(string directory)
+    {
+        var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), new TokenStore(directory));
+        using var loopback = new LoopbackAuthServer();
+        loopback.Start();
+        var code = loopback.WaitForCodeAsync();
+        using (var browser = new System.Net.Http.HttpClient())
+            browser.GetAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result.Dispose();
+        api.ExchangeAsync(code.Result, loopback.CodeVerifier).Wait();
+        api.SaveTenantSelection("m-alpha", "i-alpha-main");
+    }
+
+    public void Dispose() => _platform.Test("paid", "{\"paid\":false}");
 }
