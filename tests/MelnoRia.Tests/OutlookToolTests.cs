@@ -12,25 +12,23 @@ namespace MelnoRia.Tests;
 
 /// <summary>
 /// The Office stand-in's Outlook with the add-in connected in this process as Office connects it (OutlookConnect's
-/// OnConnection), the per-user folders in a temp dir; tool calls go through OfficeToolExecutor.Execute with the
-/// explorer pane's surface, as the pane runs them. OfficeHostContext is one per process: the test classes share the
-/// "OfficeHostContext" collection.
+/// OnConnection); tool calls go through OfficeToolExecutor.Execute with the explorer pane's surface, as the pane runs
+/// them. OfficeHostContext is one per process: the test classes share the "OfficeHostContext" collection.
 /// </summary>
 public abstract class OutlookToolHost : IDisposable
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly OutlookConnect _addIn = new OutlookConnect();
     private readonly OfficeHostSurface _pane;
 
     protected OutlookToolHost()
     {
         Temp = StandIn.NewDataHome();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "config"));
-        Outlook = new OutlookApplication();
-        Array custom = new object[0];
-        _addIn.OnConnection(Outlook, ExtConnectMode.ext_cm_Startup, null!, ref custom);
+        using (PerUserFolders())
+        {
+            Outlook = new OutlookApplication();
+            Array custom = new object[0];
+            _addIn.OnConnection(Outlook, ExtConnectMode.ext_cm_Startup, null!, ref custom);
+        }
         _pane = new OfficeHostSurface("outlook", Outlook.ActiveExplorer(), 0);
     }
 
@@ -76,12 +74,32 @@ public abstract class OutlookToolHost : IDisposable
         return result.Error;
     }
 
+    /// <summary>The per-user folders (Mono: $XDG_DATA_HOME, $XDG_CONFIG_HOME with Outlook's signature files) in Temp
+    /// until disposed; only as long as needed, as other test classes run beside these.</summary>
+    protected IDisposable PerUserFolders() => new PerUser(Temp);
+
     public void Dispose()
     {
         Array custom = new object[0];
         _addIn.OnDisconnection(ExtDisconnectMode.ext_dm_HostShutdown, ref custom);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+    }
+
+    private sealed class PerUser : IDisposable
+    {
+        private readonly string? _data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+        public PerUser(string temp)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(temp, "config"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+        }
     }
 }
 
@@ -197,6 +215,7 @@ public sealed class OutlookToolTests : OutlookToolHost
     [Fact]
     public void Signature_lists_the_signature_files_and_puts_one_into_the_draft()
     {
+        using var signatures = PerUserFolders();
         Assert.Equal("signatures=1\nWork", Ok("outlook_signature", "{'action':'list'}"));
         Ok("outlook_mail", "{'action':'create','kind':'reply','bodyHtml':'<p>Yes.</p>'}");
         Preview("outlook_signature", "{'action':'apply','name':'Work','preview':true}");
