@@ -29,8 +29,6 @@ namespace OfficeHost
         /// <summary>olApptNotRecurring 0, olApptMaster 1, olApptOccurrence 2, olApptException 3.</summary>
         public int RecurrenceState => Master != null ? (_exception ? 3 : 2) : Pattern != null ? 1 : 0;
 
-        public bool IsRecurring => RecurrenceState != 0;
-
         internal OutlookRecurrencePattern Pattern { get; private set; }
 
         internal OutlookAppointmentItem Master { get; set; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace OfficeHost
@@ -27,9 +26,6 @@ namespace OfficeHost
         public bool IncludeRecurrences { get; set; }
 
         public int Count => _view().Count;
-
-        [IndexerName("Index")]
-        public object this[int index] => _view()[index - 1];
 
         public object Item(int index) => _view()[index - 1];
 

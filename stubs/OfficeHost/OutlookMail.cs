@@ -18,7 +18,8 @@ namespace OfficeHost
         /// <summary>Outlook's text properties read "" when unset, never null; the entry id is given on first save.</summary>
         public string EntryID { get; set; } = "";
 
-        public OutlookFolder Parent { get; internal set; }
+        /// <summary>The folder the item is stored in.</summary>
+        internal OutlookFolder Parent { get; set; }
 
         public string Subject { get; set; } = "";
 

@@ -44,7 +44,7 @@ public sealed class OutlookRuleTests : OutlookToolHost
         Ok("outlook_mail", "{'action':'create','kind':'reply','bodyHtml':'first'}");
         Assert.Equal("draftUpdated=reuseOpenCompose kind=forward html=True", Ok("outlook_mail", "{'action':'create','kind':'forward','bodyHtml':'<p>second</p>'}"));
         Assert.Equal(1, Folder(16).Items.Count);
-        var draft = (OutlookMailItem)Folder(16).Items[1];
+        var draft = (OutlookMailItem)Folder(16).Items.Item(1);
         Assert.Equal(("<p>second</p>", true), (HtmlMail.SplitComposeAndQuote(draft.HTMLBody).Compose, draft.HTMLBody.Contains("kickoff is on Monday")));
 
         Ok("outlook_mail", "{'action':'update','bodyHtml':'only this','position':'replace','replaceEntireBody':true}");
