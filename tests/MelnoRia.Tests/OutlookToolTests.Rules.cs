@@ -9,7 +9,7 @@ namespace MelnoRia.Tests;
 
 /// <summary>The rules the outlook_ jobs rest on: where a draft goes in an HTML body, when a reply rewrites the open
 /// draft, the search filter, and the selection text the pane's context carries.</summary>
-[Collection("OfficeHostContext")]
+[Collection("Office in process")]
 public sealed class OutlookRuleTests : OutlookToolHost
 {
     [Theory]

@@ -13,7 +13,7 @@ namespace MelnoRia.Tests;
 /// <summary>
 /// The Office stand-in's Outlook with the add-in connected in this process as Office connects it (OutlookConnect's
 /// OnConnection); tool calls go through OfficeToolExecutor.Execute with the explorer pane's surface, as the pane runs
-/// them. OfficeHostContext is one per process: the test classes share the "OfficeHostContext" collection.
+/// them. OfficeHostContext is one per process: the test classes share the "Office in process" collection.
 /// </summary>
 public abstract class OutlookToolHost : IDisposable
 {
@@ -104,7 +104,7 @@ public abstract class OutlookToolHost : IDisposable
 }
 
 /// <summary>One job per outlook_ resource: its actions on items made here, each read showing what the write did.</summary>
-[Collection("OfficeHostContext")]
+[Collection("Office in process")]
 public sealed class OutlookToolTests : OutlookToolHost
 {
     [Fact]
