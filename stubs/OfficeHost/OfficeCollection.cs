@@ -9,6 +9,9 @@ namespace OfficeHost
     {
         private readonly List<T> _items = new List<T>();
 
+        /// <summary>The items, for a host collection that adds or removes its own way.</summary>
+        internal List<T> Items => _items;
+
         public int Count => _items.Count;
 
         /// <summary>Renamed so that the indexer and Office's Item method can both exist.</summary>

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace OfficeHost
 {
     /// <summary>Word with one open document in one window.</summary>
@@ -5,6 +9,7 @@ namespace OfficeHost
     {
         public WordApplication()
         {
+            Documents = new WordDocuments(this);
             var document = Documents.Add(new WordDocument(this, "Document1",
                 "Quarterly report", "Sales grew by twelve percent in the third quarter."));
             Windows.Add(new WordWindow(document));
@@ -12,7 +17,7 @@ namespace OfficeHost
 
         public string Name => "Microsoft Word";
 
-        public OfficeCollection<WordDocument> Documents { get; } = new OfficeCollection<WordDocument>();
+        public WordDocuments Documents { get; }
 
         public OfficeCollection<WordWindow> Windows { get; } = new OfficeCollection<WordWindow>();
 
@@ -20,7 +25,58 @@ namespace OfficeHost
 
         public WordDocument ActiveDocument => ActiveWindow.Document;
 
-        public WordRange Selection => ActiveWindow.Selection;
+        public WordSelection Selection => ActiveWindow.Selection;
+
+        public bool ScreenUpdating { get; set; } = true;
+
+        public WordUndoRecord UndoRecord { get; } = new WordUndoRecord();
+
+        /// <summary>
+        /// No comparison is computed here: when the texts differ, the result holds the original text as one tracked
+        /// deletion followed by the revised text as one tracked insertion.
+        /// </summary>
+        public WordDocument CompareDocuments(WordDocument originalDocument, WordDocument revisedDocument, params object[] options)
+        {
+            var result = Documents.Add(new WordDocument(this, "Compare Result " + Documents.Count));
+            string before = originalDocument.Main.Text, after = revisedDocument.Main.Text;
+            if (before != after)
+            {
+                result.Main.Replace(0, result.Main.Text.Length, before + after, null);
+                result.AddRevision(2, 0, before.Length);
+                result.AddRevision(1, before.Length, before.Length + after.Length - 1);
+            }
+            else
+            {
+                result.Main.Replace(0, result.Main.Text.Length, after, null);
+            }
+
+            Windows.Add(new WordWindow(result));
+            return result;
+        }
+    }
+
+    /// <summary>Application.UndoRecord: the custom records written, each a name that one Undo would take back.</summary>
+    public sealed class WordUndoRecord
+    {
+        public List<string> Records { get; } = new List<string>();
+
+        public bool IsRecordingCustomRecord { get; private set; }
+
+        public string CustomRecordName { get; private set; } = "";
+
+        public void StartCustomRecord(string name = "")
+        {
+            IsRecordingCustomRecord = true;
+            CustomRecordName = name;
+        }
+
+        public void EndCustomRecord()
+        {
+            if (IsRecordingCustomRecord)
+                Records.Add(CustomRecordName);
+            IsRecordingCustomRecord = false;
+            CustomRecordName = "";
+        }
     }
 
     public sealed class WordWindow
@@ -28,7 +84,7 @@ namespace OfficeHost
         public WordWindow(WordDocument document)
         {
             Document = document;
-            Selection = new WordRange(document, 0, 0);
+            Selection = new WordSelection(document.Content.Collapsed(true));
         }
 
         public int Hwnd { get; } = Hwnds.Next();
@@ -37,19 +93,40 @@ namespace OfficeHost
 
         public WordDocument Document { get; }
 
-        public WordRange Selection { get; }
+        public WordSelection Selection { get; }
     }
 
-    /// <summary>A document is its text: paragraphs each ending in '\r', as Word stores them.</summary>
-    public sealed class WordDocument
+    /// <summary>The window's selection: a live range of the main text.</summary>
+    public sealed class WordSelection
     {
-        internal string Text;
+        internal WordSelection(WordRange range)
+        {
+            Range = range;
+        }
+
+        public WordRange Range { get; }
+
+        public int Start => Range.Start;
+
+        public int End => Range.End;
+
+        public string Text => Range.Text;
+
+        public void SetRange(int start, int end) => Range.SetRange(start, end);
+    }
+
+    /// <summary>A document is its main story (paragraphs each ending in '\r', as Word stores them) and the parts that
+    /// point into it: tables, revisions, comments and the rest, each anchored on a live range.</summary>
+    public sealed partial class WordDocument
+    {
+        internal readonly WordStory Main;
+        internal readonly List<WordTable> TableList = new List<WordTable>();
 
         public WordDocument(WordApplication application, string name, params string[] paragraphs)
         {
             Application = application;
             Name = name;
-            Text = string.Join("\r", paragraphs) + "\r";
+            Main = new WordStory(this, 1, string.Join("\r", paragraphs) + "\r");
         }
 
         public WordApplication Application { get; }
@@ -63,46 +140,60 @@ namespace OfficeHost
 
         public bool ShowRevisions { get; set; } = true;
 
-        public WordRange Content => new WordRange(this, 0, Text.Length);
+        public WordRange Content => Main.Range(0, Main.Text.Length);
 
-        public OfficeCollection<WordParagraph> Paragraphs
+        public WordRange Range(object start = null, object end = null) =>
+            Main.Range(Convert.ToInt32(start ?? 0), Convert.ToInt32(end ?? Main.Text.Length));
+
+        public OfficeCollection<WordParagraph> Paragraphs => ParagraphsOf(Main, 0, Main.Text.Length);
+
+        public WordStyles Styles { get; } = new WordStyles();
+
+        public WordTables Tables => new WordTables(this, TableList.Where(t => t.Alive).OrderBy(t => t.Range.Start));
+
+        internal OfficeCollection<WordParagraph> ParagraphsOf(WordStory story, int from, int to)
         {
-            get
-            {
-                var paragraphs = new OfficeCollection<WordParagraph>();
-                int start = 0;
-                for (int end = Text.IndexOf('\r'); end >= 0; end = Text.IndexOf('\r', start))
-                {
-                    paragraphs.Add(new WordParagraph(new WordRange(this, start, end + 1)));
-                    start = end + 1;
-                }
-
-                return paragraphs;
-            }
+            var paragraphs = new OfficeCollection<WordParagraph>();
+            foreach (var (start, end) in story.ParagraphSpans(from, to))
+                paragraphs.Add(new WordParagraph(story.Range(start, end)));
+            return paragraphs;
         }
 
-        /// <summary>One section spanning the whole document.</summary>
-        public OfficeCollection<WordSection> Sections => new OfficeCollection<WordSection> { new WordSection(Content) };
+        internal void ApplyStyle(WordRange range, string name)
+        {
+            var style = Styles.Item(name);
+            if (style.Type == 2)
+                range.Story.SetFormat(range.Start, range.End, "CharacterStyle", style.NameLocal);
+            else
+                range.SetParagraphValue("Style", style.NameLocal);
+        }
 
-        public OfficeCollection<object> Tables { get; } = new OfficeCollection<object>();
+        /// <summary>
+        /// Every text change goes through here. With TrackRevisions on, main text is not removed: it is marked as a
+        /// deletion and the new text goes in after it, marked as an insertion; the writer then spans the new text. Text
+        /// written without holding goes before every range that starts where it goes in.
+        /// </summary>
+        internal void Write(WordRange writer, int start, int end, string text, bool holding = true)
+        {
+            var story = writer.Story;
+            // A story's last paragraph mark stays last: an insertion after it lands before it, a write over it keeps it.
+            if (end == story.Text.Length && end > 0 && story.Text[end - 1] == '\r')
+                end--;
+            start = Math.Min(start, end);
+            if (TrackRevisions && story == Main)
+            {
+                if (end > start)
+                    AddRevision(2, start, end);
+                start = end;
+                writer.Move(end, end);
+            }
 
-        public OfficeCollection<object> Revisions { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> InlineShapes { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Shapes { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Comments { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Footnotes { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Fields { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Bookmarks { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> Hyperlinks { get; } = new OfficeCollection<object>();
-
-        public OfficeCollection<object> ContentControls { get; } = new OfficeCollection<object>();
+            story.Replace(start, end, text, holding ? writer : null);
+            writer.Move(start, start + text.Length);
+            if (TrackRevisions && story == Main && text.Length > 0)
+                AddRevision(1, start, start + text.Length);
+            TableList.RemoveAll(t => !t.Alive);
+        }
     }
 
     public sealed class WordParagraph
@@ -114,38 +205,16 @@ namespace OfficeHost
 
         public WordRange Range { get; }
 
-        /// <summary>wdOutlineLevelBodyText.</summary>
-        public int OutlineLevel { get; set; } = 10;
-    }
-
-    public sealed class WordSection
-    {
-        public WordSection(WordRange range)
+        /// <summary>Set directly, else the style's (wdOutlineLevelBodyText = 10).</summary>
+        public int OutlineLevel
         {
-            Range = range;
+            get => Range.ParagraphFormat.OutlineLevel;
+            set => Range.ParagraphFormat.OutlineLevel = value;
         }
 
-        public WordRange Range { get; }
-    }
+        public WordParagraphFormat Format => Range.ParagraphFormat;
 
-    /// <summary>A span [Start, End) of the document's text.</summary>
-    public sealed class WordRange
-    {
-        private readonly WordDocument _document;
-
-        public WordRange(WordDocument document, int start, int end)
-        {
-            _document = document;
-            Start = start;
-            End = end;
-        }
-
-        public int Start { get; }
-
-        public int End { get; }
-
-        public string Text => _document.Text.Substring(Start, End - Start);
-
-        public WordDocument Document => _document;
+        /// <summary>The paragraph's style as the interop assembly spells the getter.</summary>
+        public object get_Style() => Range.Style;
     }
 }

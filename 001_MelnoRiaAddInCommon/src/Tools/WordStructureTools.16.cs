@@ -89,7 +89,7 @@ namespace MelnoRia.AddIn.Common.Tools
             WordRevisionMap.RejectIfDeleted(one.Result);
             // Unlink keeps the shown result as plain text; the other branch removes the result
             // range.
-            if (preserve) { one.Unlink(); } else { _deleteObject(typeof(WordStructureTools), one.Result); }
+            if (preserve) { one.Unlink(); } else { _deleteObject(one, one.Result); }
             return OfficeToolExecutionResult.Ok("fieldDeleted #" + idx + " preserveResult=" + preserve);
         }
     }
