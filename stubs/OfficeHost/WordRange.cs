@@ -8,6 +8,7 @@ namespace OfficeHost
     public sealed class WordRange
     {
         private readonly WordStory _story;
+        private WordFind _find;
 
         internal WordRange(WordStory story, int start, int end)
         {
@@ -160,6 +161,12 @@ namespace OfficeHost
         }
 
         public WordListFormat ListFormat => new WordListFormat(this);
+
+        public WordFind Find => _find ??= new WordFind(this);
+
+        /// <summary>The file's paragraphs in place of the range.</summary>
+        public void InsertFile(string fileName, object range = null, object confirmConversions = null, object link = null, object attachment = null) =>
+            Document.Write(this, Start, End, string.Join("\r", WordDocuments.ReadParagraphs(fileName)) + "\r");
 
         public WordFields Fields => new WordFields(Document, this);
 
