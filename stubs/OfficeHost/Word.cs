@@ -112,6 +112,8 @@ namespace OfficeHost
 
         public string Text => Range.Text;
 
+        public WordFields Fields => Range.Fields;
+
         public void SetRange(int start, int end) => Range.SetRange(start, end);
     }
 

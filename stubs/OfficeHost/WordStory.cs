@@ -101,7 +101,8 @@ namespace OfficeHost
             for (int mark = Text.IndexOf('\r', from); mark >= 0; mark = Text.IndexOf('\r', mark + 1))
             {
                 marks.Add(mark);
-                if (mark + 1 >= end)
+                // The next paragraph starts after the mark and a cell or row end right after it.
+                if (mark + (mark + 1 < Text.Length && Text[mark + 1] == '\a' ? 2 : 1) >= end)
                     break;
             }
 

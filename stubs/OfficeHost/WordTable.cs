@@ -101,6 +101,16 @@ namespace OfficeHost
 
         public WordBorders Borders => WordBorders.Of(_borders);
 
+        /// <summary>1 wdPreferredWidthAuto, 2 percent, 3 points.</summary>
+        public int PreferredWidthType { get; set; } = 1;
+
+        public double PreferredWidth { get; set; }
+
+        public bool AllowAutoFit { get; set; } = true;
+
+        /// <summary>0 wdAutoFitFixed turns autofit off; 1 content and 2 window turn it on.</summary>
+        public void AutoFitBehavior(int behavior) => AllowAutoFit = behavior != 0;
+
         public string Title { get; set; } = "";
 
         public string Descr { get; set; } = "";
