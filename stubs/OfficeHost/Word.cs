@@ -19,7 +19,7 @@ namespace OfficeHost
 
         public WordDocuments Documents { get; }
 
-        public OfficeCollection<WordWindow> Windows { get; } = new OfficeCollection<WordWindow>();
+        public WordWindows Windows { get; } = new WordWindows();
 
         public WordWindow ActiveWindow => Windows[1];
 
@@ -62,7 +62,7 @@ namespace OfficeHost
 
         public bool IsRecordingCustomRecord { get; private set; }
 
-        public string CustomRecordName { get; private set; } = "";
+        private string CustomRecordName { get; set; } = "";
 
         public void StartCustomRecord(string name = "")
         {
@@ -77,6 +77,11 @@ namespace OfficeHost
             IsRecordingCustomRecord = false;
             CustomRecordName = "";
         }
+    }
+
+    public sealed class WordWindows : OfficeCollection<WordWindow>
+    {
+        internal void Close(WordDocument document) => Items.RemoveAll(w => w.Document == document);
     }
 
     public sealed class WordWindow

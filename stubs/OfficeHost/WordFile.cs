@@ -48,7 +48,7 @@ namespace OfficeHost
         internal void Close(WordDocument document)
         {
             Items.Remove(document);
-            _application.Windows.Items.RemoveAll(w => w.Document == document);
+            _application.Windows.Close(document);
         }
     }
 

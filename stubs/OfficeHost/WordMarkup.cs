@@ -25,13 +25,11 @@ namespace OfficeHost
 
         public string Author { get; set; } = Environment.UserName;
 
-        public string Initial { get; set; } = "";
-
         public DateTime Date { get; } = DateTime.Now;
 
         public bool Done { get; set; }
 
-        public WordComment Ancestor { get; }
+        internal WordComment Ancestor { get; }
 
         public WordComments Replies => new WordComments(_document, _document.CommentList.Where(c => c.Ancestor == this), this);
 
@@ -191,8 +189,6 @@ namespace OfficeHost
 
         public string SubAddress { get; set; } = "";
 
-        public string ScreenTip { get; set; } = "";
-
         public string TextToDisplay
         {
             get => _range.Text;
@@ -225,7 +221,6 @@ namespace OfficeHost
             {
                 Address = address as string ?? "",
                 SubAddress = subAddress as string ?? "",
-                ScreenTip = screenTip as string ?? "",
             };
             _document.HyperlinkList.Add(link);
             return link;

@@ -25,8 +25,6 @@ namespace OfficeHost
 
         public WordDocument Document => _story.Document;
 
-        public int StoryType => _story.Type;
-
         /// <summary>Writing replaces the span (kept as a tracked change while TrackRevisions is on in the main text);
         /// a table cell keeps its end mark.</summary>
         public string Text
@@ -80,8 +78,6 @@ namespace OfficeHost
             Document.Write(point, End, End, text);
             Move(start, point.End);
         }
-
-        public void InsertParagraphAfter() => InsertAfter("\r");
 
         public int Delete(object unit = null, object count = null)
         {

@@ -71,10 +71,6 @@ namespace OfficeHost
             TableList.RemoveAll(t => !t.Alive);
         }
 
-        public void AcceptAllRevisions() => Revisions.AcceptAll();
-
-        public void RejectAllRevisions() => Revisions.RejectAll();
-
         /// <summary>The innermost table cell holding the range's start, or null.</summary>
         internal WordCell CellHolding(WordRange range)
         {

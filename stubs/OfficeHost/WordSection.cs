@@ -48,7 +48,7 @@ namespace OfficeHost
         private static OfficeCollection<WordHeaderFooter> _headersFooters(List<WordHeaderFooter> list)
         {
             var collection = new OfficeCollection<WordHeaderFooter>();
-            collection.Items.AddRange(list);
+            list.ForEach(headerFooter => collection.Add(headerFooter));
             return collection;
         }
     }
@@ -63,14 +63,11 @@ namespace OfficeHost
         {
             _document = document;
             Index = index;
-            IsHeader = header;
             // wdPrimaryHeaderStory 7, wdFirstPageHeaderStory 10, wdEvenPagesHeaderStory 6; footers 9, 11, 8.
             _story = new WordStory(document, header ? new[] { 7, 10, 6 }[index - 1] : new[] { 9, 11, 8 }[index - 1], "\r");
         }
 
         public int Index { get; }
-
-        public bool IsHeader { get; }
 
         public bool Exists => true;
 

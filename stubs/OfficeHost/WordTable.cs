@@ -106,14 +106,10 @@ namespace OfficeHost
 
         public double PreferredWidth { get; set; }
 
-        public bool AllowAutoFit { get; set; } = true;
+        internal bool AllowAutoFit { get; private set; } = true;
 
         /// <summary>0 wdAutoFitFixed turns autofit off; 1 content and 2 window turn it on.</summary>
         public void AutoFitBehavior(int behavior) => AllowAutoFit = behavior != 0;
-
-        public string Title { get; set; } = "";
-
-        public string Descr { get; set; } = "";
 
         public void Delete()
         {
