@@ -130,12 +130,13 @@ namespace MelnoRia.AddIn.Common
                         });
                         break;
                     case "auth.selectInstance":
+                        // Read before Task.Run: the message's JsonDocument is disposed when this handler returns.
+                        var mandateId = root.TryGetProperty("mandateId", out var mEl) ? mEl.GetString() : null;
+                        var instanceId = root.TryGetProperty("instanceId", out var iEl) ? iEl.GetString() : null;
                         _ = Task.Run(async () =>
                         {
                             try
                             {
-                                var mandateId = root.TryGetProperty("mandateId", out var mEl) ? mEl.GetString() : null;
-                                var instanceId = root.TryGetProperty("instanceId", out var iEl) ? iEl.GetString() : null;
                                 await BootstrapAsync(mandateId, instanceId);
                             }
                             catch (Exception ex)
@@ -1841,7 +1842,7 @@ namespace MelnoRia.AddIn.Common
 
                 using var http = new System.Net.Http.HttpClient();
                 var readme = await http.GetStringAsync(
-                    "https://dist.example/melnoria/raw/branch/main/README.md");
+                    DistUpdateChecker.DistReadmeUrl);
                 DistUpdateChecker.SaveLastCheckUtc(configDir, now);
 
                 string latest;
@@ -1889,7 +1890,7 @@ namespace MelnoRia.AddIn.Common
                 var dest = Path.Combine(Path.GetTempPath(), "MelnoRia-Setup.exe");
                 using (var http = new System.Net.Http.HttpClient())
                 using (var response = await http.GetAsync(
-                           "https://dist.example/melnoria/raw/branch/main/MelnoRia-Setup.exe",
+                           DistUpdateChecker.DistSetupUrl,
                            System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();
