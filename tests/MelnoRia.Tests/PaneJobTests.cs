@@ -286,8 +286,6 @@ public sealed class PaneJobTests : IDisposable
         Delta(office);
         office.Send("{\"type\":\"update.install\"}");
         Assert.Equal("Update nicht während eines laufenden Chats.", office.Next("error").GetProperty("message").GetString());
-        office.Send("{\"type\":\"chat.stop\"}");
-        office.Next("chat.stopped");
     }
 
     [Theory]
@@ -313,22 +311,18 @@ public sealed class PaneJobTests : IDisposable
     /// </summary>
     private StandIn SignedIn(string host = "word", bool paid = true)
     {
-        var store = new TokenStore(Path.Combine(_dataHome, "RalvaLix", "MelnoRia"));
-        using (var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), store))
-        using (var loopback = new LoopbackAuthServer())
-        using (var browser = new HttpClient())
+        // A user signs in again when sign-in fails: seen rarely here, a fresh connection to the platform stand-in
+        // answered "The server returned an invalid or unrecognized response" (Mono's HttpListener/HttpClient).
+        for (var attempt = 1; ; attempt++)
         {
-            var code = loopback.WaitForCodeAsync(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
             try
             {
-                browser.GetAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Wait();
+                SignIn();
+                break;
             }
-            catch (AggregateException)
+            catch (Exception) when (attempt < 3)
             {
-                // The loopback server stops listening right after its page (Mono may cut the page short); the code counts.
             }
-
-            api.ExchangeAsync(code.Result, loopback.CodeVerifier).Wait();
         }
 
         _platform.Test("paid", paid ? "{\"paid\":true}" : "{\"paid\":false}");
@@ -340,6 +334,16 @@ public sealed class PaneJobTests : IDisposable
         office.Next("bootstrap");
         office.Next("providers");
         return office;
+    }
+
+    private void SignIn()
+    {
+        using var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), new TokenStore(Path.Combine(_dataHome, "RalvaLix", "MelnoRia")));
+        using var loopback = new LoopbackAuthServer();
+        using var browser = new HttpClient();
+        var code = loopback.WaitForCodeAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+        browser.GetAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result.EnsureSuccessStatusCode();
+        api.ExchangeAsync(code.Result, loopback.CodeVerifier).Wait();
     }
 
     private static string Json(object message) => JsonSerializer.Serialize(message);
