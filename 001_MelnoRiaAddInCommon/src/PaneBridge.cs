@@ -1841,7 +1841,7 @@ namespace MelnoRia.AddIn.Common
 
                 using var http = new System.Net.Http.HttpClient();
                 var readme = await http.GetStringAsync(
-                    "https://dist.example/melnoria/raw/branch/main/README.md");
+                    DistUpdateChecker.DistReadmeUrl);
                 DistUpdateChecker.SaveLastCheckUtc(configDir, now);
 
                 string latest;
@@ -1889,7 +1889,7 @@ namespace MelnoRia.AddIn.Common
                 var dest = Path.Combine(Path.GetTempPath(), "MelnoRia-Setup.exe");
                 using (var http = new System.Net.Http.HttpClient())
                 using (var response = await http.GetAsync(
-                           "https://dist.example/melnoria/raw/branch/main/MelnoRia-Setup.exe",
+                           DistUpdateChecker.DistSetupUrl,
                            System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();
