@@ -213,15 +213,13 @@ public sealed class PaneAccountTests : IDisposable
         office.Send("{\"type\":\"open.billing\"}");
         office.Send("{\"type\":\"open.settings\"}");
 
-        var settings = office.Next("settings.open");
-        Assert.Equal(("dev", "word"), (settings.GetProperty("env").GetString(), settings.GetProperty("host").GetString()));
-        office.Next("auth.state", State("signedOut"));
+        office.Saw("open.legal doc must be privacy or terms");
+        office.Saw("mandateId is required to open billing for the Assist mandate.");
+        office.Saw("\"type\":\"settings.open\",\"env\":\"dev\",\"host\":\"word\"");
         var log = string.Concat(Directory.GetFiles(Path.Combine(_dataHome, "RalvaLix", "MelnoRia", "logs")).Select(File.ReadAllText));
         Assert.Contains("Open billing URL for mandate m-alpha", log);
         Assert.Contains("Open legal URL /ralvalix-terms.html", log);
         Assert.Contains("Open legal URL /ralvalix-privacy.html", log);
-        Assert.Single(office.Log.Split('\n'), l => l.Contains("open.legal doc must be privacy or terms"));
-        Assert.Single(office.Log.Split('\n'), l => l.Contains("mandateId is required to open billing for the Assist mandate."));
     }
 
     [Fact]

@@ -74,6 +74,13 @@ public sealed class StandIn : IDisposable
             throw new TimeoutException("no such line; seen:\n" + string.Join("\n", _seen));
     }
 
+    /// <summary>Waits until a line holding the text was printed, whether or not an earlier Next passed over it.</summary>
+    public void Saw(string text)
+    {
+        if (!Log.Contains(text))
+            NextLine(line => line.Contains(text));
+    }
+
     /// <summary>Waits for the program to end by itself (after :quit) with exit code 0.</summary>
     public void ExitsCleanly()
     {
