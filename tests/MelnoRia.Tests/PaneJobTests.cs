@@ -121,6 +121,9 @@ public sealed class PaneJobTests : IDisposable
     public void Destructive_tool_comes_back_as_a_preview_that_its_token_applies()
     {
         using var office = SignedIn("excel");
+        office.Send(Json(new { type = "chat.send", prompt = "excel_name {\"action\":\"create\",\"name\":\"Budget\",\"address\":\"Sheet1!$A$1\"}" }));
+        Assert.True(office.Next("tool.done").GetProperty("success").GetBoolean());
+        Stream(office);
         office.Send(Json(new { type = "chat.send", prompt = "excel_name {\"action\":\"delete\",\"name\":\"Budget\"}" }));
         var preview = office.Next("tool.preview");
         Assert.True(preview.GetProperty("requiresConfirm").GetBoolean());
@@ -130,9 +133,8 @@ public sealed class PaneJobTests : IDisposable
 
         office.Send(Json(new { type = "tool.applyPreview", confirmToken = preview.GetProperty("confirmToken").GetString() }));
         var applied = office.Next("tool.applied");
-        // Run for real (ignorePreview): whatever the stand-in's workbook answers, it is no longer a preview.
         Assert.Equal(("excel_name", 0), (applied.GetProperty("tool").GetString(), applied.GetProperty("remainingPreviews").GetInt32()));
-        Assert.DoesNotContain("PANE_CONFIRM", applied.GetProperty("data").ToString());
+        Assert.True(applied.GetProperty("success").GetBoolean(), applied.ToString());
         office.Next("tool.preview.cleared");
     }
 
@@ -191,16 +193,11 @@ public sealed class PaneJobTests : IDisposable
         var fileId = office.Next("files.uploaded").GetProperty("files")[0].GetProperty("fileId").GetString();
 
         office.Send(Json(new { type = "file.open", fileId }));
-        var answer = office.NextLine(l => l.StartsWith("{\"type\":\"file.opened\"") || l.StartsWith("{\"type\":\"error\""));
+        var opened = office.Next("file.opened");
         var log = File.ReadAllText(Directory.GetFiles(Path.Combine(_dataHome, "RalvaLix", "MelnoRia", "logs")).Single());
         var local = System.Text.RegularExpressions.Regex.Match(log, $"file.open downloaded fileId={fileId} bytes=10 -> (.+)").Groups[1].Value.Trim();
         Assert.Equal(("Bericht Q3.docx", "docx-bytes"), (Path.GetFileName(local), File.ReadAllText(local)));
-        // The stand-in's Word has no Documents.Open yet (issue 10 grows its model): until then the open reaches Word's
-        // Documents and fails there.
-        if (answer.GetProperty("type").GetString() == "error")
-            Assert.EndsWith("does not contain a definition for 'Open'", answer.GetProperty("message").GetString());
-        else
-            Assert.Equal("Bericht Q3.docx", answer.GetProperty("fileName").GetString());
+        Assert.Equal("Bericht Q3.docx", opened.GetProperty("fileName").GetString());
     }
 
     // ---------------------------------------------------------------- P9-P11
