@@ -2,9 +2,6 @@ using System.IO;
 using System.Text.Json;
 using MelnoRia.AddIn.Common;
 using MelnoRia.AddIn.Common.Tools;
-using MelnoRia.Core.Api;
-using MelnoRia.Core.Auth;
-using MelnoRia.Core.Config;
 using OfficeHost;
 using Xunit;
 
@@ -272,7 +269,7 @@ public sealed class OutlookChatToolTests : IDisposable
     public void A_chat_tool_call_searches_the_inbox_from_the_pane()
     {
         var dataHome = StandIn.NewDataHome();
-        SignIn(Path.Combine(dataHome, "RalvaLix", "MelnoRia"));
+        _platform.SignIn(dataHome, mandateId: "m-alpha", instanceId: "i-alpha-main");
         using var office = StandIn.Office("outlook", dataHome);
         office.Next("host.info");
         office.Send("{\"type\":\"ui.ready\"}");
@@ -284,20 +281,6 @@ public sealed class OutlookChatToolTests : IDisposable
         Assert.Contains("shown=1 (max 20, newest first)\n#1 received=", JsonDocument.Parse(result.GetProperty("payload").GetString()!).RootElement.GetProperty("data").GetString());
         office.Send(":quit");
         office.ExitsCleanly();
-    }
-
-    /// <summary>The pane's sign-in (PaneBridge.LoginAsync) with the test as the browser, then the tenant saved as the
-    /// pane saves the user's pick, so the pane restores the session on ui.ready.</summary>
-    private static void SignIn(string directory)
-    {
-        var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), new TokenStore(directory));
-        using var loopback = new LoopbackAuthServer();
-        loopback.Start();
-        var code = loopback.WaitForCodeAsync();
-        using (var browser = new System.Net.Http.HttpClient())
-            browser.GetAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result.Dispose();
-        api.ExchangeAsync(code.Result, loopback.CodeVerifier).Wait();
-        api.SaveTenantSelection("m-alpha", "i-alpha-main");
     }
 
     public void Dispose() => _platform.Test("paid", "{\"paid\":false}");

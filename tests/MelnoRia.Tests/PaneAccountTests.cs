@@ -29,22 +29,8 @@ public sealed class PaneAccountTests : IDisposable
 
     private string EnvTxt => File.ReadAllText(Path.Combine(_dataHome, "RalvaLix", "MelnoRia", "env.txt"));
 
-    /// <summary>LoginAsync's steps with the browser's fetch in place of Process.Start: loopback, login URL followed
-    /// to the callback, exchange into the store; then the tenant pick, when given, as BootstrapAsync saves it.</summary>
-    private TokenBundle SignIn(string user = "anna.meier", string? mandateId = null, string? instanceId = null)
-    {
-        _platform.Test("login", $"{{\"user\":\"{user}\"}}");
-        using var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), _tokens);
-        using var loopback = new LoopbackAuthServer();
-        loopback.Start();
-        var code = loopback.WaitForCodeAsync();
-        using (var browser = new HttpClient())
-            Assert.Contains("Panel connected", browser.GetStringAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result);
-        var bundle = api.ExchangeAsync(code.Result, loopback.CodeVerifier).Result;
-        if (mandateId != null)
-            api.SaveTenantSelection(mandateId, instanceId);
-        return bundle;
-    }
+    private TokenBundle SignIn(string user = "anna.meier", string? mandateId = null, string? instanceId = null) =>
+        _platform.SignIn(_dataHome, user, mandateId, instanceId);
 
     private StandIn Word()
     {

@@ -1,10 +1,6 @@
 using System.IO;
-using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using MelnoRia.Core.Api;
-using MelnoRia.Core.Auth;
-using MelnoRia.Core.Config;
 using Xunit;
 
 namespace MelnoRia.Tests;
@@ -314,7 +310,7 @@ public sealed class PaneJobTests : IDisposable
         {
             try
             {
-                SignIn();
+                _platform.SignIn(_dataHome);
                 break;
             }
             catch (Exception) when (attempt < 3)
@@ -331,16 +327,6 @@ public sealed class PaneJobTests : IDisposable
         office.Next("bootstrap");
         office.Next("providers");
         return office;
-    }
-
-    private void SignIn()
-    {
-        using var api = new OfficeApiClient(EnvironmentConfig.Resolve("dev"), new TokenStore(Path.Combine(_dataHome, "RalvaLix", "MelnoRia")));
-        using var loopback = new LoopbackAuthServer();
-        using var browser = new HttpClient();
-        var code = loopback.WaitForCodeAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
-        browser.GetAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result.EnsureSuccessStatusCode();
-        api.ExchangeAsync(code.Result, loopback.CodeVerifier).Wait();
     }
 
     private static string Json(object message) => JsonSerializer.Serialize(message);

@@ -135,6 +135,28 @@ public sealed class PlatformFixture : IDisposable
         http.PostAsync("http://localhost:8000/test/" + call, content).Result.EnsureSuccessStatusCode();
     }
 
+    /// <summary>
+    /// The pane's sign-in (PaneBridge.LoginAsync) done by Core's own classes, since Mono cannot hand the login URL to a
+    /// browser: loopback, the login page followed to the callback as a browser would, the code exchanged into the
+    /// token store of dataHome's per-user folder; then the tenant, when given, saved as the pane saves the user's pick.
+    /// The pane started on that folder restores the session.
+    /// </summary>
+    public MelnoRia.Core.Auth.TokenBundle SignIn(string dataHome, string user = "anna.meier", string? mandateId = null, string? instanceId = null)
+    {
+        Test("login", $"{{\"user\":\"{user}\"}}");
+        var tokens = new MelnoRia.Core.Auth.TokenStore(Path.Combine(dataHome, "RalvaLix", "MelnoRia"));
+        using var api = new MelnoRia.Core.Api.OfficeApiClient(MelnoRia.Core.Config.EnvironmentConfig.Resolve("dev"), tokens);
+        using var loopback = new MelnoRia.Core.Auth.LoopbackAuthServer();
+        loopback.Start();
+        var code = loopback.WaitForCodeAsync();
+        using (var browser = new System.Net.Http.HttpClient())
+            Assert.Contains("Panel connected", browser.GetStringAsync(api.BuildLoginUrl(loopback.RedirectUri, loopback.CodeChallenge)).Result);
+        var bundle = api.ExchangeAsync(code.Result, loopback.CodeVerifier).Result;
+        if (mandateId != null)
+            api.SaveTenantSelection(mandateId, instanceId);
+        return bundle;
+    }
+
     public void Dispose() => Server.Dispose();
 }
 
