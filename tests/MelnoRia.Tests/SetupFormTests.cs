@@ -27,7 +27,7 @@ public sealed class SetupFormTests : IDisposable
     [Fact]
     public void Install_with_licence_writes_env_after_msiexec()
     {
-        PutFirstOnPath(Path.Combine(RepoRoot(), "stubs", "msiexec"));
+        PutFirstOnPath(Path.Combine(StandIn.RepoRoot(), "stubs", "msiexec"));
         using var form = new SetupForm();
         form.Show();
         var install = Find<Button>(form, "Installieren");
@@ -66,25 +66,42 @@ public sealed class SetupFormTests : IDisposable
         Assert.All(form.Controls.Cast<Control>(), c => Assert.True(c.Enabled, c.Text));
     }
 
+    [Fact]
+    public void Licence_link_shows_the_licence_text()
+    {
+        using var form = new SetupForm();
+        form.Show();
+        var link = Find<LinkLabel>(form, "Lizenz anzeigen");
+        var licence = "";
+        var onClick = typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+
+        var boxes = ClickClosingBoxes(link, () => onClick.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }),
+            box => licence = box.Controls.OfType<TextBox>().Single().Text);
+
+        Assert.Equal(new[] { "MelnoRia — Lizenz" }, boxes);
+        Assert.StartsWith("MelnoRia — Endbenutzer-Lizenzvereinbarung", licence);
+    }
+
     /// <summary>
-    /// Clicks the button; every message box it opens (a modal form under Mono) is recorded by its
-    /// title and closed from a timer that ticks inside the box's own message loop.
+    /// Clicks; every box it opens (a modal form under Mono) is recorded by its title, shown to `seen`, and closed from
+    /// a timer that ticks inside the box's own message loop.
     /// </summary>
-    private static List<string> ClickClosingBoxes(Button button)
+    private static List<string> ClickClosingBoxes(Control clicked, Action? click = null, Action<Form>? seen = null)
     {
         var titles = new List<string>();
-        var owner = button.FindForm();
+        var owner = clicked.FindForm();
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
             foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != owner && f.Visible).ToList())
             {
                 titles.Add(box.Text);
+                seen?.Invoke(box);
                 box.Close();
             }
         };
         timer.Start();
-        button.PerformClick();
+        (click ?? ((Button)clicked).PerformClick)();
         return titles;
     }
 
@@ -92,14 +109,6 @@ public sealed class SetupFormTests : IDisposable
         form.Controls.OfType<T>().Single(c => c.Text.StartsWith(textStart, StringComparison.Ordinal));
 
     private void PutFirstOnPath(string dir) => Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + _path);
-
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "MelnoRia.sln")))
-            dir = dir.Parent ?? throw new InvalidOperationException("MelnoRia.sln not found above the test output");
-        return dir.FullName;
-    }
 
     public void Dispose()
     {
