@@ -137,6 +137,9 @@ namespace Platform
         static void Handle(HttpListenerContext ctx)
         {
             var req = ctx.Request;
+            // One request a connection: Mono's clients otherwise reuse a pooled connection the listener has already
+            // dropped, and the next request fails with "The server returned an invalid or unrecognized response".
+            ctx.Response.KeepAlive = false;
             var path = req.Url.AbsolutePath.TrimEnd('/');
             try
             {
