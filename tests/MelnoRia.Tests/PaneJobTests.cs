@@ -304,19 +304,7 @@ public sealed class PaneJobTests : IDisposable
     /// </summary>
     private StandIn SignedIn(string host = "word", bool paid = true)
     {
-        // A user signs in again when sign-in fails: seen rarely here, a fresh connection to the platform stand-in
-        // answered "The server returned an invalid or unrecognized response" (Mono's HttpListener/HttpClient).
-        for (var attempt = 1; ; attempt++)
-        {
-            try
-            {
-                _platform.SignIn(_dataHome);
-                break;
-            }
-            catch (Exception) when (attempt < 3)
-            {
-            }
-        }
+        _platform.SignIn(_dataHome);
 
         _platform.Test("paid", paid ? "{\"paid\":true}" : "{\"paid\":false}");
         var office = StandIn.Office(host, _dataHome);

@@ -143,6 +143,22 @@ public sealed class PlatformFixture : IDisposable
     /// </summary>
     public MelnoRia.Core.Auth.TokenBundle SignIn(string dataHome, string user = "anna.meier", string? mandateId = null, string? instanceId = null)
     {
+        // A user signs in again when sign-in fails: seen rarely here, a request to the platform stand-in answered "The
+        // server returned an invalid or unrecognized response" (Mono's HttpClient against its HttpListener).
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return _signIn(dataHome, user, mandateId, instanceId);
+            }
+            catch (AggregateException) when (attempt < 3)
+            {
+            }
+        }
+    }
+
+    private MelnoRia.Core.Auth.TokenBundle _signIn(string dataHome, string user, string? mandateId, string? instanceId)
+    {
         Test("login", $"{{\"user\":\"{user}\"}}");
         var tokens = new MelnoRia.Core.Auth.TokenStore(Path.Combine(dataHome, "RalvaLix", "MelnoRia"));
         using var api = new MelnoRia.Core.Api.OfficeApiClient(MelnoRia.Core.Config.EnvironmentConfig.Resolve("dev"), tokens);
