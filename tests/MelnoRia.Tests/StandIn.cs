@@ -131,8 +131,19 @@ public sealed class PlatformFixture : IDisposable
     public void Test(string call, string json)
     {
         using var http = new System.Net.Http.HttpClient();
-        var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
-        http.PostAsync("http://localhost:8000/test/" + call, content).Result.EnsureSuccessStatusCode();
+        // Sent again when the answer comes back garbled (see SignIn); the calls only set a value.
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                http.PostAsync("http://localhost:8000/test/" + call, content).Result.EnsureSuccessStatusCode();
+                return;
+            }
+            catch (AggregateException) when (attempt < 3)
+            {
+            }
+        }
     }
 
     /// <summary>
