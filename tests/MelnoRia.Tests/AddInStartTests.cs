@@ -25,7 +25,7 @@ public sealed class AddInStartTests
         Assert.Equal(hostInfo, status.GetProperty("hostInfo").GetString());
         Assert.True(status.GetProperty(host + "Available").GetBoolean());
         office.Send(":quit");
-        office.ExitsCleanly();
+        office.WaitForExit();
         Assert.Contains("pane created MelnoRia.TaskPaneControl panes=1", office.Log);
         Assert.Contains("BindHostSurface", File.ReadAllText(Directory.GetFiles(Path.Combine(_dataHome, "RalvaLix", "MelnoRia", "logs")).Single()));
     }
@@ -40,7 +40,7 @@ public sealed class AddInStartTests
             office.Send(":pressed");
             Assert.False(office.NextLine(l => l.StartsWith("{\"pressed\"")).GetProperty("pressed").GetBoolean());
             office.Send(":quit");
-            office.ExitsCleanly();
+            office.WaitForExit();
         }
 
         using (var office = StandIn.Office("excel", _dataHome))
@@ -60,7 +60,7 @@ public sealed class AddInStartTests
         using var office = StandIn.Office("powerpoint", _dataHome);
         office.Next("host.info");
         office.Send(":quit");
-        office.ExitsCleanly();
+        office.WaitForExit();
         Assert.Contains("panes left=0", office.Log);
     }
 }

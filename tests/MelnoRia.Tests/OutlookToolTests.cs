@@ -280,7 +280,7 @@ public sealed class OutlookChatToolTests : IDisposable
         var result = office.Next("chat.event", e => e.GetProperty("payload").GetString()!.Contains("\"toolResult\""));
         Assert.Contains("shown=1 (max 20, newest first)\n#1 received=", JsonDocument.Parse(result.GetProperty("payload").GetString()!).RootElement.GetProperty("data").GetString());
         office.Send(":quit");
-        office.ExitsCleanly();
+        office.WaitForExit();
     }
 
     public void Dispose() => _platform.Test("paid", "{\"paid\":false}");

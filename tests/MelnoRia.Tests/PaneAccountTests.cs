@@ -82,7 +82,7 @@ public sealed class PaneAccountTests : IDisposable
             Assert.Equal("i-alpha-team", _tokens.Load()!.InstanceId);
             Assert.Equal("dev", EnvTxt);
             office.Send(":quit");
-            office.ExitsCleanly();
+            office.WaitForExit();
         }
 
         using (var office = Word())
