@@ -140,6 +140,16 @@ public sealed class WordToolTests
     }
 
     [Fact]
+    public void Content_get_reads_a_tracked_replacement_as_final_view_shows_it()
+    {
+        using var word = new WordSession("Revenue line A.", "Costs.");
+        word.Ok("word_document", "{'action':'update','trackRevisions':true}");
+        word.Ok("word_content", "{'action':'update','find':'Revenue line A.','text':'Revenue line A, corrected.'}");
+
+        Assert.EndsWith("\nRevenue line A, corrected.\nCosts.", word.Ok("word_content", "{'action':'get'}"));
+    }
+
+    [Fact]
     public void Footnote_text_is_listed_and_updated()
     {
         using var word = new WordSession("Sales grew.");
@@ -242,6 +252,15 @@ public sealed class WordToolTests
         Assert.Equal("https://example.org", word.Doc.Hyperlinks[1].Address);
         Assert.Equal("Read more: details\r", word.Doc.Content.Text);
         Assert.Contains("address (or subAddress", word.Call("word_hyperlink", "{'action':'create','position':'end'}").Error);
+    }
+
+    [Fact]
+    public void Hyperlink_placed_after_a_paragraph_ends_that_paragraph()
+    {
+        using var word = new WordSession("Alpha paragraph one.", "Beta paragraph two.");
+
+        word.Ok("word_hyperlink", "{'action':'create','find':'Alpha paragraph one.','position':'after','address':'https://example.com','text':'Example A'}");
+        Assert.Equal("Alpha paragraph one.Example A\rBeta paragraph two.\r", word.Doc.Content.Text);
     }
 
     [Fact]

@@ -96,11 +96,13 @@ namespace MelnoRia.AddIn.Common.Tools
             return placed;
         }
 
-        // An insertion point at the range's start (before) or end (after); the duplicate keeps
-        // the resolved range itself unchanged. 1 = wdCollapseStart, 0 = wdCollapseEnd.
+        // An insertion point at the range's start (before) or at the end of its text, before its
+        // trailing marks (after); the duplicate keeps the resolved range itself unchanged.
+        // 1 = wdCollapseStart, 0 = wdCollapseEnd.
         private static object _collapse(dynamic range, bool before)
         {
             dynamic point = range.Duplicate;
+            if (!before) WordRangeMarks.ExcludeTrailing(point);
             point.Collapse(before ? 1 : 0);
             return point;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace MelnoRia.AddIn.Common.Tools
 {
@@ -42,14 +43,25 @@ namespace MelnoRia.AddIn.Common.Tools
 
         /// <summary>
         /// The document's text as Final view shows it: the live paragraphs' texts, one per line;
-        /// paragraphs the revision map covers are left out.
+        /// paragraphs the revision map covers are left out, and so are its deleted spans inside
+        /// the others.
         /// </summary>
         public static string ReadLiveText(dynamic doc, WordRevisionMap map)
         {
             var texts = new List<string>();
             foreach (int i in LiveIndexes((int)doc.Paragraphs.Count, p => doc.Paragraphs.Item(p).Range, map))
             {
-                texts.Add((string)ReadText(doc.Paragraphs.Item(i).Range));
+                dynamic range = doc.Paragraphs.Item(i).Range;
+                int end = Convert.ToInt32(range.End);
+                var text = new StringBuilder();
+                // Reads the paragraph in runs that are all live or all deleted, and keeps the live ones.
+                for (int from = Convert.ToInt32(range.Start), to; from < end; from = to)
+                {
+                    bool deleted = map.Covers(from, from + 1);
+                    for (to = from + 1; to < end && map.Covers(to, to + 1) == deleted; to++) { }
+                    if (!deleted) text.Append(Convert.ToString(doc.Range(from, to).Text));
+                }
+                texts.Add(text.ToString().TrimEnd('\r', '\n', '\a'));
             }
             return string.Join("\n", texts);
         }
