@@ -8,37 +8,41 @@ using System.Runtime.InteropServices;
 namespace OfficeHost
 {
     /// <summary>
-    /// Excel with one open workbook of one sheet in one window. The workbook is plain data: cells keep what is entered
-    /// (a formula keeps its text, nothing is calculated), and its objects keep what is set.
+    /// Excel with one open workbook of one sheet in one window at start; workbooks added, opened or made by a sheet's
+    /// Copy get a window of their own, and the window opened last is the active one. A workbook is plain data: cells
+    /// keep what is entered (a formula keeps its text, nothing is calculated), and its objects keep what is set. Files
+    /// are the stand-in's own XML or a .csv (ExcelFile.cs); Range.Copy puts the cells on the application's clipboard.
     /// </summary>
     public sealed class ExcelApplication
     {
         public ExcelApplication()
         {
-            var workbook = Workbooks.Add(new ExcelWorkbook(this, "Book1", "Sheet1"));
-            var sheet = workbook.Worksheets[1];
+            Workbooks = new ExcelWorkbooks(this);
+            var sheet = Workbooks.Add().Worksheets[1];
             sheet.Range["A1"].Value2 = "Region";
             sheet.Range["B1"].Value2 = "Sales";
             sheet.Range["A2"].Value2 = "North";
             sheet.Range["B2"].Value2 = 120.0;
-            Windows.Add(new ExcelWindow(workbook));
         }
 
         public string Name => "Microsoft Excel";
 
         public int Hwnd { get; } = Hwnds.Next();
 
-        public OfficeCollection<ExcelWorkbook> Workbooks { get; } = new OfficeCollection<ExcelWorkbook>();
+        public ExcelWorkbooks Workbooks { get; }
 
-        public OfficeCollection<ExcelWindow> Windows { get; } = new OfficeCollection<ExcelWindow>();
+        public ExcelWindows Windows { get; } = new ExcelWindows();
 
-        public ExcelWindow ActiveWindow => Windows[1];
+        public ExcelWindow ActiveWindow => Windows[Windows.Count];
 
         public ExcelWorkbook ActiveWorkbook => ActiveWindow.Parent;
 
         public ExcelWorksheet ActiveSheet => ActiveWorkbook.ActiveSheet;
 
         public ExcelRange Selection => ActiveWindow.Selection;
+
+        /// <summary>What Range.Copy put on the clipboard: a copy of the copied cells, on a sheet of no workbook.</summary>
+        internal ExcelRange Clipboard;
 
         /// <summary>xlCalculationAutomatic (-4105), manual (-4135) or semiautomatic (2): kept as set.</summary>
         public int Calculation { get; set; } = -4105;
@@ -63,6 +67,40 @@ namespace OfficeHost
             int r2 = Math.Min(arg1.R2, arg2.R2), c2 = Math.Min(arg1.C2, arg2.C2);
             return r1 <= r2 && c1 <= c2 ? new ExcelRange(arg1.Worksheet, r1, c1, r2, c2) : null;
         }
+    }
+
+    /// <summary>The open workbooks: new ones and ones opened from a file, each shown in a window of its own.</summary>
+    public sealed class ExcelWorkbooks : OfficeCollection<ExcelWorkbook>
+    {
+        private readonly ExcelApplication _application;
+        private int _untitled;
+
+        internal ExcelWorkbooks(ExcelApplication application) => _application = application;
+
+        /// <summary>A new workbook "BookN" of one empty sheet.</summary>
+        public ExcelWorkbook Add(object Template = null) => Show(new ExcelWorkbook(_application, NextName(), "Sheet1"));
+
+        /// <summary>A file that SaveCopyAs wrote, or a .csv, as a workbook named after the file.</summary>
+        public ExcelWorkbook Open(string Filename) => Show(ExcelFile.Open(_application, Filename));
+
+        internal string NextName() => "Book" + ++_untitled;
+
+        internal ExcelWorkbook Show(ExcelWorkbook workbook)
+        {
+            _application.Windows.Add(new ExcelWindow(base.Add(workbook)));
+            return workbook;
+        }
+
+        internal void Close(ExcelWorkbook workbook)
+        {
+            Items.Remove(workbook);
+            _application.Windows.Close(workbook);
+        }
+    }
+
+    public sealed class ExcelWindows : OfficeCollection<ExcelWindow>
+    {
+        internal void Close(ExcelWorkbook workbook) => Items.RemoveAll(w => w.Parent == workbook);
     }
 
     public sealed class ExcelWindow
@@ -135,6 +173,12 @@ namespace OfficeHost
         }
 
         public ExcelPivotCaches PivotCaches() => new ExcelPivotCaches();
+
+        /// <summary>Writes the sheets' values and formulas to the file; this workbook stays as it is.</summary>
+        public void SaveCopyAs(string Filename) => ExcelFile.Save(this, Filename);
+
+        /// <summary>Closes the workbook and its window; there is no file of its own to save changes to.</summary>
+        public void Close(object SaveChanges = null) => Application.Workbooks.Close(this);
     }
 
     /// <summary>The workbook's sheets in tab order; found by position or by name (any case).</summary>
@@ -292,25 +336,28 @@ namespace OfficeHost
 
         /// <summary>
         /// A copy "Name (2)" of the cells, widths and heights, placed before or after a sheet of this workbook; it becomes
-        /// active. Tables, filters, pivots, charts and shapes stay on the original. A copy into a new workbook (no
-        /// position) is not held here.
+        /// active. With no position the copy, of the same name, is the one sheet of a new active workbook. Tables,
+        /// filters, pivots, charts and shapes stay on the original.
         /// </summary>
         public void Copy(object Before = null, object After = null)
         {
-            if (Before == null && After == null)
-                throw new NotSupportedException("OfficeHost keeps one workbook; Copy needs Before or After.");
             int n = 2;
             while (Parent.Worksheets.Cast<ExcelWorksheet>().Any(s => string.Equals(s.Name, _name + " (" + n + ")", StringComparison.OrdinalIgnoreCase)))
                 n++;
-            var copy = new ExcelWorksheet(Parent, _name + " (" + n + ")");
+            var copy = Before == null && After == null
+                ? Application.Workbooks.Show(new ExcelWorkbook(Application, Application.Workbooks.NextName(), _name)).Worksheets[1]
+                : new ExcelWorksheet(Parent, _name + " (" + n + ")");
             foreach (var cell in CellMap.Values)
                 copy.CellMap[(cell.Row, cell.Column)] = cell.CopyTo(copy);
             foreach (var width in Widths)
                 copy.Widths[width.Key] = width.Value;
             foreach (var height in Heights)
                 copy.Heights[height.Key] = height.Value;
-            Parent.Worksheets.Place(copy, Before, After);
-            Parent.ActiveSheet = copy;
+            if (copy.Parent == Parent)
+            {
+                Parent.Worksheets.Place(copy, Before, After);
+                Parent.ActiveSheet = copy;
+            }
         }
 
         internal double ColumnWidth(int column) => Widths.TryGetValue(column, out var width) ? width : StandardWidth;

@@ -111,6 +111,31 @@ namespace OfficeHost
 
         public void Delete(object Shift = null) => Worksheet.ShiftCells(this, false);
 
+        /// <summary>Puts a copy of the cells on the application's clipboard.</summary>
+        public void Copy()
+        {
+            var copied = new ExcelWorksheet(Worksheet.Parent, Worksheet.Name);
+            foreach (var cell in Existing())
+                copied.CellMap[(cell.Row, cell.Column)] = cell.CopyTo(copied);
+            Application.Clipboard = new ExcelRange(copied, R1, C1, R2, C2);
+        }
+
+        /// <summary>
+        /// PasteSpecial(xlPasteValues): the clipboard's block from this range's top-left cell takes what the copied cells
+        /// read as Value; formulas are dropped, formats stay.
+        /// </summary>
+        public void PasteSpecial(int Paste)
+        {
+            if (Paste != -4163)
+                throw new NotSupportedException("OfficeHost pastes only values (xlPasteValues).");
+            var copied = Application.Clipboard ?? throw new COMException("PasteSpecial method of Range class failed", unchecked((int)0x800A03EC));
+            var target = new ExcelRange(Worksheet, R1, C1, R1 + copied.R2 - copied.R1, C1 + copied.C2 - copied.C1);
+            foreach (var cell in target.Existing().ToList())
+                (cell.Value, cell.Formula) = (null, null);
+            foreach (var cell in copied.Existing().Where(c => c.Value != null))
+                Cell(R1 + cell.Row - copied.R1, C1 + cell.Column - copied.C1).Value = cell.Value;
+        }
+
         /// <summary>What is stored: a formula reads as its text, since nothing is calculated.</summary>
         public object Value
         {

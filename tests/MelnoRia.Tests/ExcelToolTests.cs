@@ -305,3 +305,55 @@ public sealed class ExcelToolTests : IDisposable
 
     public void Dispose() => _excel.Dispose();
 }
+
+/// <summary>An xlsx export that the platform's chat asks for runs in the Office stand-in's pane on its Excel; the pane's
+/// file.open of the exported file opens it as a second workbook.</summary>
+[Collection("Platform")]
+public sealed class ExcelChatExportTests : IDisposable
+{
+    private readonly PlatformFixture _platform;
+
+    public ExcelChatExportTests(PlatformFixture platform)
+    {
+        _platform = platform;
+        _platform.Test("paid", "{\"paid\":true}");
+    }
+
+    [Fact]
+    public void A_range_exported_as_xlsx_holds_its_values_and_file_open_opens_it_as_a_second_workbook()
+    {
+        var dataHome = StandIn.NewDataHome();
+        _platform.SignIn(dataHome, mandateId: "m-alpha", instanceId: "i-alpha-main");
+        using var office = StandIn.Office("excel", dataHome);
+        office.Next("host.info");
+        office.Send("{\"type\":\"ui.ready\"}");
+        office.Next("bootstrap");
+        // Every pane gets each page message, so after file.open (a second window, a second pane) a call runs twice.
+        string Tool(string tool, string args)
+        {
+            office.Send(JsonSerializer.Serialize(new { type = "chat.send", prompt = tool + " " + args }));
+            var result = office.Next("chat.event", e => e.GetProperty("payload").GetString()!.Contains("\"toolResult\""));
+            var payload = JsonDocument.Parse(result.GetProperty("payload").GetString()!).RootElement;
+            Assert.Equal(tool, payload.GetProperty("toolName").GetString());
+            return payload.GetProperty("data").GetString()!;
+        }
+
+        var exported = Tool("excel_range", "{\"action\":\"export\",\"address\":\"Sheet1!A2:B2\",\"format\":\"xlsx\"}");
+        Assert.StartsWith("exported=1 format=xlsx address=Sheet1!A2:B2 name=range.xlsx\nfileId=", exported);
+        var fileId = exported.Split('\n')[1].Split(' ')[0].Substring("fileId=".Length);
+        office.Send(JsonSerializer.Serialize(new { type = "file.open", fileId }));
+        Assert.Equal("range.xlsx", office.Next("file.opened").GetProperty("fileName").GetString());
+        office.Next("host.info"); // the pane the add-in gives the new window
+        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(dataHome, "RalvaLix", "MelnoRia", "logs")).Single());
+        var local = System.Text.RegularExpressions.Regex.Match(log, $"file.open downloaded fileId={fileId} bytes=[0-9]+ -> (.+)").Groups[1].Value.Trim();
+        Assert.Equal(new[] { "North", "120" }, System.Xml.Linq.XElement.Load(local).Descendants("cell").Select(c => c.Value));
+
+        // Book1's A1:B1 holds Region and Sales; the opened workbook is the active one.
+        Assert.Equal("address=Sheet1!A1:B1\nvalues=North\t120\nformulas=North\t120",
+            Tool("excel_range", "{\"action\":\"get\",\"address\":\"Sheet1!A1:B1\"}"));
+        office.Send(":quit");
+        office.WaitForExit();
+    }
+
+    public void Dispose() => _platform.Test("paid", "{\"paid\":false}");
+}
