@@ -323,11 +323,7 @@ public sealed class ExcelChatExportTests : IDisposable
     public void A_range_exported_as_xlsx_holds_its_values_and_file_open_opens_it_as_a_second_workbook()
     {
         var dataHome = StandIn.NewDataHome();
-        _platform.SignIn(dataHome, mandateId: "m-alpha", instanceId: "i-alpha-main");
-        using var office = StandIn.Office("excel", dataHome);
-        office.Next("host.info");
-        office.Send("{\"type\":\"ui.ready\"}");
-        office.Next("bootstrap");
+        using var office = _platform.SignedInOffice("excel", dataHome);
         // Every pane gets each page message, so after file.open (a second window, a second pane) a call runs twice.
         string Tool(string tool, string args)
         {

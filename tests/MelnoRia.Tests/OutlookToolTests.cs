@@ -269,11 +269,7 @@ public sealed class OutlookChatToolTests : IDisposable
     public void A_chat_tool_call_searches_the_inbox_from_the_pane()
     {
         var dataHome = StandIn.NewDataHome();
-        _platform.SignIn(dataHome, mandateId: "m-alpha", instanceId: "i-alpha-main");
-        using var office = StandIn.Office("outlook", dataHome);
-        office.Next("host.info");
-        office.Send("{\"type\":\"ui.ready\"}");
-        office.Next("bootstrap");
+        using var office = _platform.SignedInOffice("outlook", dataHome);
         office.Send("{\"type\":\"chat.send\",\"prompt\":\"outlook_mail {\\\"action\\\":\\\"search\\\",\\\"fromContains\\\":\\\"anna\\\"}\"}");
 
         Assert.True(office.Next("tool.done").GetProperty("success").GetBoolean());

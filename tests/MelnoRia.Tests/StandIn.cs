@@ -173,6 +173,18 @@ public sealed class PlatformFixture : IDisposable
         }
     }
 
+    /// <summary>The Office stand-in for host on dataHome, its pane's session signed in with a tenant saved (SignIn), once
+    /// the pane has restored it and answered bootstrap.</summary>
+    public StandIn SignedInOffice(string host, string dataHome)
+    {
+        SignIn(dataHome, mandateId: "m-alpha", instanceId: "i-alpha-main");
+        var office = StandIn.Office(host, dataHome);
+        office.Next("host.info");
+        office.Send("{\"type\":\"ui.ready\"}");
+        office.Next("bootstrap");
+        return office;
+    }
+
     private MelnoRia.Core.Auth.TokenBundle _signIn(string dataHome, string user, string? mandateId, string? instanceId)
     {
         Test("login", $"{{\"user\":\"{user}\"}}");
