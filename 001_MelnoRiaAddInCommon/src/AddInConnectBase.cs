@@ -155,6 +155,7 @@ namespace MelnoRia.AddIn.Common
             if (IsWordWithoutDocument())
                 return false;
 
+            bool created = _paneManager == null;
             try
             {
                 _paneManager ??= new HostTaskPaneManager();
@@ -168,10 +169,13 @@ namespace MelnoRia.AddIn.Common
             }
             catch (COMException ex) when (IsNoDocumentError(ex))
             {
+                // A manager whose first Attach failed is not attached, so the retry timer may start.
+                if (created) _paneManager = null;
                 return false;
             }
             catch (Exception ex) when (IsNoDocumentError(ex))
             {
+                if (created) _paneManager = null;
                 return false;
             }
             catch (Exception ex)

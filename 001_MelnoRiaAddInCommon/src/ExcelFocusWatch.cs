@@ -32,7 +32,7 @@ namespace MelnoRia.AddIn.Common
         private const int WmLButtonUp = 0x0202;
 
         /// <summary><c>SheetSelectionChange</c> dispatch id on <c>_AppEvents</c>.</summary>
-        private const int SheetSelectionChangeDispId = 1565;
+        private const int SheetSelectionChangeDispId = 1558;
 
         /// <summary>
         /// Gate guards Watches and the hook/event state; the hook callback and the UI thread both

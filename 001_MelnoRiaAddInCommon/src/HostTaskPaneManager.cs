@@ -418,6 +418,9 @@ namespace MelnoRia.AddIn.Common
                     ctp = factory.CreateCTP("MelnoRia.TaskPaneControl", " ", System.Type.Missing);
                 }
 
+                // The pane is stored as soon as it exists, so a failure in width, visibility or
+                // binding cannot cause a second CreateCTP for the same key.
+                _panesByKey[key] = ctp;
                 dynamic cmbLab = ctp;
                 try
                 {
@@ -431,9 +434,6 @@ namespace MelnoRia.AddIn.Common
                 cmbLab.Width = 420;
                 cmbLab.Visible = _preferredVisible;
 
-                // The pane is stored before binding, so a bind failure cannot cause a second
-                // CreateCTP for the same key.
-                _panesByKey[key] = ctp;
                 _bindSurface(ctp, parentWindow, key);
                 Core.Logging.SupportLog.Info("pane",
                     "Created CTP key=" + key + " host=" + _hostKind);

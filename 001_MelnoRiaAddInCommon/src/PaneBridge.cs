@@ -1579,7 +1579,9 @@ namespace MelnoRia.AddIn.Common
             });
             PostStatus();
             await LoadI18nAsync();
-            await LoadProvidersAsync();
+            // Sign-in has succeeded by now; a failed provider list must not undo it.
+            try { await LoadProvidersAsync(); }
+            catch (Exception ex) { SupportLog.Warn("providers", "Provider list failed: " + ex.Message); }
             _ = Task.Run(CheckDistUpdateAsync);
         }
 

@@ -252,7 +252,8 @@ internal sealed class SetupForm : Form
             using var process = Process.Start(psi) ?? throw new InvalidOperationException("msiexec konnte nicht gestartet werden.");
             // Blocks the UI thread until msiexec ends. The window does not repaint meanwhile.
             process.WaitForExit();
-            if (process.ExitCode != 0)
+            // 3010 and 1641 are msiexec's successes that ask for or start a reboot.
+            if (process.ExitCode != 0 && process.ExitCode != 3010 && process.ExitCode != 1641)
             {
                 throw new InvalidOperationException(
                     $"Installation fehlgeschlagen (msiexec Exit {process.ExitCode}).\n" +
@@ -260,7 +261,7 @@ internal sealed class SetupForm : Form
                     "Prüfen: 64-Bit Office, WebView2 Runtime, Word/Outlook geschlossen.");
             }
 
-            // Written only after a zero exit code. A failed install leaves any existing env.txt as
+            // Written only after a successful exit code. A failed install leaves any existing env.txt as
             // it was.
             WriteEnvFile(env);
             _statusLabel.Text = "Fertig.";

@@ -724,8 +724,9 @@ namespace MelnoRia.AddIn.Common.Tools
         {
             value = 0;
             if (element.ValueKind == JsonValueKind.Number) { value = element.GetDouble(); return true; }
-            // A numeric string is accepted as well as a JSON number.
-            return element.ValueKind == JsonValueKind.String && double.TryParse(element.GetString(), out value);
+            // A numeric string is accepted as well as a JSON number, read as JSON writes numbers.
+            return element.ValueKind == JsonValueKind.String && double.TryParse(element.GetString(),
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
     }
 }

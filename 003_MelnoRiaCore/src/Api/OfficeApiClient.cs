@@ -445,9 +445,9 @@ namespace MelnoRia.Core.Api
                     var contentDispositionFileNameStar = response.Content.Headers.ContentDisposition?.FileNameStar;
                     if (contentDispositionFileNameStar != null)
                     {
-                        // filename* carries a percent-encoded value, so for example
-                        // "report%20Q1.docx" becomes "report Q1.docx".
-                        fileName = Uri.UnescapeDataString(contentDispositionFileNameStar);
+                        // FileNameStar already holds the decoded filename* value, so for example
+                        // "report%20Q1.docx" on the wire arrives here as "report Q1.docx".
+                        fileName = contentDispositionFileNameStar;
                     }
                     else
                     {
