@@ -1,7 +1,8 @@
 namespace OfficeHost
 {
     /// <summary>A range's list formatting, kept on its paragraphs' marks: the list type (0 none, 2 bullet, 3 numbered),
-    /// the level and a restart value. Numbering itself is not computed.</summary>
+    /// the level and a restart value (1 once a list template is applied without continuing the previous list). A list
+    /// template is stood in for by its list type. Numbering itself is not computed.</summary>
     public sealed class WordListFormat
     {
         private readonly WordRange _range;
@@ -19,10 +20,15 @@ namespace OfficeHost
             set => _range.SetParagraphValue("ListLevelNumber", value);
         }
 
-        public int ListValue
+        public int ListValue => (int)_range.ParagraphValue("ListValue", 0);
+
+        public object ListTemplate => ListType == 0 ? null : (object)ListType;
+
+        public void ApplyListTemplate(object listTemplate, object continuePreviousList = null, object applyTo = null)
         {
-            get => (int)_range.ParagraphValue("ListValue", 0);
-            set => _range.SetParagraphValue("ListValue", value);
+            _range.SetParagraphValue("ListType", (int)listTemplate);
+            if (Equals(continuePreviousList, false))
+                _range.SetParagraphValue("ListValue", 1);
         }
 
         public void ApplyBulletDefault() => _range.SetParagraphValue("ListType", 2);

@@ -271,6 +271,8 @@ public sealed class WordToolTests
         word.Ok("word_list", "{'action':'apply','find':'Sales grew.','listType':'number'}");
         Assert.Contains("number L1 -> number L2", word.Ok("word_list", "{'action':'update','find':'Sales grew.','level':2}"));
         Assert.Contains("| body | Normal | number L2 | Sales grew.", word.Ok("word_list", "{'action':'list'}"));
+        word.Ok("word_list", "{'action':'update','find':'Sales grew.','restart':true}");
+        Assert.Equal(1, word.Doc.Paragraphs[2].Range.ListFormat.ListValue);
         word.Ok("word_list", "{'action':'delete','find':'Sales grew.'}", ignorePreview: true);
         Assert.Equal(0, word.Doc.Paragraphs[2].Range.ListFormat.ListType);
     }

@@ -104,7 +104,9 @@ namespace MelnoRia.AddIn.Common.Tools
             {
                 foreach (dynamic paragraph in paragraphs)
                 {
-                    paragraph.ListFormat.ListValue = 1;
+                    // ListValue is read-only; the list template applied again without continuing
+                    // the previous list restarts the numbering here (wdListApplyToThisPointForward).
+                    paragraph.ListFormat.ApplyListTemplate(paragraph.ListFormat.ListTemplate, false, 2);
                 }
             }
             if (call.HasProperty("text"))
