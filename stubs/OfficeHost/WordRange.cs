@@ -189,11 +189,19 @@ namespace OfficeHost
             Document.Main.Range(captionStart, captionStart).Style = "Caption";
         }
 
-        /// <summary>A REF (PAGEREF for page numbers, wdPageNumber 7) field to the named or numbered item.</summary>
+        /// <summary>
+        /// A REF field to the named or numbered item: its text (wdContentText -1) or its paragraph number in relative, no
+        /// or full context (-2, -3, -4: \r, \n, \w); PAGEREF for its page (wdPageNumber 7). A numbered item, heading or
+        /// bookmark (types 0-2) takes no other kind.
+        /// </summary>
         public void InsertCrossReference(object referenceType, object referenceKind, object referenceItem, object insertAsHyperlink = null,
             object includePosition = null, object separateNumbers = null, object separatorString = null)
         {
-            string code = (Convert.ToInt32(referenceKind) == 7 ? "PAGEREF " : "REF ") + referenceItem
+            int kind = Convert.ToInt32(referenceKind);
+            if (referenceType is int type && type <= 2 && kind != 7 && (kind < -4 || kind > -1))
+                throw new ArgumentException("The parameter is incorrect.");
+            string code = (kind == 7 ? "PAGEREF " : "REF ") + referenceItem
+                + (kind == -2 ? " \\r" : kind == -3 ? " \\n" : kind == -4 ? " \\w" : "")
                 + (Equals(insertAsHyperlink, true) ? " \\h" : "");
             Fields.Add(Duplicate.Collapsed(true), -1, code);
         }

@@ -184,6 +184,8 @@ public sealed class WordToolTests
         Assert.Contains("kind=bookmark\nsales", word.Ok("word_crossreference", "{'action':'list','kind':'bookmark'}"));
         word.Ok("word_crossreference", "{'action':'create','kind':'bookmark','name':'sales','position':'end'}");
         Assert.Equal("crossReferences=1\nfind≈ | REF sales \\h => ", word.Ok("word_crossreference", "{'action':'get'}"));
+        word.Ok("word_crossreference", "{'action':'create','kind':'bookmark','name':'sales','referenceKind':'number','position':'end'}");
+        Assert.Equal("REF sales \\r \\h", word.Doc.Fields[2].Code.Text.Trim());
         Assert.Contains("name (bookmark/heading text) or index is required", word.Call("word_crossreference", "{'action':'create','position':'end'}").Error);
     }
 

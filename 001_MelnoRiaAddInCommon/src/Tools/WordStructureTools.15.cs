@@ -74,9 +74,9 @@ namespace MelnoRia.AddIn.Common.Tools
             int referenceKindValue = referenceKind switch
             {
                 "pageNumber" => 7,
-                "number" => 2,
+                "number" => -2,
                 "labelAndNumber" => 3,
-                _ => 0,
+                _ => -1,
             };
             object referenceItem;
             string name = call.GetString("name");
