@@ -286,6 +286,8 @@ public sealed class WordToolTests
 
         word.Ok("word_headerfooter", "{'action':'update','kind':'header','text':'ACME confidential'}");
         Assert.Equal("section=1 kind=header: ACME confidential", word.Ok("word_headerfooter", "{'action':'get','kind':'header'}"));
+        word.Ok("word_headerfooter", "{'action':'update','kind':'footer','text':'Page {{PAGE}} of the report'}");
+        Assert.Equal("Page  of the report\r", word.Doc.Sections[1].Footers[1].Range.Text);
         word.Ok("word_headerfooter", "{'action':'apply','differentFirstPage':true}");
         Assert.Equal(-1, word.Doc.Sections[1].PageSetup.DifferentFirstPageHeaderFooter);
         word.Ok("word_headerfooter", "{'action':'delete','kind':'header'}", ignorePreview: true);

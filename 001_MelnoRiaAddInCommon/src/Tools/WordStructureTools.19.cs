@@ -71,9 +71,11 @@ namespace MelnoRia.AddIn.Common.Tools
                     if(call.Preview) return OfficeToolExecutionResult.Preview("would set kind="+reference.Kind);
                     _setRangeTextKeepMark(target,text);
                     // The placeholder is matched without regard to case, so "{{page}}" also
-                    // triggers the field insertion.
-                    if(text.IndexOf("{{PAGE}}",StringComparison.OrdinalIgnoreCase)>=0)
+                    // triggers the field insertion; only the placeholder gives way to the field.
+                    int placeholder=text.IndexOf("{{PAGE}}",StringComparison.OrdinalIgnoreCase);
+                    if(placeholder>=0)
                     {
+                        target.SetRange((int)target.Start+placeholder,(int)target.Start+placeholder+8);
                         target.Text="";
                         dynamic page=target.Fields.Add(target,33,Type.Missing,true);
                         // Updating the new field right away makes it show its computed value
