@@ -117,6 +117,8 @@ public sealed class WordToolTests
 
         word.Ok("word_comment", "{'action':'create','find':'Sales grew.','position':'before','text':'Check this'}");
         word.Ok("word_comment", "{'action':'update','find':'Check this','text':'Checked'}");
+        Assert.True(word.Call("word_comment", "{'action':'apply','find':'Checked','resolved':true,'preview':true}").IsPreview);
+        Assert.False(word.Doc.Comments[1].Done);
         word.Ok("word_comment", "{'action':'apply','find':'Checked','resolved':true}");
         Assert.Equal("comments=1\nfind≈Checked | [" + Environment.UserName + "] done=True: Checked", word.Ok("word_comment", "{'action':'list'}"));
         Assert.True(word.Call("word_comment", "{'action':'delete','find':'Checked'}").RequiresPaneConfirm);

@@ -67,6 +67,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 {
                     // A reply targets an existing comment and carries no position.
                     int parent = call.RequireInt("replyToIndex");
+                    WordRevisionMap.RejectIfDeleted(d.Comments.Item(parent).Scope);
                     if (call.Preview) return OfficeToolExecutionResult.Preview("would reply to comment #" + parent);
                     ((dynamic)doc).Comments.Item(parent).Replies.Add(text);
                     return OfficeToolExecutionResult.Ok("commentReplyCreated parent=" + parent);
@@ -88,6 +89,7 @@ namespace MelnoRia.AddIn.Common.Tools
             }
             if (call.Action == "apply")
             {
+                if (call.Preview) return OfficeToolExecutionResult.Preview("would apply comment #" + liveIndex);
                 bool isResolved;
                 if (call.TryGetBool("resolved", out isResolved))
                 {
