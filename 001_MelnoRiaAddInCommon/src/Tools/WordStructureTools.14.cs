@@ -53,15 +53,16 @@ namespace MelnoRia.AddIn.Common.Tools
                 // the TOC field is configured to collect.
                 int headingParagraphs = (int)_countHeadingParagraphs(doc, levels);
 
-                doc.TablesOfContents.Add(position, true, 1, levels,
+                dynamic created = doc.TablesOfContents.Add(position, true, 1, levels,
                     Type.Missing, Type.Missing, true, true,
                     Type.Missing, useHyperlinksRequested, true, true);
-                // The new table is taken to be the last one in the collection, so its index equals
-                // the count after Add.
-                int tocIndex = (int)doc.TablesOfContents.Count;
+                // The collection is in document order, so the new table's index counts the tables
+                // that start before it.
+                int tocIndex = 1;
+                for (int i = 1; i <= (int)doc.TablesOfContents.Count; i++)
+                    if ((int)doc.TablesOfContents.Item(i).Range.Start < (int)created.Range.Start) tocIndex++;
 
                 // Fill page numbers/links, then read back the field text.
-                dynamic created = doc.TablesOfContents.Item(tocIndex);
                 // Update failures are swallowed here; an empty or failed field then shows up
                 // through the text check below.
                 try { created.Update(); } catch { }

@@ -75,9 +75,9 @@ internal static partial class WordStructureTools
                 string? ownedTemp = call.HasProperty("_contentBase64") ? path : null;
                 string alt = call.GetString("altText");
                 string fileName = System.IO.Path.GetFileName(path);
-                List<object> ranges = _insertRanges(doc, selection, call);
                 try
                 {
+                    List<object> ranges = _insertRanges(doc, selection, call);
                     return _insertEach(call, ranges,
                         $"imageCreated file={fileName}",
                         $"image {fileName}", call.Preview,

@@ -16,10 +16,11 @@ namespace MelnoRia.AddIn.Common.Tools
             if (call.Action == "get")
             {
                 var lines = new List<string>();
+                int total = 0;
                 foreach (dynamic entry in _watermarkHeaders(doc))
                     foreach (dynamic shape in entry.Header.Shapes)
                         if (_isWatermarkShape(shape))
-                            if (lines.Count < call.MaxResults)
+                            if (total++ < call.MaxResults)
                             {
                                 string text;
                                 try { text = Convert.ToString(shape.TextEffect.Text) ?? "(image)"; }
@@ -28,7 +29,7 @@ namespace MelnoRia.AddIn.Common.Tools
                                       string.Format("name={0} text={1}", Convert.ToString(shape.Name), _shorten(text)));
                             }
                 return OfficeToolExecutionResult.Ok(
-                    string.Format("watermarks={0}\n", lines.Count) + string.Join("\n", lines));
+                    string.Format("watermarks={0}\n", total) + string.Join("\n", lines));
             }
             else if (call.Action == "delete")
             {
