@@ -117,6 +117,8 @@ public sealed class WordToolTests
 
         word.Ok("word_comment", "{'action':'create','find':'Sales grew.','position':'before','text':'Check this'}");
         word.Ok("word_comment", "{'action':'update','find':'Check this','text':'Checked'}");
+        Assert.True(word.Call("word_comment", "{'action':'apply','find':'Checked','resolved':true,'preview':true}").IsPreview);
+        Assert.False(word.Doc.Comments[1].Done);
         word.Ok("word_comment", "{'action':'apply','find':'Checked','resolved':true}");
         Assert.Equal("comments=1\nfind≈Checked | [" + Environment.UserName + "] done=True: Checked", word.Ok("word_comment", "{'action':'list'}"));
         Assert.True(word.Call("word_comment", "{'action':'delete','find':'Checked'}").RequiresPaneConfirm);
@@ -184,6 +186,8 @@ public sealed class WordToolTests
         Assert.Contains("kind=bookmark\nsales", word.Ok("word_crossreference", "{'action':'list','kind':'bookmark'}"));
         word.Ok("word_crossreference", "{'action':'create','kind':'bookmark','name':'sales','position':'end'}");
         Assert.Equal("crossReferences=1\nfind≈ | REF sales \\h => ", word.Ok("word_crossreference", "{'action':'get'}"));
+        word.Ok("word_crossreference", "{'action':'create','kind':'bookmark','name':'sales','referenceKind':'number','position':'end'}");
+        Assert.Equal("REF sales \\r \\h", word.Doc.Fields[2].Code.Text.Trim());
         Assert.Contains("name (bookmark/heading text) or index is required", word.Call("word_crossreference", "{'action':'create','position':'end'}").Error);
     }
 
@@ -271,6 +275,8 @@ public sealed class WordToolTests
         word.Ok("word_list", "{'action':'apply','find':'Sales grew.','listType':'number'}");
         Assert.Contains("number L1 -> number L2", word.Ok("word_list", "{'action':'update','find':'Sales grew.','level':2}"));
         Assert.Contains("| body | Normal | number L2 | Sales grew.", word.Ok("word_list", "{'action':'list'}"));
+        word.Ok("word_list", "{'action':'update','find':'Sales grew.','restart':true}");
+        Assert.Equal(1, word.Doc.Paragraphs[2].Range.ListFormat.ListValue);
         word.Ok("word_list", "{'action':'delete','find':'Sales grew.'}", ignorePreview: true);
         Assert.Equal(0, word.Doc.Paragraphs[2].Range.ListFormat.ListType);
     }
@@ -282,6 +288,8 @@ public sealed class WordToolTests
 
         word.Ok("word_headerfooter", "{'action':'update','kind':'header','text':'ACME confidential'}");
         Assert.Equal("section=1 kind=header: ACME confidential", word.Ok("word_headerfooter", "{'action':'get','kind':'header'}"));
+        word.Ok("word_headerfooter", "{'action':'update','kind':'footer','text':'Page {{PAGE}} of the report'}");
+        Assert.Equal("Page  of the report\r", word.Doc.Sections[1].Footers[1].Range.Text);
         word.Ok("word_headerfooter", "{'action':'apply','differentFirstPage':true}");
         Assert.Equal(-1, word.Doc.Sections[1].PageSetup.DifferentFirstPageHeaderFooter);
         word.Ok("word_headerfooter", "{'action':'delete','kind':'header'}", ignorePreview: true);
