@@ -229,6 +229,8 @@ namespace OfficeHost
         internal readonly Dictionary<(int Row, int Column), ExcelCell> CellMap = new Dictionary<(int, int), ExcelCell>();
         internal readonly Dictionary<int, double> Widths = new Dictionary<int, double>();
         internal readonly Dictionary<int, double> Heights = new Dictionary<int, double>();
+        /// <summary>The blocks Range.Delete removed, in order.</summary>
+        internal readonly List<ExcelRange> Deletions = new List<ExcelRange>();
         private string _name;
         private string _password;
 

@@ -10,7 +10,8 @@ namespace OfficeHost
 {
     /// <summary>
     /// A block of a sheet's cells, rows R1..R2 and columns C1..C2 (1-based), as Excel's Range. A read over several
-    /// cells answers the one value they share, or DBNull when they differ, as Excel does; a write sets every cell.
+    /// cells answers the one value they share, or DBNull when they differ, as Excel does; a write sets every cell. A range
+    /// whose cells were all deleted after it was taken is gone, as in Excel: its EntireRow and EntireColumn then fail.
     /// </summary>
     public sealed class ExcelRange
     {
@@ -19,10 +20,12 @@ namespace OfficeHost
         private static readonly Regex Part = new Regex(@"^\$?([A-Za-z]{0,3})\$?([0-9]{0,7})$");
 
         internal readonly int R1, C1, R2, C2;
+        private readonly int _deletionsBefore;
 
         public ExcelRange(ExcelWorksheet worksheet, int r1, int c1, int r2, int c2)
         {
             Worksheet = worksheet;
+            _deletionsBefore = worksheet.Deletions.Count;
             R1 = Math.Min(r1, r2);
             C1 = Math.Min(c1, c2);
             R2 = Math.Max(r1, r2);
@@ -103,13 +106,21 @@ namespace OfficeHost
         public ExcelIndexed<ExcelRange> Resize => new ExcelIndexed<ExcelRange>((rows, columns) => new ExcelRange(Worksheet, R1, C1,
             rows == null ? R2 : R1 + Convert.ToInt32(rows) - 1, columns == null ? C2 : C1 + Convert.ToInt32(columns) - 1));
 
-        public ExcelRange EntireRow => new ExcelRange(Worksheet, R1, 1, R2, MaxColumn);
+        public ExcelRange EntireRow => _live(new ExcelRange(Worksheet, R1, 1, R2, MaxColumn));
 
-        public ExcelRange EntireColumn => new ExcelRange(Worksheet, 1, C1, MaxRow, C2);
+        public ExcelRange EntireColumn => _live(new ExcelRange(Worksheet, 1, C1, MaxRow, C2));
 
         public void Insert(object Shift = null, object CopyOrigin = null) => Worksheet.ShiftCells(this, true);
 
-        public void Delete(object Shift = null) => Worksheet.ShiftCells(this, false);
+        public void Delete(object Shift = null)
+        {
+            Worksheet.ShiftCells(this, false);
+            Worksheet.Deletions.Add(this);
+        }
+
+        private ExcelRange _live(ExcelRange result) => Worksheet.Deletions.Skip(_deletionsBefore).Any(d => d.R1 <= R1 && R2 <= d.R2 && d.C1 <= C1 && C2 <= d.C2)
+            ? throw new COMException("Object required", unchecked((int)0x800A01A8))
+            : result;
 
         /// <summary>Puts a copy of the cells on the application's clipboard.</summary>
         public void Copy()

@@ -122,6 +122,8 @@ public sealed class ExcelToolTests : IDisposable
         Assert.Null(_excel.Sheet.Range["A2"].Value2);
         _excel.Ok("excel_range", "{\"action\":\"deleteRows\",\"address\":\"Sheet1!A2:A3\"}", confirmed: true);
         Assert.Equal("address=Sheet1!A2:B2\nvalues=North\t120\nformulas=North\t120", _excel.Ok("excel_range", "{\"action\":\"get\",\"address\":\"A2:B2\"}"));
+        _excel.Ok("excel_range", "{\"action\":\"deleteRows\",\"address\":\"A3\",\"count\":2}", confirmed: true);
+        Assert.Equal("West", _excel.Sheet.Range["A3"].Value2);
         var export = _excel.Run("excel_range", "{\"action\":\"export\",\"address\":\"A1:B2\",\"format\":\"csv\"}");
         Assert.Equal("Region,Sales\r\nNorth,120\r\n", File.ReadAllText(export.ArtifactPaths.Single()));
         Assert.Contains("exactly one of values= or formulas=", _excel.Fails("excel_range", "{\"action\":\"update\",\"address\":\"A1\"}"));

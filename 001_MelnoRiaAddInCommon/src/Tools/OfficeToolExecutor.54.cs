@@ -59,12 +59,15 @@ namespace MelnoRia.AddIn.Common.Tools
                 if (call.Preview) return OfficeToolExecutionResult.Preview(
                     string.Format("would {0} count={1} at {2}", call.Action, count, address));
 
-                // Each pass works on the same range, and an inserted or deleted row or column
-                // moves the rest, so every pass acts at the same address. A multi-row or
-                // multi-column range changes that many per pass: count=2 on a 3-row range inserts
-                // 6 rows.
+                // Each pass takes the range again at the same address, since a deleted range is
+                // gone, and an inserted or deleted row or column moves the rest, so every pass
+                // acts at the same address. A multi-row or multi-column range changes that many
+                // per pass: count=2 on a 3-row range inserts 6 rows.
+                dynamic sheet = targetRange.Worksheet;
+                string cells = Convert.ToString(targetRange.Address);
                 for (int i = 0; i < count; i++)
                 {
+                    targetRange = sheet.Range[cells];
                     switch (call.Action)
                     {
                         case "insertrows": targetRange.EntireRow.Insert(); break;
