@@ -80,7 +80,7 @@ namespace OfficeHost
         /// <summary>A new workbook "BookN" of one empty sheet.</summary>
         public ExcelWorkbook Add(object Template = null) => Show(new ExcelWorkbook(_application, NextName(), "Sheet1"));
 
-        /// <summary>A file that SaveCopyAs wrote, or a .csv, as a workbook named after the file.</summary>
+        /// <summary>A file that SaveCopyAs or SaveAs wrote, or a .csv, as a workbook named after the file.</summary>
         public ExcelWorkbook Open(string Filename) => Show(ExcelFile.Open(_application, Filename));
 
         internal string NextName() => "Book" + ++_untitled;
@@ -143,9 +143,12 @@ namespace OfficeHost
 
         public ExcelApplication Application { get; }
 
-        public string Name { get; }
+        public string Name { get; private set; }
 
         public string FullName => Name;
+
+        /// <summary>xlOpenXMLWorkbook (51) unless opened from or saved as another format.</summary>
+        public int FileFormat { get; internal set; } = 51;
 
         public ExcelSheets Worksheets { get; }
 
@@ -174,8 +177,16 @@ namespace OfficeHost
 
         public ExcelPivotCaches PivotCaches() => new ExcelPivotCaches();
 
-        /// <summary>Writes the sheets' values and formulas to the file; this workbook stays as it is.</summary>
-        public void SaveCopyAs(string Filename) => ExcelFile.Save(this, Filename);
+        /// <summary>Writes the sheets' values and formulas to the file in this workbook's format; this workbook stays as it is.</summary>
+        public void SaveCopyAs(string Filename) => ExcelFile.Save(this, Filename, FileFormat);
+
+        /// <summary>Writes the file in the given format (default: this workbook's), which the workbook then is, named after the file.</summary>
+        public void SaveAs(string Filename, object FileFormat = null)
+        {
+            this.FileFormat = FileFormat == null ? this.FileFormat : Convert.ToInt32(FileFormat);
+            ExcelFile.Save(this, Filename, this.FileFormat);
+            Name = System.IO.Path.GetFileName(Filename);
+        }
 
         /// <summary>Closes the workbook and its window; there is no file of its own to save changes to.</summary>
         public void Close(object SaveChanges = null) => Application.Workbooks.Close(this);

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -9,15 +11,22 @@ namespace OfficeHost
 {
     /// <summary>
     /// The stand-in's workbook file. Writing and reading .xlsx is Excel's work; here a workbook is saved as plain XML:
-    /// its sheets in tab order, each with the cells that hold a value or a formula. That file, whatever its extension,
-    /// is what the stand-in opens, and so is a .csv (comma-separated, quotes doubled), its fields entered as typed.
+    /// its file format (the XlFileFormat number) and its sheets in tab order, each with the cells that hold a value or a
+    /// formula. That file is what the stand-in opens, unless its extension names another format than the one saved (as
+    /// Excel refuses it), and so is a .csv (comma-separated, quotes doubled), its fields entered as typed.
     /// </summary>
     internal static class ExcelFile
     {
         private static readonly Regex CsvField = new Regex("(?:^|,)(\"(?:[^\"]|\"\")*\"|[^,]*)");
 
-        public static void Save(ExcelWorkbook workbook, string fileName) =>
-            new XElement("workbook", workbook.Worksheets.Cast<ExcelWorksheet>().Select(sheet => new XElement("sheet",
+        /// <summary>The XlFileFormat each workbook extension stands for.</summary>
+        private static readonly Dictionary<string, int> Formats = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        {
+            [".xlsx"] = 51, [".xlsm"] = 52, [".xlsb"] = 50, [".xls"] = 56,
+        };
+
+        public static void Save(ExcelWorkbook workbook, string fileName, int format) =>
+            new XElement("workbook", new XAttribute("format", format), workbook.Worksheets.Cast<ExcelWorksheet>().Select(sheet => new XElement("sheet",
                 new XAttribute("name", sheet.Name),
                 sheet.CellMap.Values.Where(c => c.Value != null).OrderBy(c => c.Row).ThenBy(c => c.Column).Select(c => new XElement("cell",
                     new XAttribute("row", c.Row), new XAttribute("column", c.Column),
@@ -44,7 +53,10 @@ namespace OfficeHost
             }
 
             var saved = XElement.Load(fileName);
-            var workbook = new ExcelWorkbook(application, name, saved.Elements("sheet").Select(s => (string)s.Attribute("name")).ToArray());
+            int format = (int?)saved.Attribute("format") ?? 51;
+            if (Formats.TryGetValue(Path.GetExtension(fileName), out int named) && named != format)
+                throw new COMException("Excel cannot open the file '" + name + "' because the file format or file extension is not valid.", unchecked((int)0x800A03EC));
+            var workbook = new ExcelWorkbook(application, name, saved.Elements("sheet").Select(s => (string)s.Attribute("name")).ToArray()) { FileFormat = format };
             foreach (var sheet in saved.Elements("sheet"))
                 foreach (var cell in sheet.Elements("cell"))
                 {

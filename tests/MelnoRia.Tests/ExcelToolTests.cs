@@ -85,6 +85,8 @@ public sealed class ExcelToolTests : IDisposable
         Assert.Equal(-4135, _excel.App.Calculation);
         Assert.True(_excel.App.ActiveWorkbook.ProtectStructure);
         Assert.Equal("The password you supplied is not correct.", _excel.Fails("excel_workbook", "{\"action\":\"update\",\"protect\":false,\"password\":\"no\"}"));
+        _excel.App.ActiveWorkbook.SaveAs(Path.Combine(StandIn.NewDataHome(), "Budget.xlsm"), 52);
+        Assert.Equal("Budget.xlsx", _excel.App.Workbooks.Open(_excel.Run("excel_workbook", "{\"action\":\"export\"}").ArtifactPaths.Single()).Name);
     }
 
     [Fact]

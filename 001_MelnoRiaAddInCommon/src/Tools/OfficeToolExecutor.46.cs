@@ -138,7 +138,22 @@ namespace MelnoRia.AddIn.Common.Tools
             {
                 destination = Path.ChangeExtension(destination, ".xlsx");
             }
-            wb.SaveCopyAs(destination);
+            // SaveCopyAs keeps the workbook's own format, so a workbook that is not an .xlsx
+            // (xlOpenXMLWorkbook, 51) is copied under its own extension, opened from there and
+            // saved again as .xlsx.
+            if (Convert.ToInt32(wb.FileFormat) == 51)
+            {
+                wb.SaveCopyAs(destination);
+            }
+            else
+            {
+                string copy = Path.Combine(folder, Guid.NewGuid().ToString("N") + Path.GetExtension(Convert.ToString(wb.Name)));
+                wb.SaveCopyAs(copy);
+                dynamic opened = wb.Application.Workbooks.Open(copy);
+                try { opened.SaveAs(destination, 51); }
+                finally { opened.Close(false); }
+                File.Delete(copy);
+            }
             return OfficeFileExport.OkWithArtifact(destination, "exported=1 format=xlsx name=" + Path.GetFileName(destination));
         }
     }
