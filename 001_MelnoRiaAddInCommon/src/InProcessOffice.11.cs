@@ -25,8 +25,10 @@ namespace MelnoRia.AddIn.Common
                 {
                     dynamic sel = app.Selection;
                     addr = Convert.ToString(sel.Address) ?? "";
-                    // The value is cut to 2000 characters.
-                    value = Truncate(Convert.ToString(sel.Value2) ?? "", 2000);
+                    // The value is cut to 2000 characters. Several cells give a 2D array, read as
+                    // rows of tab-separated cells.
+                    object selected = sel.Value2;
+                    value = Truncate((selected is object[,] ? Tools.OfficeToolExecutor._excelValuesToText(selected) : Convert.ToString(selected)) ?? "", 2000);
                 }
                 catch { }
                 return new {

@@ -117,7 +117,7 @@ namespace OfficeHost
 
         public ExcelWorkbook Parent { get; }
 
-        /// <summary>The active cell; Range.Activate moves it.</summary>
+        /// <summary>The active cell, or the range Range.Select selected; Range.Activate moves it.</summary>
         public ExcelRange Selection { get; internal set; }
 
         public bool FreezePanes { get; set; }

@@ -244,6 +244,13 @@ namespace OfficeHost
             Application.ActiveWindow.Selection = this[1, 1];
         }
 
+        /// <summary>The range's sheet becomes active and the range the selection.</summary>
+        public void Select()
+        {
+            Worksheet.Activate();
+            Application.ActiveWindow.Selection = this;
+        }
+
         public void BorderAround(object LineStyle = null, object Weight = null, object ColorIndex = null, object Color = null)
         {
             int style = LineStyle == null ? 1 : Convert.ToInt32(LineStyle);

@@ -78,6 +78,9 @@ public sealed class ExcelToolTests : IDisposable
         string digest = _excel.Ok("excel_workbook", "{\"action\":\"get\"}");
         Assert.Contains("name=Book1\nactiveSheet=Sheet1", digest);
         Assert.Contains("Sheet1 used=A1:B5 row1=Region|Sales types=text|number", digest);
+        _excel.Sheet.Range["A1:B2"].Select();
+        var status = JsonDocument.Parse(JsonSerializer.Serialize(InProcessOffice.ReadOpenItemPayload(new OfficeHostSurface("excel", _excel.App.ActiveWindow, 0)))).RootElement;
+        Assert.Equal("Region\tSales\nNorth\t120", status.GetProperty("selectedValue").GetString());
 
         _excel.Preview("excel_workbook", "{\"action\":\"update\",\"calculation\":\"manual\",\"preview\":true}");
         Assert.Equal(-4105, _excel.App.Calculation);

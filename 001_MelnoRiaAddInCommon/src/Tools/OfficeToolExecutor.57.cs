@@ -45,7 +45,7 @@ namespace MelnoRia.AddIn.Common.Tools {
             } catch { return requested; }
         }
 
-        private static string _excelValuesToText(object raw) {
+        internal static string _excelValuesToText(object raw) {
             if (raw == null) return "";
             object[,] arr = raw as object[,];
             if (arr != null) {
