@@ -347,6 +347,15 @@ namespace OfficeHost
 
         public void Move(object Before = null, object After = null) => Parent.Worksheets.Place(this, Before, After);
 
+        /// <summary>Removes the sheet; when it was active, the sheet after it (before it, when it was last) becomes active.</summary>
+        public void Delete()
+        {
+            int at = Parent.Worksheets.Cast<ExcelWorksheet>().ToList().IndexOf(this);
+            Parent.Worksheets.Remove(this);
+            if (Parent.ActiveSheet == this)
+                Parent.ActiveSheet = Parent.Worksheets[Math.Min(at + 1, Parent.Worksheets.Count)];
+        }
+
         /// <summary>
         /// A copy "Name (2)" of the cells, widths and heights, placed before or after a sheet of this workbook; it becomes
         /// active. With no position the copy, of the same name, is the one sheet of a new active workbook. Tables,

@@ -65,9 +65,10 @@ namespace MelnoRia.AddIn.Common.Tools
                     newWs = wb.Worksheets.Add(Before: wb.Worksheets.Item(1));
                 else
                     newWs = wb.Worksheets.Add(After: wb.Worksheets.Item((int)wb.Worksheets.Count));
-                // The sheet already exists when the name is set, so a rejected name leaves it in
-                // the workbook under its default name.
-                newWs.Name = name;
+                // The sheet already exists when the name is set, so a rejected name deletes it
+                // again.
+                try { newWs.Name = name; }
+                catch { newWs.Delete(); throw; }
                 // A missing position is reported as end because the new sheet is placed last.
                 return OfficeToolExecutionResult.Ok("worksheetCreated=" + name + " place=" + _excelSheetPlaceLabel(before, after, pos ?? "end"));
             }
