@@ -134,6 +134,7 @@ namespace MelnoRia.AddIn.Common.Tools
                     {
                         target.TextFrame2.TextRange.Font.Fill.ForeColor.RGB = ExcelOleColor.Parse(font);
                     }
+                    catch (OfficeToolArgumentException) { throw; }
                     catch
                     {
                         // By this point the position, size, fill and line may already be applied,

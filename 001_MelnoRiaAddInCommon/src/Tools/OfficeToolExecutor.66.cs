@@ -70,19 +70,21 @@ namespace MelnoRia.AddIn.Common.Tools
             }
             if (!string.IsNullOrWhiteSpace(text))
             {
-                // Text is set after creation, so a shape type that rejects text is reported as an
-                // argument error.
+                // Text is set after creation, so a shape type that rejects text is deleted again
+                // and reported as an argument error.
                 try { shape.TextFrame2.TextRange.Text = text; }
-                catch { throw new OfficeToolArgumentException("shapeType=" + shapeType + " cannot carry text."); }
+                catch { shape.Delete(); throw new OfficeToolArgumentException("shapeType=" + shapeType + " cannot carry text."); }
             }
 
             var notes = new List<string>();
-            _applyShapeFillLine(shape, call.GetString("fill"), call.GetString("line"), notes, preview: false);
+            try { _applyShapeFillLine(shape, call.GetString("fill"), call.GetString("line"), notes, preview: false); }
+            catch { shape.Delete(); throw; }
             string fontColor = call.GetString("fontColor");
             if (!string.IsNullOrWhiteSpace(fontColor))
             {
                 try { shape.TextFrame2.TextRange.Font.Fill.ForeColor.RGB = ExcelOleColor.Parse(fontColor); }
-                catch { throw new OfficeToolArgumentException("shapeType=" + shapeType + " has no text frame for fontColor."); }
+                catch (OfficeToolArgumentException) { shape.Delete(); throw; }
+                catch { shape.Delete(); throw new OfficeToolArgumentException("shapeType=" + shapeType + " has no text frame for fontColor."); }
             }
 
             // Counted after the add, so this is the 1-based position of the newest shape.
