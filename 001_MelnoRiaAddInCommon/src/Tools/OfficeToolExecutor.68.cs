@@ -31,7 +31,7 @@ namespace MelnoRia.AddIn.Common.Tools
             if (call.Action == "clear")
             {
                 if (call.Preview) return OfficeToolExecutionResult.Preview("would clear validation at " + address);
-                try { target.Validation.Delete(); } catch { }
+                target.Validation.Delete();
                 return OfficeToolExecutionResult.Ok("validationCleared address=" + address);
             }
 
