@@ -80,7 +80,7 @@ namespace OfficeHost
         /// <summary>A new workbook "BookN" of one empty sheet.</summary>
         public ExcelWorkbook Add(object Template = null) => Show(new ExcelWorkbook(_application, NextName(), "Sheet1"));
 
-        /// <summary>A file that SaveCopyAs wrote, or a .csv, as a workbook named after the file.</summary>
+        /// <summary>A file that SaveCopyAs or SaveAs wrote, or a .csv, as a workbook named after the file.</summary>
         public ExcelWorkbook Open(string Filename) => Show(ExcelFile.Open(_application, Filename));
 
         internal string NextName() => "Book" + ++_untitled;
@@ -117,7 +117,7 @@ namespace OfficeHost
 
         public ExcelWorkbook Parent { get; }
 
-        /// <summary>The active cell; Range.Activate moves it.</summary>
+        /// <summary>The active cell, or the range Range.Select selected; Range.Activate moves it.</summary>
         public ExcelRange Selection { get; internal set; }
 
         public bool FreezePanes { get; set; }
@@ -143,9 +143,12 @@ namespace OfficeHost
 
         public ExcelApplication Application { get; }
 
-        public string Name { get; }
+        public string Name { get; private set; }
 
         public string FullName => Name;
+
+        /// <summary>xlOpenXMLWorkbook (51) unless opened from or saved as another format.</summary>
+        public int FileFormat { get; internal set; } = 51;
 
         public ExcelSheets Worksheets { get; }
 
@@ -174,8 +177,16 @@ namespace OfficeHost
 
         public ExcelPivotCaches PivotCaches() => new ExcelPivotCaches();
 
-        /// <summary>Writes the sheets' values and formulas to the file; this workbook stays as it is.</summary>
-        public void SaveCopyAs(string Filename) => ExcelFile.Save(this, Filename);
+        /// <summary>Writes the sheets' values and formulas to the file in this workbook's format; this workbook stays as it is.</summary>
+        public void SaveCopyAs(string Filename) => ExcelFile.Save(this, Filename, FileFormat);
+
+        /// <summary>Writes the file in the given format (default: this workbook's), which the workbook then is, named after the file.</summary>
+        public void SaveAs(string Filename, object FileFormat = null)
+        {
+            this.FileFormat = FileFormat == null ? this.FileFormat : Convert.ToInt32(FileFormat);
+            ExcelFile.Save(this, Filename, this.FileFormat);
+            Name = System.IO.Path.GetFileName(Filename);
+        }
 
         /// <summary>Closes the workbook and its window; there is no file of its own to save changes to.</summary>
         public void Close(object SaveChanges = null) => Application.Workbooks.Close(this);
@@ -229,6 +240,8 @@ namespace OfficeHost
         internal readonly Dictionary<(int Row, int Column), ExcelCell> CellMap = new Dictionary<(int, int), ExcelCell>();
         internal readonly Dictionary<int, double> Widths = new Dictionary<int, double>();
         internal readonly Dictionary<int, double> Heights = new Dictionary<int, double>();
+        /// <summary>The blocks Range.Delete removed, in order.</summary>
+        internal readonly List<ExcelRange> Deletions = new List<ExcelRange>();
         private string _name;
         private string _password;
 
@@ -333,6 +346,15 @@ namespace OfficeHost
         }
 
         public void Move(object Before = null, object After = null) => Parent.Worksheets.Place(this, Before, After);
+
+        /// <summary>Removes the sheet; when it was active, the sheet after it (before it, when it was last) becomes active.</summary>
+        public void Delete()
+        {
+            int at = Parent.Worksheets.Cast<ExcelWorksheet>().ToList().IndexOf(this);
+            Parent.Worksheets.Remove(this);
+            if (Parent.ActiveSheet == this)
+                Parent.ActiveSheet = Parent.Worksheets[Math.Min(at + 1, Parent.Worksheets.Count)];
+        }
 
         /// <summary>
         /// A copy "Name (2)" of the cells, widths and heights, placed before or after a sheet of this workbook; it becomes

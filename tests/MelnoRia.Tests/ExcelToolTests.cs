@@ -78,6 +78,9 @@ public sealed class ExcelToolTests : IDisposable
         string digest = _excel.Ok("excel_workbook", "{\"action\":\"get\"}");
         Assert.Contains("name=Book1\nactiveSheet=Sheet1", digest);
         Assert.Contains("Sheet1 used=A1:B5 row1=Region|Sales types=text|number", digest);
+        _excel.Sheet.Range["A1:B2"].Select();
+        var status = JsonDocument.Parse(JsonSerializer.Serialize(InProcessOffice.ReadOpenItemPayload(new OfficeHostSurface("excel", _excel.App.ActiveWindow, 0)))).RootElement;
+        Assert.Equal("Region\tSales\nNorth\t120", status.GetProperty("selectedValue").GetString());
 
         _excel.Preview("excel_workbook", "{\"action\":\"update\",\"calculation\":\"manual\",\"preview\":true}");
         Assert.Equal(-4105, _excel.App.Calculation);
@@ -85,6 +88,8 @@ public sealed class ExcelToolTests : IDisposable
         Assert.Equal(-4135, _excel.App.Calculation);
         Assert.True(_excel.App.ActiveWorkbook.ProtectStructure);
         Assert.Equal("The password you supplied is not correct.", _excel.Fails("excel_workbook", "{\"action\":\"update\",\"protect\":false,\"password\":\"no\"}"));
+        _excel.App.ActiveWorkbook.SaveAs(Path.Combine(StandIn.NewDataHome(), "Budget.xlsm"), 52);
+        Assert.Equal("Budget.xlsx", _excel.App.Workbooks.Open(_excel.Run("excel_workbook", "{\"action\":\"export\"}").ArtifactPaths.Single()).Name);
     }
 
     [Fact]
@@ -122,6 +127,8 @@ public sealed class ExcelToolTests : IDisposable
         Assert.Null(_excel.Sheet.Range["A2"].Value2);
         _excel.Ok("excel_range", "{\"action\":\"deleteRows\",\"address\":\"Sheet1!A2:A3\"}", confirmed: true);
         Assert.Equal("address=Sheet1!A2:B2\nvalues=North\t120\nformulas=North\t120", _excel.Ok("excel_range", "{\"action\":\"get\",\"address\":\"A2:B2\"}"));
+        _excel.Ok("excel_range", "{\"action\":\"deleteRows\",\"address\":\"A3\",\"count\":2}", confirmed: true);
+        Assert.Equal("West", _excel.Sheet.Range["A3"].Value2);
         var export = _excel.Run("excel_range", "{\"action\":\"export\",\"address\":\"A1:B2\",\"format\":\"csv\"}");
         Assert.Equal("Region,Sales\r\nNorth,120\r\n", File.ReadAllText(export.ArtifactPaths.Single()));
         Assert.Contains("exactly one of values= or formulas=", _excel.Fails("excel_range", "{\"action\":\"update\",\"address\":\"A1\"}"));
