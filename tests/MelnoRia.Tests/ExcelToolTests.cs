@@ -266,6 +266,12 @@ public sealed class ExcelToolTests : IDisposable
         _excel.Ok("excel_shape", "{\"action\":\"delete\",\"shapeIndex\":1}", confirmed: true);
         Assert.Equal("sheet=Sheet1 shape=1 type=textBox name=TextBox 1\ntext=Checked\nleft=96 top=30 w=160 h=80", _excel.Ok("excel_shape", "{\"action\":\"get\",\"shapeIndex\":1}"));
         Assert.Contains("PLACE_REQUIRED", _excel.Fails("excel_shape", "{\"action\":\"create\",\"shapeType\":\"rect\",\"left\":5}"));
+        // A number sent as a string reads the same on a machine whose decimal separator is a comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { _excel.Ok("excel_shape", "{\"action\":\"update\",\"shapeIndex\":1,\"width\":\"10.5\"}"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(10.5, (double)_excel.Sheet.Shapes[1].Width);
     }
 
     [Fact]
