@@ -36,8 +36,9 @@ namespace MelnoRia.AddIn.Common
                         if ((int)shape.HasTextFrame != -1) continue;
                         string t = Convert.ToString(shape.TextFrame.TextRange.Text) ?? "";
                         // Placeholder type 1 is the title placeholder, so its text goes to
-                        // currentSlideText and all other text is joined with newlines.
-                        if (shape.PlaceholderFormat != null && (int)shape.PlaceholderFormat.Type == 1) currentSlideText = t;
+                        // currentSlideText and all other text is joined with newlines. Only a
+                        // placeholder shape (type 14) has a PlaceholderFormat; on others it throws.
+                        if ((int)shape.Type == 14 && (int)shape.PlaceholderFormat.Type == 1) currentSlideText = t;
                         else allSlidesText += (allSlidesText.Length > 0 ? "\n" : "") + t;
                     }
                 }

@@ -103,6 +103,7 @@ public sealed class PowerPointToolTests : IDisposable
         Ok("slide", "{\"action\":\"update\",\"index\":3,\"notes\":\"Say hello\",\"hidden\":true}");
         Assert.Equal("index=3\ntitle=Next steps\ntext=Next steps\nOpen two new regions.\nnotes=Say hello", Ok("slide", "{\"action\":\"get\",\"index\":3}"));
         Assert.Equal("slideMoved from=3 to=1 position=start", Ok("slide", "{\"action\":\"move\",\"index\":3,\"position\":\"start\"}"));
+        Assert.Equal("slideMoved from=2 to=2 position=after", Ok("slide", "{\"action\":\"move\",\"index\":2,\"position\":\"after\"}"));
         Assert.Equal("slides=3\ns1 title=Next steps hidden=True\ns2 title=Quarterly review hidden=False\ns3 title= hidden=False",
             Ok("slide", "{\"action\":\"list\"}"));
     }
@@ -118,6 +119,15 @@ public sealed class PowerPointToolTests : IDisposable
         Assert.Equal("slide=2 shapes=0\n", Ok("content", "{\"action\":\"get\",\"index\":2}"));
         Ok("content", "{\"action\":\"ungroup\",\"index\":2,\"shapeIndex\":1}");
         Assert.Equal("slide=2 shapes=2\nshape=1 text=Next steps\nshape=2 text=Go north", Ok("content", "{\"action\":\"get\",\"index\":2}"));
+    }
+
+    [Fact]
+    public void Pane_read_takes_the_title_and_every_text_box_of_the_current_slide()
+    {
+        _host.Deck.Slides[1].Shapes.AddTextbox(1, 10, 500, 200, 30).TextFrame.TextRange.Text = "See appendix";
+        var read = JsonDocument.Parse(JsonSerializer.Serialize(InProcessOffice.ReadOpenItemPayload())).RootElement;
+        Assert.Equal(("Quarterly review", "Sales grew by twelve percent.\nSee appendix"),
+            (read.GetProperty("currentSlideText").GetString(), read.GetProperty("allSlidesText").GetString()));
     }
 
     [Fact]

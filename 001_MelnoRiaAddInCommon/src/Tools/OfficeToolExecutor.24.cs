@@ -33,7 +33,8 @@ namespace MelnoRia.AddIn.Common.Tools
             if (call.HasProperty("bold") ||
                 call.HasProperty("fontName") ||
                 call.HasProperty("fontSize") ||
-                call.HasProperty("fontColor"))
+                call.HasProperty("fontColor") ||
+                call.HasProperty("font"))
             {
                 // HasTextFrame is an MsoTriState where -1 means true, so any other value (0 or a
                 // mixed state) rejects the font properties.
@@ -147,8 +148,7 @@ namespace MelnoRia.AddIn.Common.Tools
             changed.AddRange(_applyObjectBag(shape, call, "shape", call.Preview));
             if (call.HasProperty("font"))
             {
-                // Outside preview, an earlier position, fill or line change has already been
-                // written when this check fails.
+                // A shape without a text frame was already refused above, before any write.
                 if ((int)shape.HasTextFrame == -1)
                     changed.AddRange(_applyObjectBag(shape.TextFrame.TextRange.Font, call, "font", call.Preview));
                 else

@@ -89,10 +89,13 @@ namespace MelnoRia.AddIn.Common.Tools
             // single-cell path, which then requires row, column and text.
             if (updateValues.Count > 0)
             {
+                // The matrix is not clipped to the table's size: one that does not fit is refused
+                // before any cell is written. Entry [0][0] goes to cell (1,1).
+                int tableRows = (int)pwrShape.Table.Rows.Count, tableCols = (int)pwrShape.Table.Columns.Count;
+                if (updateValues.Count > tableRows || updateValues.Exists(r => r.Count > tableCols))
+                    throw new OfficeToolArgumentException($"values do not fit the {tableRows}x{tableCols} table.");
                 if (call.Preview)
                     return OfficeToolExecutionResult.Preview($"would update table slide={slideIdx} shape={shapeIndex}");
-                // The matrix is not clipped to the table's size here. Entry [0][0] goes to cell
-                // (1,1).
                 for (int r = 0; r < updateValues.Count; r++)
                     for (int c = 0; c < updateValues[r].Count; c++)
                         pwrShape.Table.Cell(r + 1, c + 1).Shape.TextFrame.TextRange.Text = updateValues[r][c];
