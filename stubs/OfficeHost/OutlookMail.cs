@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,6 +99,13 @@ namespace OfficeHost
 
         public OutlookAttachments Attachments { get; } = new OutlookAttachments();
 
+        /// <summary>The mail this one answers; null for a conversation's first mail.</summary>
+        internal OutlookMailItem Answers;
+
+        internal OutlookConversation Conversation;
+
+        public OutlookConversation GetConversation() => Conversation ?? new OutlookConversation(this);
+
         public OutlookMailItem Reply() => _response("RE: ", SenderName, "");
 
         public OutlookMailItem ReplyAll()
@@ -122,14 +130,15 @@ namespace OfficeHost
 
         private OutlookFolder _folder() => Parent ?? Home;
 
-        /// <summary>A new draft in Drafts: an empty compose part above a header block (Outlook's grey-bordered div) and
-        /// the original body.</summary>
+        /// <summary>A new draft in Drafts, answering this mail in its conversation: an empty compose part above a header
+        /// block (Outlook's grey-bordered div) and the original body.</summary>
         private OutlookMailItem _response(string prefix, string to, string cc)
         {
             var original = Regex.Match(_html, @"(?is)<body\b[^>]*>(.*?)</body>");
             string E(string s) => WebUtility.HtmlEncode(s ?? "");
-            return new OutlookMailItem
+            return GetConversation().Add(new OutlookMailItem
             {
+                Answers = this,
                 Home = _folder().Store.GetDefaultFolder(OutlookNamespace.FolderDrafts),
                 Subject = prefix + Subject,
                 To = to,
@@ -137,7 +146,38 @@ namespace OfficeHost
                 HTMLBody = "<html><body><p></p><div style=\"border:none;border-top:solid #E1E1E1 1.0pt;padding:3.0pt 0cm 0cm 0cm\">"
                     + $"<p><b>From:</b> {E(SenderName)}<br><b>Sent:</b> {ReceivedTime:f}<br><b>To:</b> {E(To)}<br><b>Subject:</b> {E(Subject)}</p></div>"
                     + (original.Success ? original.Groups[1].Value : _html) + "</body></html>",
-            };
+            });
+        }
+    }
+
+    /// <summary>A mail's thread: each mail under the one it answers, the mails that answer none at the top. Its lists
+    /// are Outlook's SimpleItems (Count, Item(i)).</summary>
+    public sealed class OutlookConversation
+    {
+        private readonly List<OutlookMailItem> _mails = new List<OutlookMailItem>();
+
+        internal OutlookConversation(OutlookMailItem first) => Add(first);
+
+        /// <summary>Null for a mail at the top.</summary>
+        public object GetParent(object item) => ((OutlookMailItem)item).Answers;
+
+        public OutlookList<OutlookMailItem> GetRootItems() => _answering(null);
+
+        public OutlookList<OutlookMailItem> GetChildren(object item) => _answering(item);
+
+        internal OutlookMailItem Add(OutlookMailItem mail)
+        {
+            mail.Conversation = this;
+            _mails.Add(mail);
+            return mail;
+        }
+
+        private OutlookList<OutlookMailItem> _answering(object mail)
+        {
+            var list = new OutlookList<OutlookMailItem>();
+            foreach (var answer in _mails.Where(m => m.Answers == mail))
+                list.Add(answer);
+            return list;
         }
     }
 

@@ -156,6 +156,15 @@ public sealed class OutlookToolTests : OutlookToolHost
         Assert.Equal(new[] { "numbers.csv", "numbers.csv", "numbers.csv" },
             ((OutlookMailItem)Outlook.ActiveInspector().CurrentItem).Attachments.Cast<OutlookAttachment>().Select(a => a.FileName));
         Assert.Equal(2, Kickoff.Attachments.Count);
+
+        // A second answer to Ben's mail: the parent is the sent first answer with the file, below Ben's in the conversation.
+        var budget = Deliver("Ben Ode", "Budget", "<p>Numbers?</p>", DateTime.Now);
+        var answer = budget.Reply();
+        answer.Attachments.Add(csv);
+        answer.Sent = true;
+        answer.Move(Folder(5));
+        budget.Reply().Display();
+        Assert.EndsWith("\n#1 name=numbers.csv size=12 kind=file", Ok("outlook_attachment", "{'action':'list','source':'parent'}"));
     }
 
     [Fact]

@@ -77,7 +77,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 if (conv2 != null)
                 {
                     _outlookCollectConversationMails(
-                        openItem,
+                        conv2,
                         conv2.GetRootItems(),
                         candidates,
                         depth: 0);
