@@ -216,6 +216,7 @@ public sealed class OutlookToolTests : OutlookToolHost
         Fails("outlook_appointment", "{'action':'create','subject':'x','start':'soon','end':'later'}");
         Fails("outlook_appointment", "{'action':'get','index':9}");
         Fails("outlook_appointment", "{'action':'update','index':1}");
+        Fails("outlook_appointment", "{'action':'update','index':1,'start':'soon'}");
     }
 
     [Fact]

@@ -209,11 +209,13 @@ namespace MelnoRia.AddIn.Common.Tools
             string newStart = call.GetString("start");
             if (!string.IsNullOrWhiteSpace(newStart))
             {
+                if (!DateTime.TryParse(newStart, out _)) throw new OfficeToolArgumentException("start must be a parseable datetime (ISO-local preferred).");
                 changes.Add("start=" + newStart);
             }
             string newEnd = call.GetString("end");
             if (!string.IsNullOrWhiteSpace(newEnd))
             {
+                if (!DateTime.TryParse(newEnd, out _)) throw new OfficeToolArgumentException("end must be a parseable datetime (ISO-local preferred).");
                 changes.Add("end=" + newEnd);
             }
             string newBody = call.GetString("body");
@@ -244,8 +246,8 @@ namespace MelnoRia.AddIn.Common.Tools
                     "action=update needs at least one field (subject, start, end, body, location, allDay, categories) "
                     + "or appointment={…}.");
             }
-            // Preview returns before any write. Start and end are echoed as raw strings and are
-            // not parsed here.
+            // Preview returns before any write. Start and end are echoed as raw strings; they
+            // were checked to parse above.
             if (call.Preview)
             {
                 changes.AddRange(OfficePropertyBag.PreviewLines(bag, "appointment"));
@@ -259,7 +261,6 @@ namespace MelnoRia.AddIn.Common.Tools
             if (!string.IsNullOrWhiteSpace(newStart))
             {
                 DateTime parsed;
-                // An unparseable value leaves Start as it was.
                 if (DateTime.TryParse(newStart, out parsed))
                 {
                     target.Start = parsed;

@@ -87,8 +87,9 @@ namespace MelnoRia.AddIn.Common.Tools
             string newSubject = call.GetString("subject");
             if (!string.IsNullOrWhiteSpace(newSubject)) updateChanges.Add("subject=" + newSubject);
             string dueDateU = call.GetString("dueDate");
-            // Preview shows the raw dueDate text, even when it will later fail to parse and be
-            // skipped.
+            // Preview shows the raw dueDate text; one that does not parse is refused here.
+            if (!string.IsNullOrWhiteSpace(dueDateU) && !DateTime.TryParse(dueDateU, out _))
+                throw new OfficeToolArgumentException("dueDate must be a parseable date (ISO preferred).");
             if (!string.IsNullOrWhiteSpace(dueDateU)) updateChanges.Add("due=" + dueDateU);
             string newBody = call.GetString("body");
             if (!string.IsNullOrWhiteSpace(newBody)) updateChanges.Add("body");
