@@ -144,7 +144,7 @@ namespace MelnoRia.AddIn.Common.Tools
                     draft.Save();
                     // The draft is saved before the move, so a failed move still leaves a saved
                     // draft in its default folder.
-                    draft.Move(targetFolder);
+                    draft = draft.Move(targetFolder);
                     try { draft.Display(false); } catch { }
                     return OfficeToolExecutionResult.Ok(string.Format(
                         "draftCreated=new html={0} ",

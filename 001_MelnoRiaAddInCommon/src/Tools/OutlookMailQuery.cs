@@ -129,7 +129,8 @@ public static class OutlookMailQuery
         if (string.IsNullOrWhiteSpace(body)) return "";
 
         var sb = new StringBuilder(Math.Min(body!.Length, maxChars + 1));
-        var lastWasSpace = false;
+        // Starting as if after a space drops leading whitespace, which would otherwise use up maxChars.
+        var lastWasSpace = true;
         foreach (var ch in body)
         {
             var c = char.IsWhiteSpace(ch) ? ' ' : ch;
