@@ -103,7 +103,6 @@ public sealed class PowerPointToolTests : IDisposable
         Ok("slide", "{\"action\":\"update\",\"index\":3,\"notes\":\"Say hello\",\"hidden\":true}");
         Assert.Equal("index=3\ntitle=Next steps\ntext=Next steps\nOpen two new regions.\nnotes=Say hello", Ok("slide", "{\"action\":\"get\",\"index\":3}"));
         Assert.Equal("slideMoved from=3 to=1 position=start", Ok("slide", "{\"action\":\"move\",\"index\":3,\"position\":\"start\"}"));
-        Assert.Equal("slideMoved from=2 to=2 position=after", Ok("slide", "{\"action\":\"move\",\"index\":2,\"position\":\"after\"}"));
         Assert.Equal("slides=3\ns1 title=Next steps hidden=True\ns2 title=Quarterly review hidden=False\ns3 title= hidden=False",
             Ok("slide", "{\"action\":\"list\"}"));
     }

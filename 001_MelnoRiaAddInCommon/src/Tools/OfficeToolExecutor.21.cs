@@ -14,10 +14,9 @@ namespace MelnoRia.AddIn.Common.Tools
             if (position == "end") return forCreate ? count + 1 : count;
             int idx = call.RequireInt("index");
             if (idx < 1 || idx > count) throw new OfficeToolArgumentException($"index={idx} out of range 1..{count}.");
-            // A moved slide leaves its place first, so a place after it sits one lower.
-            if (position == "before") return movingFrom > 0 && movingFrom < idx ? idx - 1 : idx;
+            if (position == "before") return idx;
             // Moving after the last slide clamps to count.
-            if (position == "after") return forCreate ? idx + 1 : Math.Min(count, movingFrom > 0 && movingFrom <= idx ? idx : idx + 1);
+            if (position == "after") return forCreate ? idx + 1 : Math.Min(count, idx + 1);
             throw new OfficeToolArgumentException($"position='{position}' is not valid for slide sequence place.");
         }
     }
