@@ -340,7 +340,10 @@ namespace OfficeHost
         }
     }
 
-    /// <summary>Borders: each side (by index) keeps its line style, colour and width; a table's are switched on as a whole.</summary>
+    /// <summary>
+    /// Borders: each side (by Word's index, -1 top, -2 left, -3 bottom, -4 right, to -8) keeps its line style, colour and
+    /// width; a table's are switched on as a whole.
+    /// </summary>
     public sealed class WordBorders
     {
         private readonly Func<string, object, object> _get;
@@ -365,7 +368,8 @@ namespace OfficeHost
             set => _set("Enable", value);
         }
 
-        public WordBorder Item(int index) => new WordBorder(index, _get, _set);
+        public WordBorder Item(int index) => index >= -8 && index <= -1 ? new WordBorder(index, _get, _set)
+            : throw new ArgumentException("The requested member of the collection does not exist.");
     }
 
     public sealed class WordBorder

@@ -79,6 +79,8 @@ public sealed class WordToolTests
         string get = word.Ok("word_format", "{'action':'get','find':'Sales grew.'}");
         Assert.Contains("bold=True", get);
         Assert.Contains("direct=bold=-1, color=192, strikeThrough=-1", get);
+        Assert.Contains("border=none -> border=box", word.Ok("word_format", "{'action':'apply','find':'Sales grew.','border':'box'}"));
+        Assert.Equal(1, word.Doc.Paragraphs[2].Range.Borders.Item(-3).LineStyle);
         Assert.Contains("font.password is not a property", word.Call("word_format", "{'action':'apply','find':'Sales grew.','font':{'bold':true,'password':'x'}}").Error);
     }
 

@@ -13,11 +13,12 @@ namespace MelnoRia.AddIn.Common.Tools
             try
             {
                 dynamic borders = range.Borders;
-                // A line style of zero counts as no line; any other value counts as drawn.
-                bool left   = Convert.ToInt32(borders.Item(1).LineStyle) != 0;
-                bool top    = Convert.ToInt32(borders.Item(2).LineStyle) != 0;
-                bool bottom = Convert.ToInt32(borders.Item(3).LineStyle) != 0;
-                bool right  = Convert.ToInt32(borders.Item(4).LineStyle) != 0;
+                // A line style of zero counts as no line; any other value counts as drawn. Word's
+                // sides: -1 top, -2 left, -3 bottom, -4 right.
+                bool left   = Convert.ToInt32(borders.Item(-2).LineStyle) != 0;
+                bool top    = Convert.ToInt32(borders.Item(-1).LineStyle) != 0;
+                bool bottom = Convert.ToInt32(borders.Item(-3).LineStyle) != 0;
+                bool right  = Convert.ToInt32(borders.Item(-4).LineStyle) != 0;
 
                 if (left && top && right && bottom) return "box";
                 // Only the bottom edge drawn counts as bottom; every other partial combination

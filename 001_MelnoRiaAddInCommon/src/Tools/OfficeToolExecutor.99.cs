@@ -44,6 +44,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 color = WordFontColor.Parse(borderColor);
 
             const int wdLineStyleSingle = 1, wdLineStyleNone = 0;
+            const int wdBorderTop = -1, wdBorderLeft = -2, wdBorderBottom = -3, wdBorderRight = -4;
 
             void clearSide(int side)
             {
@@ -60,24 +61,24 @@ namespace MelnoRia.AddIn.Common.Tools
             switch (normalized)
             {
                 case "none":
-                    clearSide(1);
-                    clearSide(2);
-                    clearSide(3);
-                    clearSide(4);
+                    clearSide(wdBorderLeft);
+                    clearSide(wdBorderTop);
+                    clearSide(wdBorderBottom);
+                    clearSide(wdBorderRight);
                     break;
                 case "box":
-                    setSide(1);
-                    setSide(2);
-                    setSide(3);
-                    setSide(4);
+                    setSide(wdBorderLeft);
+                    setSide(wdBorderTop);
+                    setSide(wdBorderBottom);
+                    setSide(wdBorderRight);
                     break;
                 case "bottom":
                     // The other sides are cleared so borders from an earlier "box" do not remain
                     // around the bottom line.
-                    clearSide(1);
-                    clearSide(2);
-                    clearSide(4);
-                    setSide(3);
+                    clearSide(wdBorderLeft);
+                    clearSide(wdBorderTop);
+                    clearSide(wdBorderRight);
+                    setSide(wdBorderBottom);
                     break;
                 default:
                     // No side has been changed yet when this throws, so an unknown value leaves
