@@ -19,8 +19,8 @@ namespace MelnoRia.AddIn.Common.Tools
 		{
 			dynamic font = range.Font;
 			string text = WordTargets.ReadText(range);
-			// Emphasis flags compare against zero, so Word's -1 for true reads as true; highlight
-			// and alignment stay raw integer codes.
+			// Emphasis flags compare against zero, so Word's -1 for true reads as true, and Word's
+			// undefined value reads as mixed; highlight and alignment stay raw integer codes.
 			List<string> lines = new List<string> {
 				(occurrence > 0
 					? string.Format("occurrence={0} text={1}", occurrence, _shorten(text, TextPreviewChars))
@@ -32,9 +32,9 @@ namespace MelnoRia.AddIn.Common.Tools
 				string.Format(
 					"fontColor={0}",
 					WordFontColor.Format(Convert.ToInt32(font.Color))),
-				string.Format("bold={0}", Convert.ToInt32(font.Bold) != 0),
-				string.Format("italic={0}", Convert.ToInt32(font.Italic) != 0),
-				string.Format("underline={0}", Convert.ToInt32(font.Underline) != 0),
+				string.Format("bold={0}", _toggleText(font.Bold)),
+				string.Format("italic={0}", _toggleText(font.Italic)),
+				string.Format("underline={0}", _toggleText(font.Underline)),
 				string.Format("highlight={0}", Convert.ToInt32(range.HighlightColorIndex)),
 				string.Format("shading={0}", _describeShading(range))
 			};
@@ -48,5 +48,9 @@ namespace MelnoRia.AddIn.Common.Tools
 				: "direct=none (range matches its style)");
 			return string.Join("\n", lines);
 		}
+
+		/// <summary>A Word toggle as True or False, or mixed for Word's undefined value (set on part of the range).</summary>
+		private static string _toggleText(object value) =>
+			Convert.ToInt32(value) == ComMembers.Undefined ? "mixed" : (Convert.ToInt32(value) != 0).ToString();
 	}
 }

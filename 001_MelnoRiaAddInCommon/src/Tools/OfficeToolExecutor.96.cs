@@ -15,10 +15,10 @@ namespace MelnoRia.AddIn.Common.Tools
             fmt["fontSize"] = Convert.ToString(font.Size) ?? "";
             fmt["fontColor"] = (string)WordFontColor.Format(Convert.ToInt32(font.Color));
             // Any nonzero value counts as set, so COM true (-1) reads as "True"; for underline,
-            // every nonzero underline style counts too.
-            fmt["bold"] = (string)(Convert.ToInt32(font.Bold) != 0).ToString();
-            fmt["italic"] = (string)(Convert.ToInt32(font.Italic) != 0).ToString();
-            fmt["underline"] = (string)(Convert.ToInt32(font.Underline) != 0).ToString();
+            // every nonzero underline style counts too. Word's undefined value reads as "mixed".
+            fmt["bold"] = _toggleText(font.Bold);
+            fmt["italic"] = _toggleText(font.Italic);
+            fmt["underline"] = _toggleText(font.Underline);
             // Highlight stays a raw index number, unlike alignment below, which is turned into a
             // name.
             fmt["highlight"] = (string)Convert.ToString(Convert.ToInt32(range.HighlightColorIndex)) ?? "";
