@@ -227,7 +227,10 @@ namespace OfficeHost
         }
     }
 
-    /// <summary>A content control around a live range: 0 rich text, 3 drop-down list, 6 date, 8 check box.</summary>
+    /// <summary>
+    /// A content control around a live range: 0 rich text, 3 combo box, 4 drop-down list (its text is not written, an
+    /// entry's Select shows that entry), 6 date, 8 check box.
+    /// </summary>
     public sealed class WordContentControl
     {
         private readonly WordDocument _document;
@@ -239,6 +242,7 @@ namespace OfficeHost
             _document = document;
             Type = type;
             _range = range;
+            DropdownListEntries = new WordDropdownEntries(this);
         }
 
         public int Type { get; }
@@ -249,7 +253,7 @@ namespace OfficeHost
 
         public WordRange Range => _range;
 
-        public WordDropdownEntries DropdownListEntries { get; } = new WordDropdownEntries();
+        public WordDropdownEntries DropdownListEntries { get; }
 
         public bool Checked
         {
@@ -260,22 +264,31 @@ namespace OfficeHost
         /// <summary>Removes the control; its contents go too when asked.</summary>
         public void Delete(bool deleteContents = false)
         {
+            _document.ContentControlList.Remove(this);
             if (deleteContents)
                 _range.Text = "";
-            _document.ContentControlList.Remove(this);
         }
+
+        internal void Show(string text) => _document.Write(_range, _range.Start, _range.End, text);
     }
 
     public sealed class WordDropdownEntries : OfficeCollection<WordDropdownEntry>
     {
+        private readonly WordContentControl _control;
+
+        internal WordDropdownEntries(WordContentControl control) => _control = control;
+
         public WordDropdownEntry Add(string text, string value = "", object index = null) =>
-            Add(new WordDropdownEntry(text, value));
+            Add(new WordDropdownEntry(_control, text, value));
     }
 
     public sealed class WordDropdownEntry
     {
-        internal WordDropdownEntry(string text, string value)
+        private readonly WordContentControl _control;
+
+        internal WordDropdownEntry(WordContentControl control, string text, string value)
         {
+            _control = control;
             Text = text;
             Value = value;
         }
@@ -283,6 +296,8 @@ namespace OfficeHost
         public string Text { get; }
 
         public string Value { get; }
+
+        public void Select() => _control.Show(Text);
     }
 
     public sealed class WordContentControls : OfficeCollection<WordContentControl>

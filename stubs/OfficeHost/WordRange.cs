@@ -26,12 +26,14 @@ namespace OfficeHost
         public WordDocument Document => _story.Document;
 
         /// <summary>Writing replaces the span (kept as a tracked change while TrackRevisions is on in the main text);
-        /// a table cell keeps its end mark.</summary>
+        /// a table cell keeps its end mark, and a drop-down list content control's range is refused.</summary>
         public string Text
         {
             get => _story.Text.Substring(Start, End - Start);
             set
             {
+                if (Document.ContentControlList.Any(c => c.Type == 4 && c.Range.Story == _story && c.Range.Start == Start && c.Range.End == End))
+                    throw new InvalidOperationException("You are not allowed to edit this selection because it is protected.");
                 var cell = Document.CellHolding(this);
                 if (cell != null && End >= cell.Range.End - 1)
                     End = Math.Max(Start, cell.Range.End - 2);

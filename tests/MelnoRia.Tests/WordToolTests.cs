@@ -108,6 +108,7 @@ public sealed class WordToolTests
 
         word.Ok("word_contentcontrol", "{'action':'create','title':'State','choices':['Open','Done']}");
         word.Ok("word_contentcontrol", "{'action':'update','index':1,'value':'Done'}");
+        Assert.Equal(4, word.Doc.ContentControls[1].Type);
         Assert.Equal("Status: Done\r", word.Doc.Content.Text);
         Assert.Contains("type=dropdown\nvalue=Done", word.Ok("word_contentcontrol", "{'action':'get','index':1}"));
         Assert.True(word.Call("word_contentcontrol", "{'action':'delete','index':1}").RequiresPaneConfirm);

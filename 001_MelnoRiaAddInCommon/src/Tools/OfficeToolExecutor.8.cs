@@ -17,11 +17,11 @@ namespace MelnoRia.AddIn.Common.Tools
             switch (type)
             {
                 case 0: return "richText";
-                case 1: return "buildingBlock";
-                case 2: return "comboBox";
-                case 3: return "dropdown";
-                case 4: return "picture";
-                case 5: return "text";
+                case 1: return "text";
+                case 2: return "picture";
+                case 3: return "comboBox";
+                case 4: return "dropdown";
+                case 5: return "buildingBlock";
                 case 6: return "date";
                 case 7: return "group";
                 case 8: return "checkbox";

@@ -79,12 +79,12 @@ namespace MelnoRia.AddIn.Common.Tools
                     "dropdown",
                     "dropdown", "richText", "date", "checkbox");
 
-                // Any type other than richText, date or checkbox maps to 3, which is the dropdown
-                // case.
+                // Any type other than richText, date or checkbox maps to 4, Word's drop-down list
+                // (3 is the combo box, which takes free text).
                 int controlType = ctype == "richText" ? 0
                                : ctype == "date" ? 6
                                : ctype == "checkbox" ? 8
-                               : 3;
+                               : 4;
 
                 if (ctype == "dropdown")
                 {
@@ -188,9 +188,12 @@ namespace MelnoRia.AddIn.Common.Tools
             {
                 try
                 {
-                    // This runs only when setting the range text threw; if the entry lookup also
-                    // fails, that becomes an argument error.
-                    found.DropdownListEntries.Item(value).Select();
+                    // This runs only when setting the range text threw; entries are numbered, so
+                    // the one whose text is the value is looked up, and none becomes an argument error.
+                    dynamic entries = found.DropdownListEntries;
+                    int entry = 1;
+                    while (Convert.ToString(entries.Item(entry).Text) != value) entry++;
+                    entries.Item(entry).Select();
                 }
                 catch (Exception ex)
                 {
