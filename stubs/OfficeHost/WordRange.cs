@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace OfficeHost
 {
@@ -200,9 +202,23 @@ namespace OfficeHost
             Fields.Add(Duplicate.Collapsed(true), -1, code);
         }
 
-        /// <summary>Writes the range as a filtered HTML page whose pictures are copies of the files they came from.</summary>
+        /// <summary>
+        /// 12 (wdFormatXMLDocument): a .docx of the range's paragraphs; 10 (wdFormatFilteredHTML): a filtered HTML page whose
+        /// pictures are copies of the files they came from. No other format is written here.
+        /// </summary>
         public void ExportFragment(string fileName, object format = null)
         {
+            if (Convert.ToInt32(format) == 12)
+            {
+                XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+                using (var zip = new ZipArchive(System.IO.File.Create(fileName), ZipArchiveMode.Create))
+                using (var stream = zip.CreateEntry("word/document.xml").Open())
+                    new XDocument(new XElement(w + "document", new XElement(w + "body", Text.TrimEnd('\r').Split('\r')
+                        .Select(p => new XElement(w + "p", new XElement(w + "r", new XElement(w + "t", p))))))).Save(stream);
+                return;
+            }
+            if (Convert.ToInt32(format) != 10)
+                throw new ArgumentException("Only .docx and filtered HTML fragments are written here.");
             string folder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fileName), System.IO.Path.GetFileNameWithoutExtension(fileName) + "_files");
             var html = new System.Text.StringBuilder("<html><body><p>" + System.Net.WebUtility.HtmlEncode(Text) + "</p>");
             int n = 0;

@@ -66,6 +66,10 @@ public sealed class WordToolTests
         word.Ok("word_content", "{'action':'delete','find':'Costs rose.'}", ignorePreview: true);
         Assert.Equal("Report\rSales grew.\r\r", word.Doc.Content.Text);
         Assert.Contains("Markdown pipe tables", word.Call("word_content", "{'action':'create','position':'end','text':'|a|b|\\n|-|-|'}").Error);
+        string fragment = word.Call("word_content", "{'action':'export','find':'Report'}").ArtifactPaths.Single();
+        Assert.StartsWith("PK", File.ReadAllText(fragment));
+        word.Ok("word_content", "{'action':'create','position':'start','fileId':'f1','_tempPath':'" + fragment + "'}");
+        Assert.Equal("Report\rReport\rSales grew.\r\r", word.Doc.Content.Text);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace MelnoRia.AddIn.Common.Tools
                 "export needs one range. Address it with find= and occurrence=, or ref=whole.");
             WordRevisionMap.RejectIfDeleted(rs[0]);   // inside deleted text is already gone
             string path = Path.Combine(OfficeFileExport.NewFolder(), "fragment.docx");
-            rs[0].ExportFragment(path, 11);
+            rs[0].ExportFragment(path, 12);   // wdFormatXMLDocument: a .docx package
             // The call can return without writing a file; checking here keeps a missing file from
             // being returned as an artifact.
             if (!File.Exists(path)) throw new OfficeToolArgumentException("Word wrote no fragment for this range.");
@@ -40,7 +40,8 @@ namespace MelnoRia.AddIn.Common.Tools
 
         /// <summary>
         /// Insert another .docx's content at the target with Range.InsertFile. Position start/end
-        /// address the whole document; the other positions address the call's target.
+        /// address the whole document; the other positions address the call's target. Replace
+        /// writes over the range; start and before insert at its start, end and after at its end.
         /// </summary>
         static OfficeToolExecutionResult _wordContentInsertFile(OfficeToolCall call, dynamic doc, dynamic selection)
         {
@@ -66,7 +67,12 @@ namespace MelnoRia.AddIn.Common.Tools
                 "would insert file " + Path.GetFileName(path) + " at " + t.Describe() + " position=" + position);
             // Each range is checked just before its own insert, so a rejection partway through
             // leaves the earlier inserts in the document.
-            foreach (dynamic r in rs) { WordRevisionMap.RejectIfDeleted(r); r.InsertFile(path); }
+            foreach (dynamic r in rs)
+            {
+                WordRevisionMap.RejectIfDeleted(r);
+                if (position != "replace") r.Collapse(position == "start" || position == "before" ? 1 : 0);
+                r.InsertFile(path);
+            }
             return OfficeToolExecutionResult.Ok(
                 "fileInserted name=" + Path.GetFileName(path) + " target=" + t.Describe());
         }
