@@ -157,13 +157,13 @@ namespace MelnoRia.AddIn.Common.Tools
             {
                 string name = call.RequireString("name");
                 string type = call.GetEnum("type", "paragraph", "paragraph", "character");
-                if (call.Preview) return OfficeToolExecutionResult.Preview("would create " + type + " style '" + name + "'");
                 int wdType = type == "character" ? 2 : 1; // wdStyleTypeCharacter / wdStyleTypeParagraph
                 if (_styleExists(doc, name))
                 {
                     throw OfficeToolArgumentException.ForRule("STYLE_FOR_NAMED_LOOK",
                         "Style '" + name + "' already exists. Use action=update — never create Heading 1/2/3, Title or Normal.");
                 }
+                if (call.Preview) return OfficeToolExecutionResult.Preview("would create " + type + " style '" + name + "'");
                 dynamic style;
                 try
                 {
