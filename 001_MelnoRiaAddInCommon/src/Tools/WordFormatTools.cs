@@ -122,7 +122,7 @@ public static class WordShadingColor
                 return WordFontColor.Rgb(217, 217, 217);
             case "gray50": return WordFontColor.Rgb(128, 128, 128);
             case "gelb" or "yellow": return WordFontColor.Rgb(255, 255, 0);
-            case "lightblue" or "light-blue": return WordFontColor.Rgb(0, 0, 255);
+            case "lightblue" or "light-blue": return WordFontColor.Rgb(0, 0xB0, 0xF0);
             case "pink" or "rosa": return WordFontColor.Rgb(255, 0, 255);
             case "cyan" or "turquoise" or "lightcyan": return WordFontColor.Rgb(0, 255, 255);
         }
