@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.Json;
 
 namespace MelnoRia.AddIn.Common.Tools
@@ -12,7 +13,7 @@ namespace MelnoRia.AddIn.Common.Tools
             // Keys match case-insensitively, so callers may look up "FontName" or "fontname".
             var fmt = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             fmt["fontName"] = (string)Convert.ToString(font.Name) ?? "";
-            fmt["fontSize"] = Convert.ToString(font.Size) ?? "";
+            fmt["fontSize"] = Convert.ToString(font.Size, CultureInfo.InvariantCulture) ?? "";
             fmt["fontColor"] = (string)WordFontColor.Format(Convert.ToInt32(font.Color));
             // Any nonzero value counts as set, so COM true (-1) reads as "True"; for underline,
             // every nonzero underline style counts too. Word's undefined value reads as "mixed".
@@ -25,8 +26,8 @@ namespace MelnoRia.AddIn.Common.Tools
             fmt["shading"] = _describeShading(range);
             fmt["border"] = _describeBorder(range);
             fmt["alignment"] = _alignmentName(Convert.ToInt32(range.ParagraphFormat.Alignment));
-            fmt["spaceBefore"] = (string)Convert.ToString(range.ParagraphFormat.SpaceBefore) ?? "";
-            fmt["spaceAfter"] = (string)Convert.ToString(range.ParagraphFormat.SpaceAfter) ?? "";
+            fmt["spaceBefore"] = (string)Convert.ToString(range.ParagraphFormat.SpaceBefore, CultureInfo.InvariantCulture) ?? "";
+            fmt["spaceAfter"] = (string)Convert.ToString(range.ParagraphFormat.SpaceAfter, CultureInfo.InvariantCulture) ?? "";
             return fmt;
         }
     }
