@@ -85,6 +85,8 @@ public sealed class WordToolTests
         Assert.Contains("direct=bold=-1, color=192, strikeThrough=-1", get);
         Assert.Contains("border=none -> border=box", word.Ok("word_format", "{'action':'apply','find':'Sales grew.','border':'box'}"));
         Assert.Equal(1, word.Doc.Paragraphs[2].Range.Borders.Item(-3).LineStyle);
+        word.Ok("word_format", "{'action':'apply','find':'Sales grew.','shading':'yellow'}");
+        Assert.Equal(WordFontColor.Rgb(255, 255, 0), word.Doc.Paragraphs[2].Range.Shading.BackgroundPatternColor);
         word.Doc.Range(0, 3).Font.Bold = -1;
         Assert.Contains("\nbold=mixed\n", word.Ok("word_format", "{'action':'get','find':'Report'}"));
         Assert.Contains("bold=mixed -> bold=True", word.Ok("word_format", "{'action':'apply','find':'Report','bold':true}"));

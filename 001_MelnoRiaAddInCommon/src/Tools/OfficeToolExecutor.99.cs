@@ -23,7 +23,7 @@ namespace MelnoRia.AddIn.Common.Tools
             }
             else
             {
-                ((dynamic)range).Shading.BackgroundPatternColor = WordFontColor.Parse(normalized);
+                ((dynamic)range).Shading.BackgroundPatternColor = WordShadingColor.Parse(normalized);
             }
         }
 
