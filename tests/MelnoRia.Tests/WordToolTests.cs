@@ -66,6 +66,10 @@ public sealed class WordToolTests
         word.Ok("word_content", "{'action':'delete','find':'Costs rose.'}", ignorePreview: true);
         Assert.Equal("Report\rSales grew.\r\r", word.Doc.Content.Text);
         Assert.Contains("Markdown pipe tables", word.Call("word_content", "{'action':'create','position':'end','text':'|a|b|\\n|-|-|'}").Error);
+        string fragment = word.Call("word_content", "{'action':'export','find':'Report'}").ArtifactPaths.Single();
+        Assert.StartsWith("PK", File.ReadAllText(fragment));
+        word.Ok("word_content", "{'action':'create','position':'start','fileId':'f1','_tempPath':'" + fragment + "'}");
+        Assert.Equal("Report\rReport\rSales grew.\r\r", word.Doc.Content.Text);
     }
 
     [Fact]
@@ -79,6 +83,13 @@ public sealed class WordToolTests
         string get = word.Ok("word_format", "{'action':'get','find':'Sales grew.'}");
         Assert.Contains("bold=True", get);
         Assert.Contains("direct=bold=-1, color=192, strikeThrough=-1", get);
+        Assert.Contains("border=none -> border=box", word.Ok("word_format", "{'action':'apply','find':'Sales grew.','border':'box'}"));
+        Assert.Equal(1, word.Doc.Paragraphs[2].Range.Borders.Item(-3).LineStyle);
+        word.Ok("word_format", "{'action':'apply','find':'Sales grew.','shading':'yellow'}");
+        Assert.Equal(WordFontColor.Rgb(255, 255, 0), word.Doc.Paragraphs[2].Range.Shading.BackgroundPatternColor);
+        word.Doc.Range(0, 3).Font.Bold = -1;
+        Assert.Contains("\nbold=mixed\n", word.Ok("word_format", "{'action':'get','find':'Report'}"));
+        Assert.Contains("bold=mixed -> bold=True", word.Ok("word_format", "{'action':'apply','find':'Report','bold':true}"));
         Assert.Contains("font.password is not a property", word.Call("word_format", "{'action':'apply','find':'Sales grew.','font':{'bold':true,'password':'x'}}").Error);
     }
 
@@ -103,6 +114,7 @@ public sealed class WordToolTests
 
         word.Ok("word_contentcontrol", "{'action':'create','title':'State','choices':['Open','Done']}");
         word.Ok("word_contentcontrol", "{'action':'update','index':1,'value':'Done'}");
+        Assert.Equal(4, word.Doc.ContentControls[1].Type);
         Assert.Equal("Status: Done\r", word.Doc.Content.Text);
         Assert.Contains("type=dropdown\nvalue=Done", word.Ok("word_contentcontrol", "{'action':'get','index':1}"));
         Assert.True(word.Call("word_contentcontrol", "{'action':'delete','index':1}").RequiresPaneConfirm);
